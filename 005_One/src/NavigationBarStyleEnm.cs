@@ -1,0 +1,11 @@
+namespace One
+{
+    /// <summary>
+    /// Selects the navigation bar layout. UserInformationPage is the only special case.
+    /// </summary>
+    public enum NavigationBarStyleEnm
+    {
+        Default,
+        UserInformationPage
+    }
+}

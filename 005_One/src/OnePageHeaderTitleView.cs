@@ -1,0 +1,47 @@
+using Xamarin.Forms;
+
+namespace One
+{
+    //đây chỉ là một view cụ thể cho Title nằm trong NavigationBar
+    //vì cần đẹp, nên bắt buộc phải tạo riêng 1 UI. 
+    public class OnePageHeaderTitleView: View
+    {
+        /// <summary>
+        /// Static, so every instance shares one layout and label; each new instance replaces them.
+        /// </summary>
+        static RelativeLayout _relativeLayout;
+        static Label _labelTitle;
+
+        public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(OnePageHeaderTitleView), null,
+                                                                                        BindingMode.OneWay, null, OnTitlePropertyChanged);
+        public string Title
+        {
+            get { return (string)GetValue(TitleProperty); }
+            set
+            {
+                if (Title == value)
+                    return;
+
+                SetValue(TitleProperty, value);
+                OnPropertyChanged(nameof(Title));
+            }
+        }
+
+        static void OnTitlePropertyChanged(BindableObject bindable, object oldvalue, object newvalue)
+        {
+            var view = (OnePageHeaderTitleView)bindable;
+            // Asks for a new measure because the title length can change the view's size.
+            view.InvalidateMeasure();
+
+            // Writes to the shared label, so the most recently created header shows the title of
+            // whichever instance changed last; a null title leaves the old text.
+            if (newvalue != null) _labelTitle.Text = newvalue.ToString();
+        }
+
+        public OnePageHeaderTitleView() : base()
+        {
+            _relativeLayout = new RelativeLayout();
+            _labelTitle = new Label();
+        }
+    }
+}

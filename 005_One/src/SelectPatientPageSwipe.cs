@@ -1,0 +1,11 @@
+using Prism.Events;
+
+namespace One
+{
+    /// <summary>
+    /// Prism event carrying the KlientDto chosen on a swipe.
+    /// </summary>
+    public class SelectPatientPageSwipe : PubSubEvent<KlientDto>
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Prism.Events;
+
+namespace One
+{
+    /// <summary>
+    /// Prism event whose bool toggles display of widget short names.
+    /// </summary>
+    public class ShowWidgetShortnameEvent:PubSubEvent<bool>
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using Prism.Mvvm;
+
+namespace One.ViewModels
+{
+    /// <summary>
+    /// Cell view model with no state or behaviour of its own.
+    /// </summary>
+    public class RightImageViewCellViewModel : BindableBase
+    {
+        public RightImageViewCellViewModel()
+        {
+        }
+    }
+}

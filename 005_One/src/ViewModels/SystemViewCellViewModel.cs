@@ -1,0 +1,15 @@
+using Prism.Mvvm;
+
+namespace One.ViewModels
+{
+    /// <summary>
+    /// Cell view model with no state or behaviour of its own.
+    /// </summary>
+    public class SystemViewCellViewModel : BindableBase
+    {
+        public SystemViewCellViewModel()
+        {
+        }
+
+    }
+}

@@ -1,0 +1,11 @@
+using Prism.Events;
+
+namespace One
+{
+    /// <summary>
+    /// Prism event carrying a raw server reply.
+    /// </summary>
+    public class WebsocketMessages : PubSubEvent<AntwortDto>
+    {
+    }
+}
