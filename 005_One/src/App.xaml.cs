@@ -1,14 +1,10 @@
-using Mitaro3Toolkit.DependencyServiceManager;
-using One.Models;
-using One.Service;
-using One.Managers;
 using One.ViewModels;
-using One.ViewModels.Popups;
 using One.Views;
 using Prism;
 using Prism.DryIoc;
 using Prism.Ioc;
 using Prism.Navigation;
+using Prism.Logging;
 using Plugin.Connectivity;
 using Plugin.Connectivity.Abstractions;
 using System;
@@ -16,10 +12,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Mitaro3Toolkit;
 using System.Linq;
-using Mitaro3Toolkit.ViewModels;
 using Xamarin.Essentials;
-using Mitaro3Toolkit.Models;
-using Mitaro3Toolkit.Managers;
 using FFImageLoading.Forms;
 using FFImageLoading;
 using FFImageLoading.Transformations;
@@ -216,6 +209,55 @@ namespace One
 
                 }
             };
+        }
+
+        protected override void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            // One logger for the whole app: the view models get it as ILoggerFacade and cast it
+            // to MitaroLogger, the rest asks for IMitaroLogger.
+            MitaroLogger logger = new MitaroLogger();
+            containerRegistry.RegisterInstance<ILoggerFacade>(logger);
+            containerRegistry.RegisterInstance<IMitaroLogger>(logger);
+            containerRegistry.RegisterSingleton<IOneAuthentication, Mitaro3Toolkit.Shared.OneAuthentication>();
+
+            // The One.X.Instance accessors resolve these, so each is one shared instance.
+            containerRegistry.RegisterSingleton<IOneHttpClient, One.Shared.OneHttpClient>();
+            containerRegistry.RegisterSingleton<ILogoutManager, One.Shared.LogoutManager>();
+            containerRegistry.RegisterSingleton<IAuthenticationManager, One.Shared.AuthenticationManager>();
+            containerRegistry.RegisterSingleton<IChatManager, One.Shared.ChatManager>();
+            containerRegistry.RegisterSingleton<ICurrentUserManager, One.Shared.CurrentUserManager>();
+            containerRegistry.RegisterSingleton<ICurrentUserinfoManager, One.Shared.CurrentUserinfoManager>();
+            containerRegistry.RegisterSingleton<ICurrentWidgetManager, One.Shared.CurrentWidgetManager>();
+            containerRegistry.RegisterSingleton<INotificationHelperManager, One.Shared.NotificationHelperManager>();
+            containerRegistry.RegisterSingleton<INotificationListManager, One.Shared.NotificationListManager>();
+            containerRegistry.RegisterSingleton<IPushNotificationManager, One.Shared.PushNotificationManager>();
+            containerRegistry.RegisterSingleton<IUserinfoManager, One.Shared.UserinfoManager>();
+            containerRegistry.RegisterSingleton<IWidgetListManager, One.Shared.WidgetListManager>();
+            containerRegistry.RegisterSingleton<IWidgetUsageManager, One.Shared.WidgetUsageManager>();
+
+            containerRegistry.RegisterForNavigation<MainPage, MainPageViewModel>();
+            containerRegistry.RegisterForNavigation<RegisterPage, RegisterPageViewModel>();
+            containerRegistry.RegisterForNavigation<OneNavigationPage, OneNavigationPageViewModel>();
+            containerRegistry.RegisterForNavigation<AppTabbedPage, AppTabbedPageViewModel>();
+            containerRegistry.RegisterForNavigation<DashboardPage, DashboardPageViewModel>();
+            containerRegistry.RegisterForNavigation<NewsPage, NewsPageViewModel>();
+            containerRegistry.RegisterForNavigation<NewsDetailPage, NewsDetailPageViewModel>();
+            containerRegistry.RegisterForNavigation<ChatsPhonePage, ChatsPhonePageViewModel>();
+            containerRegistry.RegisterForNavigation<OptionenPage, OptionenPageViewModel>();
+            containerRegistry.RegisterForNavigation<MessagePhonePage, MessagePhonePageViewModel>();
+            containerRegistry.RegisterForNavigation<ChatInformationPage, ChatInformationPageViewModel>();
+            containerRegistry.RegisterForNavigation<UserInformationPage, UserInformationPageViewModel>();
+            containerRegistry.RegisterForNavigation<ImageVollbildPage, ImageVollbildPageViewModel>();
+            containerRegistry.RegisterForNavigation<ChatsCreatePage, ChatsCreatePageViewModel>();
+            containerRegistry.RegisterForNavigation<UpdateParticipantsPage, UpdateParticipantsPageViewModel>();
+            containerRegistry.RegisterForNavigation<InviteContactsPage, InviteContactsPageViewModel>();
+            containerRegistry.RegisterForNavigation<AllgemeineKontaktePage, AllgemeineKontaktePageViewModel>();
+            containerRegistry.RegisterForNavigation<GroupAllgemeinCarouselPage, GroupAllgemeinCarouselPageViewModel>();
+            containerRegistry.RegisterForNavigation<GroupUebergabebuchCarouselPage, GroupUebergabebuchCarouselPageViewModel>();
+            // "AddGroupPage" is the handover book wizard under its older name.
+            containerRegistry.RegisterForNavigation<GroupUebergabebuchCarouselPage, GroupUebergabebuchCarouselPageViewModel>("AddGroupPage");
+            containerRegistry.RegisterForNavigation<BenutzerinformationenPage, BenutzerinformationenPageViewModel>();
+            containerRegistry.RegisterForNavigation<WebViewPage, WebViewPageViewModel>();
         }
 
         public bool CanGoBack()

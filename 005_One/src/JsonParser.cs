@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Xamarin.Forms;
-using One.Helpers;
 using Mitaro3Toolkit;
 using System.Collections.ObjectModel;
 using System.Net.Http;

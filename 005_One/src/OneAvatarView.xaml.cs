@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 namespace One
 {
     [XamlCompilation(XamlCompilationOptions.Skip)]
-    [XamlFilePath("Components\\OneAvatarView.xaml")]
     public partial class OneAvatarView : ContentView
     {
         private CircleImage circleImageAvatar;

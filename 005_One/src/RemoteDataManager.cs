@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Mitaro3Toolkit;
-using Mitaro3Toolkit.DependencyServiceManager;
 using Prism.Events;
 using Xamarin.Forms;
 

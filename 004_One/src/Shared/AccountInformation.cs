@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Xamarin.Auth;
 using Mitaro3Toolkit.Shared;
 
 namespace One.Shared
@@ -12,22 +11,22 @@ namespace One.Shared
     {
         public void SetToken(string token)
         {
-            CurrentUserManager.Instance.Token = token;
+            One.CurrentUserManager.Instance.Token = token;
         }
 
         public string GetToken()
         {
-            return CurrentUserManager.Instance.Token;
+            return One.CurrentUserManager.Instance.Token;
         }
 
         public UserDto GetCurrentUser()
         {
-            return CurrentUserManager.Instance.CurrentUser;
+            return One.CurrentUserManager.Instance.CurrentUser;
         }
 
         public void SetCurrentUser(UserDto user)
         {
-            CurrentUserManager.Instance.CurrentUser = user;
+            One.CurrentUserManager.Instance.CurrentUser = user;
         }
     }
 }

@@ -9,9 +9,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Net;
 using Xamarin.Forms;
-using One.Shared.viewmodels;
-using One.Shared.data;
-using Xamarin.Android.Net;
 
 namespace One.Shared
 {
@@ -70,7 +67,7 @@ namespace One.Shared
             _sqliteHelper = DependencyServiceManager.DependencyService.Get<ISqliteHelper>();
             _mitaroLogger = DependencyServiceManager.DependencyService.Get<IMitaroLogger>();
             _localDataManager = new SqliteLocalDataManager(_mitaroLogger);
-            _authenticationManager = AuthenticationManager.Instance;
+            _authenticationManager = One.AuthenticationManager.Instance;
             CommonUtils.DependencyService = DependencyServiceManager.DependencyService;
             init();
         }

@@ -53,7 +53,7 @@ namespace One.Shared
             _logoutManager = One.LogoutManager.Instance;
             // _mitaroLogger is still null here, because it is only assigned in connect.
             _localDataManager = new SqliteLocalDataManager(_mitaroLogger);
-            _currentUserManager = CurrentUserManager.Instance;
+            _currentUserManager = One.CurrentUserManager.Instance;
 
             // The socket is built from ServerManager.NWSURL once, so later changes to that URL are
             // not picked up by this instance.
@@ -198,22 +198,22 @@ namespace One.Shared
 
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        if (NotificationListManager.Instance.NotificationList == null)
+                        if (One.NotificationListManager.Instance.NotificationList == null)
                         {
-                            NotificationListManager.Instance.NotificationList = new ObservableCollection<NotificationDataDto>();
+                            One.NotificationListManager.Instance.NotificationList = new ObservableCollection<NotificationDataDto>();
                         }
 
                         // On iOS a new collection replaces the old one instead of adding to it, so
                         // views bound to the property refresh as a whole.
                         if (Device.RuntimePlatform == "iOS")
                         {
-                            _tempList = new List<NotificationDataDto>(NotificationListManager.Instance.NotificationList);
+                            _tempList = new List<NotificationDataDto>(One.NotificationListManager.Instance.NotificationList);
                             _tempList.Add(notificationDataDto);
-                            NotificationListManager.Instance.NotificationList = new ObservableCollection<NotificationDataDto>(_tempList);
+                            One.NotificationListManager.Instance.NotificationList = new ObservableCollection<NotificationDataDto>(_tempList);
                         }
                         else
                         {
-                            NotificationListManager.Instance.NotificationList.Add(notificationDataDto);
+                            One.NotificationListManager.Instance.NotificationList.Add(notificationDataDto);
                         }
 
                         if (notificationDataDto.Category == NotificationCategoryEnm.News.Name ||
@@ -223,7 +223,7 @@ namespace One.Shared
                         }
 
                         // Sortierung Notificationliste, damit die neueste Meldung oben steht.
-                        var orderedList = new List<NotificationDataDto>(NotificationListManager.Instance.NotificationList);
+                        var orderedList = new List<NotificationDataDto>(One.NotificationListManager.Instance.NotificationList);
                         // Comparing b with a sorts newest first. For example, dates 1, 3, 2 become
                         // 3, 2, 1.
                         orderedList.Sort(delegate(NotificationDataDto a, NotificationDataDto b) { return b.Date.CompareTo(a.Date); });
@@ -231,13 +231,13 @@ namespace One.Shared
                         {
                             // Move keeps the same collection instance, so bound lists animate the
                             // reorder instead of rebuilding.
-                            NotificationListManager.Instance.NotificationList.Move(NotificationListManager.Instance.NotificationList.IndexOf(orderedList[i]), i);
+                            One.NotificationListManager.Instance.NotificationList.Move(One.NotificationListManager.Instance.NotificationList.IndexOf(orderedList[i]), i);
                         }
                     });
                 }
                 // This call runs even when parsing failed or Actions was null, so it can receive
                 // null.
-                await NotificationHelperManager.Instance.IntegrateNotificationDataDto(notificationDataDto);
+                await One.NotificationHelperManager.Instance.IntegrateNotificationDataDto(notificationDataDto);
             }
         }
 
@@ -245,7 +245,7 @@ namespace One.Shared
         {
             // The badge counts every notification that is not a chat, not only News and Task, even
             // though only those two categories trigger the update.
-            var count = NotificationListManager.Instance.NotificationList.Where(n => n.Category != NotificationCategoryEnm.Chat.Name).Sum(x => 1);
+            var count = One.NotificationListManager.Instance.NotificationList.Where(n => n.Category != NotificationCategoryEnm.Chat.Name).Sum(x => 1);
 
             MessagingCenter.Send<INotificationWebsocketManager, long>(this, "DASHBOARD_UPDATE_BADGE_COUNT", (long)count);
         }
@@ -254,7 +254,7 @@ namespace One.Shared
         {
             var userStatusDto = await JsonParser.ParseUserStatusDtoAsync(data);
 
-            UserinfoManager.Instance.RefreshUserStatus(userStatusDto);
+            One.UserinfoManager.Instance.RefreshUserStatus(userStatusDto);
 
             var multicastEvent = new AntwortDto { socketevent = SocketEventsEnm.USERSTATUS_CHANGED.Name, data = data };
 
@@ -318,9 +318,10 @@ namespace One.Shared
                 _eventAggregator = eventAggregator;
                 _mitaroLogger = mitaroLogger;
 
-                // ConnectAsync returns at once. Connection failures arrive through OnError or
-                // OnClosed, not through this catch.
-                this.websocket.ConnectAsync();
+                // Connects in the background and returns at once (websocket-sharp's ConnectAsync is
+                // not supported on .NET). Connection failures arrive through OnError or OnClosed,
+                // not through this catch.
+                System.Threading.Tasks.Task.Run(() => this.websocket.Connect());
             }
             catch (Exception e)
             {

@@ -6,8 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using WebSocketSharp;
 using Mitaro3Toolkit;
-using One.Droid;
-using One.Shared.Rest;
 using Prism.Events;
 using System.IO;
 using Newtonsoft.Json;
@@ -57,7 +55,7 @@ namespace One.Shared
         }
         private void baseInit()
         {
-            _currentUserManager = CurrentUserManager.Instance;
+            _currentUserManager = One.CurrentUserManager.Instance;
             _sendQueue = new List<string>();
             _isConnected = false;
             _authentication = DependencyServiceManager.DependencyService.Get<IOneAuthentication>();
@@ -1105,7 +1103,7 @@ namespace One.Shared
         public async Task<bool> send(string data)
         {
             // skip new message from websocket while logout is in progress
-            if (LogoutManager.Instance.PreventWebsocketSend)
+            if (One.LogoutManager.Instance.PreventWebsocketSend)
             {
                 return false;
             }

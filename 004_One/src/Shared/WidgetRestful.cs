@@ -10,13 +10,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using Mitaro3Toolkit.DependencyServiceManager;
 using One.Shared;
 using Xamarin.Forms;
-using Xamarin.Auth;
 using  ModernHttpClient;
 using Newtonsoft.Json;
-using FFImageLoading.Forms.Platform;
 using FFImageLoading;
 using FFImageLoading.Config;
 
@@ -46,7 +43,7 @@ namespace One.Shared
         public WidgetRestful()
         {
             _mitaroLogger = DependencyServiceManager.DependencyService.Get<Mitaro3Toolkit.IMitaroLogger>();
-            _authenticationManager = AuthenticationManager.Instance;
+            _authenticationManager = One.AuthenticationManager.Instance;
             init();
         }
         private void init()

@@ -14,6 +14,7 @@ using Prism.Mvvm;
 using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Forms;
+using One.Views;
 
 namespace One.ViewModels
 {

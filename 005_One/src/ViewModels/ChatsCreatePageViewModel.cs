@@ -9,7 +9,6 @@ using Prism.Mvvm;
 using Prism.Navigation;
 using Prism.Services;
 using Xamarin.Forms;
-using AppResources = One.Helpers.AppResources;
 
 namespace One.ViewModels
 {

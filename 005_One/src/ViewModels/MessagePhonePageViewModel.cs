@@ -7,9 +7,6 @@ using System.Threading.Tasks;
 using Mitaro3Toolkit;
 using FFImageLoading.Forms;
 using Newtonsoft.Json;
-using One.Controls;
-using One.Models;
-using One.Rest;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using Plugin.Permissions;
@@ -48,8 +45,8 @@ namespace One.ViewModels
         private IPageDialogService _dialogService;
         private MediaFile _mediaFile;
         private bool _isBusy;
-        public Action refreshScrollDown;
-        public Action ScrollToPosition;
+        public System.Action refreshScrollDown;
+        public System.Action ScrollToPosition;
         private DateTime _unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 

@@ -32,7 +32,7 @@ namespace One.Views
                     {
                         var chatsPhonePage = navigationPage.CurrentPage as ChatsPhonePage;
                         var vm = chatsPhonePage.BindingContext as ViewModels.ChatsPhonePageViewModel;
-                        await vm.RefreshLocalData();
+                        await vm.RefreshLocalData(false);
                         // The list is refreshed first so the new chat can be found; chat stays
                         // null if its chatId is not in Chats.
                         var chat = vm.Chats.FirstOrDefault((c) => c.chatId == chatDto.chatId);
@@ -65,7 +65,7 @@ namespace One.Views
                     {
                         var chatsPhonePage = currentPage as ChatsPhonePage;
                         var vm = chatsPhonePage.BindingContext as ViewModels.ChatsPhonePageViewModel;
-                        await vm.RefreshLocalData();
+                        await vm.RefreshLocalData(false);
                         var chat = vm.Chats.FirstOrDefault((c) => c.chatId == chatDto.chatId);
                         vm.SelectedChatListItem = chat;
                         chatsPhonePage.Handle_ItemTapped(null, new ItemTappedEventArgs(null, chat));
@@ -79,7 +79,7 @@ namespace One.Views
                         var vm = (currentPage as UserInformationPage).BindingContext as ViewModels.UserInformationPageViewModel;
                         // The user information page's view model opens the chat itself here,
                         // instead of the chat list.
-                        await vm.NavigateToChat();
+                        await vm.NavigateToChat(true);
                     }
                 });
             });

@@ -25,7 +25,7 @@ namespace One.Views
             Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<iOS>(), true);
             ViewModelLocator.SetAutowireViewModel(this, true);
             BackgroundColor = GetResource<Color>("windowBackgroundColor");
-            SetBinding(IsBusyProperty, "IsBusy");
+            this.SetBinding(IsBusyProperty, "IsBusy");
 
             var mainGrid = new Grid { RowSpacing = 0 };
             mainGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
@@ -79,7 +79,7 @@ namespace One.Views
             listViewTouren.SetBinding(ListView.SelectedItemProperty, "SelectedChatListItem", BindingMode.TwoWay);
             listViewTouren.Header = CreateToursHeader();
             listViewTouren.ItemTemplate = new DataTemplate(new TourItemTemplate { root = this }.LoadDataTemplate);
-            listViewTouren.GroupHeaderTemplate = new DataTemplate(new TourGroupHeaderTemplate { root = this }.LoadDataTemplate);
+            listViewTouren.GroupHeaderTemplate = CreateGroupHeaderTemplate();
             mainGrid.Children.Add(listViewTouren);
 
             var busyIndicator = new ActivityIndicator

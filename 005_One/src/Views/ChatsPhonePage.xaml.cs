@@ -68,7 +68,7 @@ namespace One.Views
             ((ChatsPhonePageViewModel)BindingContext).OnListItemSelected((ChatDto)e.Item);
         }
 
-        private void Handle_ImageTapped(object sender, ItemTappedEventArgs e)
+        private void Handle_ImageTapped(object sender, EventArgs e)
         {
             ChatDto chat = (sender as CachedImage).BindingContext as ChatDto;
             ((ChatsPhonePageViewModel)BindingContext).OnImageClicked(chat);

@@ -6,6 +6,18 @@ namespace One.Views
 {
     public partial class DashboardPage : Mitaro3Toolkit.Base.BaseContentPage
     {
+        private Grid mainGrid;
+        private Mitaro3Toolkit.IconView toggleIconView;
+        private StackLayout stackLayoutDashboard;
+        private StackLayout stackLayoutWidget;
+        private Xamarin.Forms.CarouselView carouselViewWidget;
+        private Label labelBenachrichtigungen;
+        private Button buttonBenachrichtigungen;
+        private Mitaro3Toolkit.NoScrollListView listViewBenachrichtigungen;
+        private ActivityIndicator activityIndicator;
+        private ActivityIndicator activityIndicatorNotifications;
+        private DashboardPage dashboardPage;
+
         void InitializeComponent()
         {
             var rootGrid = new Grid();
@@ -100,9 +112,7 @@ namespace One.Views
             iosCarousel.SetBinding(CarouselViewControl.PositionProperty, new Binding("PositionDashboard", BindingMode.TwoWay));
             iosCarousel.SetValue(CarouselViewControl.ShowIndicatorsProperty, false);
             iosCarousel.VerticalOptions = LayoutOptions.FillAndExpand;
-            var iosTemplateLoader = new IosCarouselItemTemplate { root = this };
-            var iosTemplate = new DataTemplate(iosTemplateLoader.LoadDataTemplate);
-            iosTemplateLoader.parentValues = new object[] { iosTemplate, iosCarousel, iosOn, carouselOnPlatform, stackLayoutDashboard, mainGrid, scrollViewMain, rootGrid, this };
+            var iosTemplate = CreateWidgetContainerTemplate();
             iosCarousel.SetValue(CarouselViewControl.ItemTemplateProperty, iosTemplate);
             iosOn.Value = iosCarousel;
             carouselOnPlatform.Platforms.Add(iosOn);
@@ -118,9 +128,7 @@ namespace One.Views
             androidCarousel.SetBinding(Xamarin.Forms.CarouselView.PositionProperty, new Binding("PositionDashboard", BindingMode.TwoWay));
             androidCarousel.VerticalOptions = LayoutOptions.FillAndExpand;
             androidCarousel.VerticalScrollBarVisibility = ScrollBarVisibility.Never;
-            var androidTemplateLoader = new AndroidCarouselItemTemplate { root = this };
-            var androidTemplate = new DataTemplate(androidTemplateLoader.LoadDataTemplate);
-            androidTemplateLoader.parentValues = new object[] { androidTemplate, androidCarousel, androidOn, carouselOnPlatform, stackLayoutDashboard, mainGrid, scrollViewMain, rootGrid, this };
+            var androidTemplate = CreateWidgetContainerTemplate();
             androidCarousel.ItemTemplate = androidTemplate;
             androidOn.Value = androidCarousel;
             carouselOnPlatform.Platforms.Add(androidOn);
@@ -160,9 +168,7 @@ namespace One.Views
             carouselViewWidget.SetBinding(ItemsView.ItemsSourceProperty, "WidgetList");
             carouselViewWidget.SetBinding(Xamarin.Forms.CarouselView.PositionProperty, new Binding("PositionWidget", BindingMode.TwoWay));
             carouselViewWidget.VerticalOptions = LayoutOptions.Center;
-            var widgetTemplateLoader = new WidgetItemTemplate { root = this };
-            var widgetTemplate = new DataTemplate(widgetTemplateLoader.LoadDataTemplate);
-            widgetTemplateLoader.parentValues = new object[] { widgetTemplate, carouselViewWidget, stackLayoutWidget, mainGrid, scrollViewMain, rootGrid, this };
+            var widgetTemplate = CreateWidgetWebViewTemplate();
             carouselViewWidget.ItemTemplate = widgetTemplate;
             stackLayoutWidget.Children.Add(carouselViewWidget);
             mainGrid.Children.Add(stackLayoutWidget);
@@ -206,9 +212,7 @@ namespace One.Views
             buttonMehrladen.Margin = (Thickness)new OnPlatform<Thickness> { Android = new Thickness(0, 5, 2, 5), iOS = new Thickness(0, 5, 10, 5) };
             listViewBenachrichtigungen.Footer = buttonMehrladen;
 
-            var notificationTemplateLoader = new NotificationItemTemplate { root = this };
-            var notificationTemplate = new DataTemplate(notificationTemplateLoader.LoadDataTemplate);
-            notificationTemplateLoader.parentValues = new object[] { notificationTemplate, listViewBenachrichtigungen, mainGrid, scrollViewMain, rootGrid, this };
+            var notificationTemplate = new DataTemplate(CreateChatCell);
             listViewBenachrichtigungen.ItemTemplate = notificationTemplate;
             mainGrid.Children.Add(listViewBenachrichtigungen);
 

@@ -30,7 +30,7 @@ namespace One.Views
                         HasShadow = false
                     };
                     widgetFrame.SetBinding(View.MarginProperty, new Binding("WidgetMargin"));
-                    widgetFrame.SetBinding(Layout.PaddingProperty, new Binding("WidgetPadding"));
+                    widgetFrame.SetBinding(Xamarin.Forms.Layout.PaddingProperty, new Binding("WidgetPadding"));
                     widgetFrame.SetBinding(VisualElement.BackgroundColorProperty, new Binding("WidgetMainColor"));
 
                     TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer

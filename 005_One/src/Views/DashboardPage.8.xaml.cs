@@ -8,10 +8,8 @@ using Mitaro3Toolkit.Base;
 using FFImageLoading.Forms;
 using FFImageLoading.Transformations;
 
-using One.EndPoint;
 
 namespace One.Views {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DashboardPage : BaseContentPage {
 
         private ViewCell CreateChatCell() {

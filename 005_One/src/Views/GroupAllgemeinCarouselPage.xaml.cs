@@ -1,4 +1,5 @@
 using One;
+using Mitaro3Toolkit;
 using One.ViewModels;
 using System;
 using System.Collections;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Mitaro3Toolkit;
 using One.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -83,7 +84,7 @@ namespace One.Views
         void Handle_PositionSelected(object sender, SelectedPositionChangedEventArgs e)
         {
             GroupUebergabebuchCarouselPageViewModel vm = this.BindingContext as GroupUebergabebuchCarouselPageViewModel;
-            var carouselView = sender as CarouselView.FormsPlugin.Abstractions.CarouselViewControl;
+            var carouselView = sender as global::CarouselView.FormsPlugin.Abstractions.CarouselViewControl;
 
             // Reads the item at the current Position straight from ItemsSource. Any other item
             // type is ignored.

@@ -1,0 +1,16 @@
+using Xamarin.Forms;
+
+namespace One.Views
+{
+    public partial class ChatInformationPage : ContentPage
+    {
+        /// <summary>
+        /// The other half of the participant row loader in ChatInformationPage.4: the page whose
+        /// handlers and resources each row uses.
+        /// </summary>
+        private sealed partial class fc
+        {
+            internal ChatInformationPage root;
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using Mitaro3Toolkit.Base;
+using Xamarin.Forms;
+
+namespace One.Views
+{
+    public partial class DashboardPage : BaseContentPage
+    {
+        /// <summary>
+        /// The other half of the tile loader in DashboardPage.4: the page whose handler and
+        /// resources each tile uses.
+        /// </summary>
+        private sealed partial class fr
+        {
+            internal sealed partial class fs
+            {
+                internal DashboardPage root;
+            }
+        }
+
+        /// <summary>
+        /// One carousel page per WidgetContainer: its WidgetsInContainer in 3 columns, each one the
+        /// tile of DashboardPage.4. The view model puts at most 9 widgets in a container and sizes
+        /// CarouselViewHeight for their rows, so the grid does not scroll.
+        /// </summary>
+        private DataTemplate CreateWidgetContainerTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var widgetsInContainer = new CollectionView
+                {
+                    ItemsLayout = new GridItemsLayout(3, ItemsLayoutOrientation.Vertical),
+                    ItemTemplate = new DataTemplate(new fr.fs { root = this }.LoadDataTemplate),
+                    VerticalScrollBarVisibility = ScrollBarVisibility.Never
+                };
+                widgetsInContainer.SetBinding(ItemsView.ItemsSourceProperty, "WidgetsInContainer");
+                return widgetsInContainer;
+            });
+        }
+    }
+}

@@ -1,0 +1,14 @@
+// Stands in for Prism.Services.IPageDialogService (Prism.Forms), written from the app's calls.
+using System.Threading.Tasks;
+
+namespace Prism.Services
+{
+    public interface IPageDialogService
+    {
+        Task DisplayAlertAsync(string title, string message, string cancelButton);
+
+        Task<bool> DisplayAlertAsync(string title, string message, string acceptButton, string cancelButton);
+
+        Task<string> DisplayActionSheetAsync(string title, string cancelButton, string destroyButton, params string[] otherButtons);
+    }
+}

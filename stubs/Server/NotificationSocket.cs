@@ -1,0 +1,184 @@
+// Stand-in for the notification websocket server (/notification-ws): pushes "notification" (stored
+// per user until deleted over REST) and "statechanged" when a user comes online or goes offline.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace One.Server
+{
+    public class NotificationSocket
+    {
+        #region Felder
+        private readonly Zustand _zustand;
+        private readonly List<Verbindung> _verbindungen = new List<Verbindung>();
+        #endregion
+
+        public NotificationSocket(Zustand zustand)
+        {
+            _zustand = zustand;
+        }
+
+        /// <summary>
+        /// Takes the handshake (session token in the iplanetDirectoryPro cookie), sends the user's
+        /// stored notifications, then only listens: the app never sends on this socket.
+        /// </summary>
+        public async Task Annehmen(HttpContext context)
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                return;
+            }
+            WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
+            Benutzer benutzer;
+            string token;
+            lock (_zustand.Sperre)
+            {
+                token = _zustand.SitzungAus(context.Request);
+                benutzer = _zustand.BenutzerZuToken(token);
+            }
+            var verbindung = new Verbindung(socket, benutzer?.OpenId, Zustand.BasisAus(context.Request)) { Token = token };
+            if (benutzer == null)
+            {
+                // Accepted and closed cleanly rather than refused: a refused handshake makes the
+                // app's client reconnect at once, over and over.
+                verbindung.Schliessen(WebSocketCloseStatus.PolicyViolation, "Sitzung ungueltig");
+                await verbindung.EmpfangenAsync();
+                await verbindung.BeendenAsync();
+                return;
+            }
+
+            lock (_zustand.Sperre)
+            {
+                _verbindungen.Add(verbindung);
+                // The stored notifications not yet sent in this session. The app reconnects this
+                // socket with the same cookie and keeps its list, so repeats would show twice.
+                foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
+                {
+                    Senden(verbindung, bn);
+                }
+            }
+            Verbunden(benutzer.OpenId);
+            try
+            {
+                while (await verbindung.EmpfangenAsync() != null)
+                {
+                }
+            }
+            finally
+            {
+                lock (_zustand.Sperre)
+                {
+                    _verbindungen.Remove(verbindung);
+                }
+                Getrennt(benutzer.OpenId);
+                await verbindung.BeendenAsync();
+            }
+        }
+
+        public static string Umschlag(string ereignis, JToken daten)
+        {
+            return new JObject { ["event"] = ereignis, ["data"] = daten ?? new JObject() }.ToString(Formatting.None);
+        }
+
+        /// <summary>
+        /// Stores a notification for its receiver and pushes it to the receiver's open
+        /// notification sockets.
+        /// </summary>
+        public void Zustellen(Benachrichtigung bn)
+        {
+            lock (_zustand.Sperre)
+            {
+                _zustand.Benachrichtigungen.Add(bn);
+                foreach (Verbindung v in _verbindungen.Where(v => v.OpenId == bn.Empfaenger))
+                {
+                    Senden(v, bn);
+                }
+            }
+        }
+
+        private void Senden(Verbindung v, Benachrichtigung bn)
+        {
+            HashSet<string> gesendet;
+            if (!_zustand.Zugestellt.TryGetValue(v.Token, out gesendet))
+            {
+                gesendet = new HashSet<string>();
+                _zustand.Zugestellt[v.Token] = gesendet;
+            }
+            if (gesendet.Add(bn.Id))
+            {
+                v.Senden(Umschlag("notification", _zustand.BenachrichtigungJson(bn, v.Basis)));
+            }
+        }
+
+        #region Online-Status
+        /// <summary>
+        /// Counts a new connection (of either websocket); the first one makes the user online.
+        /// </summary>
+        public void Verbunden(string openId)
+        {
+            lock (_zustand.Sperre)
+            {
+                bool warOnline = _zustand.IstOnline(openId);
+                int zahl;
+                _zustand.Verbindungszahl.TryGetValue(openId, out zahl);
+                _zustand.Verbindungszahl[openId] = zahl + 1;
+                _zustand.LetzteAktivitaet[openId] = Zustand.Jetzt();
+                if (!warOnline)
+                {
+                    StatusMelden(openId, "online");
+                }
+            }
+        }
+
+        /// <summary>Counts a closed connection; the last one makes the user offline.</summary>
+        public void Getrennt(string openId)
+        {
+            lock (_zustand.Sperre)
+            {
+                int zahl;
+                _zustand.Verbindungszahl.TryGetValue(openId, out zahl);
+                _zustand.Verbindungszahl[openId] = Math.Max(0, zahl - 1);
+                _zustand.LetzteAktivitaet[openId] = Zustand.Jetzt();
+                if (!_zustand.IstOnline(openId))
+                {
+                    StatusMelden(openId, "offline");
+                }
+            }
+        }
+
+        /// <summary>Tells everyone else who is connected (UserStatusDto).</summary>
+        private void StatusMelden(string openId, string status)
+        {
+            var daten = new JObject
+            {
+                ["openId"] = openId,
+                ["state"] = status,
+                ["lastActivity"] = _zustand.LetzteAktivitaet[openId],
+            };
+            string text = Umschlag("statechanged", daten);
+            foreach (Verbindung v in _verbindungen.Where(v => v.OpenId != openId))
+            {
+                v.Senden(text);
+            }
+        }
+        #endregion
+
+        /// <summary>Closes every connection cleanly (server stop), so the app does not reconnect.</summary>
+        public void AlleSchliessen()
+        {
+            lock (_zustand.Sperre)
+            {
+                foreach (Verbindung v in _verbindungen)
+                {
+                    v.Schliessen(WebSocketCloseStatus.EndpointUnavailable, "Server wird beendet");
+                }
+            }
+        }
+    }
+}
