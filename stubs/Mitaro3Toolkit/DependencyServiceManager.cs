@@ -6,12 +6,13 @@ using Prism.Ioc;
 namespace Mitaro3Toolkit
 {
     /// <summary>
-    /// The global locator the app asks for its services. Toolkit.Init sets it; MainPageViewModel
-    /// later sets the container's IDependencyService.
+    /// The global locator the app asks for its services. It is there from the start, since App.xaml's
+    /// resources already ask it before Toolkit.Init; MainPageViewModel later sets the container's
+    /// IDependencyService.
     /// </summary>
     public static class DependencyServiceManager
     {
-        public static IDependencyService DependencyService { get; set; }
+        public static IDependencyService DependencyService { get; set; } = new DependencyServiceWrapper();
     }
 
     public interface IDependencyService

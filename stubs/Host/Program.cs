@@ -1,0 +1,54 @@
+// Stands in for the Android phone running One: starts the app through the host's platform code, then reads one
+// touch command a line from stdin and prints the screen after each.
+using System;
+
+namespace One.Host
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            HostPlatform host;
+            try
+            {
+                host = HostPlatform.Start();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("The app did not start: " + ex);
+                return 1;
+            }
+            using (host)
+            {
+                Screen screen = host.Screen;
+                host.WaitIdle();
+                Console.Write(screen.Render());
+                string line;
+                while (!host.QuitRequested && (line = Console.ReadLine()) != null)
+                {
+                    line = line.Trim();
+                    if (line.Length == 0)
+                    {
+                        continue;
+                    }
+                    if (Console.IsInputRedirected)
+                    {
+                        Console.WriteLine("> " + line);
+                    }
+                    if (line == "quit")
+                    {
+                        break;
+                    }
+                    string result = screen.Execute(line);
+                    if (result.Length > 0)
+                    {
+                        Console.WriteLine(result);
+                    }
+                    host.WaitIdle();
+                    Console.Write(screen.Render());
+                }
+            }
+            return 0;
+        }
+    }
+}
