@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Microsoft.AspNetCore.Builder;
+using One.Host;
+using One.Server;
+using Xunit;
+
+// The app, the host's platform and the toolkit's locator are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace One.Tests
+{
+    /// <summary>
+    /// A phone with the app, started as the host starts it, against the server stand-in on a free
+    /// loopback port; each test gets its own app data folder unless it restarts the same phone.
+    /// </summary>
+    public sealed class AppTestHost : IDisposable
+    {
+        public HostPlatform Host { get; private set; }
+        public WebApplication Server { get; private set; }
+        public string AppData { get; }
+
+        private AppTestHost(string appData, WebApplication server)
+        {
+            AppData = appData;
+            Server = server;
+        }
+
+        public static AppTestHost Start(bool withServer = true)
+        {
+            string appData = Path.Combine(Path.GetTempPath(), "one-test-" + Guid.NewGuid().ToString("N"));
+            WebApplication server = null;
+            if (withServer)
+            {
+                server = ServerHost.Start("http://127.0.0.1:0");
+                Environment.SetEnvironmentVariable("ONE_SERVER_URL", server.Urls.First());
+            }
+            else
+            {
+                // Nothing listens on this port: the app meets no server.
+                Environment.SetEnvironmentVariable("ONE_SERVER_URL", "http://127.0.0.1:9");
+            }
+            var test = new AppTestHost(appData, server);
+            test.StartApp();
+            return test;
+        }
+
+        /// <summary>
+        /// Starts the app anew on the same phone and app data, as a fresh process would: the app's
+        /// static caches are emptied first.
+        /// </summary>
+        public void StartApp()
+        {
+            Host?.Dispose();
+            Environment.SetEnvironmentVariable("ONE_APPDATA", AppData);
+            foreach (Type type in typeof(App).Assembly.GetTypes().Where(t => t.Namespace == "One"))
+            {
+                FieldInfo cache = type.GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic);
+                if (cache != null && !cache.IsInitOnly)
+                {
+                    cache.SetValue(null, null);
+                }
+            }
+            App._skipLogin = false;
+            Host = HostPlatform.Start();
+            Host.WaitIdle();
+        }
+
+        public string Screen => Host.Invoke(() => Host.Screen.Render());
+
+        /// <summary>Does one touch, as the host's commands do, and waits until the app is idle.</summary>
+        public void Do(string command)
+        {
+            string fehler = Host.Invoke(() => Host.Screen.Execute(command));
+            Assert.True(string.IsNullOrEmpty(fehler), command + ": " + fehler + "\n" + Screen);
+            Host.WaitIdle();
+        }
+
+        /// <summary>Waits until the screen shows the text; replies over the websockets may come late.</summary>
+        public void WaitFor(string text, int seconds = 15)
+        {
+            DateTime ende = DateTime.Now.AddSeconds(seconds);
+            while (!Screen.Contains(text))
+            {
+                Assert.True(DateTime.Now < ende, "not shown: " + text + "\n" + Screen);
+                Thread.Sleep(100);
+                Host.WaitIdle();
+            }
+        }
+
+        /// <summary>The app's text for a resource key.</summary>
+        public static string Text(string key)
+        {
+            return new System.Resources.ResourceManager("One.AppResources", typeof(App).Assembly).GetString(key);
+        }
+
+        public void Login(string user, string password)
+        {
+            Do("type entryBenutzername " + user);
+            Do("type entryPasswort " + password);
+            Do("tap anmelden");
+            WaitFor("AppTabbedPage");
+        }
+
+        public void Dispose()
+        {
+            // The server closes the websockets first, so the app does not try to reconnect.
+            Server?.StopAsync().Wait();
+            Host?.Dispose();
+            try
+            {
+                Directory.Delete(AppData, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
