@@ -22,6 +22,7 @@ namespace One.Tests
         public HostPlatform Host { get; private set; }
         public WebApplication Server { get; private set; }
         public string AppData { get; }
+        private bool _gestartet;
 
         private AppTestHost(string appData, WebApplication server)
         {
@@ -54,7 +55,27 @@ namespace One.Tests
         /// </summary>
         public void StartApp()
         {
-            Host?.Dispose();
+            if (Host != null)
+            {
+                // A process that ends drops its connections: the old app's websockets close with it.
+                try
+                {
+                    ((IWebsocketManager)Host.App.Container.Resolve(typeof(IWebsocketManager))).close();
+                    ((INotificationWebsocketManager)Host.App.Container.Resolve(typeof(INotificationWebsocketManager))).close();
+                }
+                catch (NullReferenceException)
+                {
+                    // The chat websocket was never connected.
+                }
+                Host.Dispose();
+            }
+            // A fresh process has no subscribers yet: the apps started before must not hear the
+            // connectivity changes and messages of this one.
+            typeof(Plugin.Connectivity.ConnectivityImplementation).GetField("ConnectivityChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(Plugin.Connectivity.CrossConnectivity.Current, null);
+            typeof(Xamarin.Forms.MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            // The animation clock of the old phone ticks on its ended main thread; the new phone makes its own.
+            Xamarin.Forms.Internals.Ticker.SetDefault(null);
             Environment.SetEnvironmentVariable("ONE_APPDATA", AppData);
             foreach (Type type in typeof(App).Assembly.GetTypes().Where(t => t.Namespace == "One"))
             {
@@ -65,6 +86,9 @@ namespace One.Tests
                 }
             }
             App._skipLogin = false;
+            // VersionTracking decides once per process: the first start on this app data is the first launch ever, a restart is not.
+            Xamarin.Essentials.VersionTracking.IsFirstLaunchEver = !_gestartet;
+            _gestartet = true;
             Host = HostPlatform.Start();
             Host.WaitIdle();
         }
