@@ -133,6 +133,8 @@ namespace One.Host
             LoadReferencedAssemblies(Assembly.GetEntryAssembly());
             LoadReferencedAssemblies(typeof(HostPlatform).Assembly);
             Device.PlatformServices = _platformServices;
+            // The animation clock is made once per process from the platform services; a new start needs its own.
+            Ticker.SetDefault(null);
             Device.Info = new HostDeviceInfo(new Size(ScreenWidth, ScreenHeight), 3);
             Device.SetIdiom(TargetIdiom.Phone);
             // MainActivity calls Forms.SetFlags twice; the second call replaces the first.

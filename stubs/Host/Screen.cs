@@ -642,7 +642,17 @@ namespace One.Host
                     || element is View tappable && tappable.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => t.NumberOfTapsRequired <= 1);
                 if (!takesTap)
                 {
-                    continue;
+                    // A touch the view does not take falls through to a view drawn beneath it in the same grid cells
+                    // (e.g. a label over a tappable gradient).
+                    View beneath = element is View top && top.Parent is Grid grid
+                        ? grid.Children.TakeWhile(c => c != top).Reverse().FirstOrDefault(c => c.IsVisible && Overlap(c, top)
+                            && c.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => t.NumberOfTapsRequired <= 1))
+                        : null;
+                    if (beneath == null)
+                    {
+                        continue;
+                    }
+                    element = beneath;
                 }
                 if (element is VisualElement visual && !visual.IsEnabled || element is Cell disabledCell && !disabledCell.IsEnabled)
                 {
@@ -681,6 +691,12 @@ namespace One.Host
                 return TapRow(snapshot.Rows[element], element);
             }
             return Quote(target) + " does not take a tap";
+        }
+
+        static bool Overlap(View a, View b)
+        {
+            return Grid.GetRow(a) < Grid.GetRow(b) + Grid.GetRowSpan(b) && Grid.GetRow(b) < Grid.GetRow(a) + Grid.GetRowSpan(a)
+                && Grid.GetColumn(a) < Grid.GetColumn(b) + Grid.GetColumnSpan(b) && Grid.GetColumn(b) < Grid.GetColumn(a) + Grid.GetColumnSpan(a);
         }
 
         /// <summary>A tapped row: the ListView selects and reports it (NotifyRowTapped), a CollectionView selects its item.</summary>

@@ -65,6 +65,8 @@ namespace One.Tests
                 }
             }
             App._skipLogin = false;
+            // The subscribers of the last start's pages would still get the messages.
+            typeof(Xamarin.Forms.MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
             Host = HostPlatform.Start();
             Host.WaitIdle();
         }
