@@ -69,12 +69,6 @@ namespace One.Tests
             {
                 test.Do("tap " + N2);
                 test.WaitFor("Es wurden noch keine Kommentare verfasst");
-
-                // An empty comment does nothing.
-                test.Do("tap ic_send.png");
-                Assert.Equal("0/0", Zaehler(test.Screen, N2));
-                Assert.Empty(News(test, "n-2").Kommentare);
-
                 test.Do("type \"Kommentar schreiben\" Ich bin dabei.");
                 test.Do("tap ic_send.png");
                 Warte(() => News(test, "n-2").Kommentare.Count == 1);
@@ -86,6 +80,12 @@ namespace One.Tests
                 Assert.True(test.Screen.Contains("label \"Ben Pfleger\""), test.Screen);
                 Assert.Equal("1/0", Zaehler(test.Screen, N2));
                 Assert.Contains("editor \"\"", test.Screen);
+
+                // The emptied editor sends nothing.
+                test.Do("tap ic_send.png");
+                Thread.Sleep(300);
+                Assert.Equal("1/0", Zaehler(test.Screen, N2));
+                Assert.Single(News(test, "n-2").Kommentare);
 
                 test.Do("back");
                 Assert.Equal("1/0", Zaehler(test.Screen, N2));
