@@ -133,6 +133,8 @@ namespace One.Host
             LoadReferencedAssemblies(Assembly.GetEntryAssembly());
             LoadReferencedAssemblies(typeof(HostPlatform).Assembly);
             Device.PlatformServices = _platformServices;
+            // Forms keeps its animation clock; a phone started again in the same process needs one on its own main thread.
+            Ticker.SetDefault(null);
             Device.Info = new HostDeviceInfo(new Size(ScreenWidth, ScreenHeight), 3);
             Device.SetIdiom(TargetIdiom.Phone);
             // MainActivity calls Forms.SetFlags twice; the second call replaces the first.
