@@ -13,6 +13,9 @@ namespace One.Views
         public ChatInformationPage()
         {
             InitializeComponent();
+            // The participant row is the one of ChatInformationPage.4 (status dot, admin badge,
+            // read marker, remove action), whose handlers are below.
+            listViewUsers.ItemTemplate = new DataTemplate(new fc { root = this }.LoadDataTemplate);
 
             NavigationPage.SetBackButtonTitle(this, "");
             NavigationPage.SetHasNavigationBar(this, false);
@@ -55,7 +58,9 @@ namespace One.Views
         {
             base.OnBindingContextChanged();
 
-            if (BindingContext == null)
+            // A cell the list lets go of (its participant set to null) is no row any more and
+            // must not take the hide flag meant for the add row.
+            if (BindingContext == null || ((ViewCell)sender).BindingContext == null)
                 return;
 
             // The sender is the participant's ViewCell, but BindingContext here is the page's, so

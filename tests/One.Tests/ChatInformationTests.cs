@@ -1,0 +1,253 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using Mitaro3Toolkit;
+using Newtonsoft.Json.Linq;
+using One.Server;
+using One.ViewModels;
+using Xunit;
+
+namespace One.Tests
+{
+    /// <summary>
+    /// Jobs 17 and 18: a group's information page with its participants, the owner's changes, and
+    /// leaving a group, against chat 1 "Team Frühdienst" (anna.admin owner, ben.pfleger, clara.kraft).
+    /// </summary>
+    public class ChatInformationTests
+    {
+        public ChatInformationTests()
+        {
+            // The animation clock of a phone started before ticks on that phone's ended main
+            // thread, so the next phone's animations would never end; each phone gets its own.
+            Xamarin.Forms.Internals.Ticker.SetDefault(null);
+        }
+
+        [Fact]
+        public void BesitzerSiehtTeilnehmerUndEntferntEinen()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                OeffneInfoAlsBesitzer(test, "anna.admin", "anna123");
+                string seite = test.Screen;
+                Assert.Contains("label \"3 Teilnehmer\"", seite);
+                // The own row: status dot, "Du", the admin badge and the read mark.
+                Assert.Contains("row 2 actions \"Anna Admin entfernen\"", seite);
+                Assert.Contains("image \"green.png\"\n    label \"Du\"\n    label \"Admin\"\n    icon \"ic_done_all.png\"", seite);
+                Assert.Contains("image \"red.png\"\n    label \"Ben Pfleger\"\n    icon \"ic_done_all.png\"", seite);
+                // The add row has no remove action.
+                Assert.Contains("row 1\n    image \"add_group.png\"", seite);
+
+                test.Do("swipe \"Ben Pfleger\" \"Ben Pfleger entfernen\"");
+                Assert.Equal(AppTestHost.Text("teilnehmer_entfernen_title"), test.Host.PendingDialog.Title);
+                test.Do("answer " + AppTestHost.Text("ja"));
+                test.WaitFor("label \"2 Teilnehmer\"");
+                Assert.DoesNotContain("Ben Pfleger", test.Screen);
+                Assert.Equal("[MessageBar:Info] : Der Chat wurde aktualisiert.", MessageBar.LastMessage);
+                Assert.Null(ChatVonServer(test).Teilnehmer.FirstOrDefault(t => t.OpenId == "ben.pfleger"));
+            }
+        }
+
+        [Fact]
+        public void MitgliedVerlaesstGruppeAusDerListe()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                test.Login("ben.pfleger", "ben123");
+                test.Do("tap Chats");
+                test.WaitFor("Team Frühdienst");
+
+                test.Do("swipe \"Team Frühdienst\" \"Gruppe verlassen\"");
+                Assert.Equal(new[] { "Gruppe verlassen", "Abbrechen" }, test.Host.PendingDialog.Buttons);
+                test.Do("answer \"Gruppe verlassen\"");
+                WarteBis(test, () => MessageBar.LastMessage == "[MessageBar:Success] : Sie haben die Gruppe verlassen.");
+                Assert.DoesNotContain("Team Frühdienst", test.Screen);
+                Assert.Equal(0, GespeicherterChat(test).chatId);
+                Assert.Null(ChatVonServer(test).Teilnehmer.FirstOrDefault(t => t.OpenId == "ben.pfleger"));
+            }
+        }
+
+        [Fact]
+        public void NurDerBesitzerAendertTeilnehmerUndBild()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                // A member: no add row, no remove action, the image opens at once.
+                test.Login("ben.pfleger", "ben123");
+                test.Do("tap Chats");
+                test.WaitFor("Team Frühdienst");
+                OeffneInfo(test);
+                Assert.DoesNotContain("Teilnehmer hinzufügen...", test.Screen);
+                Assert.DoesNotContain("actions", test.Screen);
+                test.Do("tap placeholder_image_large.png");
+                Assert.Null(test.Host.PendingDialog);
+                test.WaitFor("ImageVollbildPage");
+            }
+
+            // The owner: the last member can't be removed; a new picture from the gallery is
+            // uploaded and becomes the chat's image.
+            Xamarin.Forms.Internals.Ticker.SetDefault(null);
+            using (var test = AppTestHost.Start())
+            {
+                lock (Zustand(test).Sperre)
+                {
+                    ChatVonServer(test).Teilnehmer.RemoveAll(t => t.OpenId != "anna.admin");
+                }
+                OeffneInfoAlsBesitzer(test, "anna.admin", "anna123");
+                test.Do("swipe Du \"Anna Admin entfernen\"");
+                test.Do("answer " + AppTestHost.Text("ja"));
+                Assert.Equal(AppTestHost.Text("keine_teilnehmer"), test.Host.PendingDialog.Message);
+                test.Do("answer OK");
+
+                test.Do("tap placeholder_image_large.png");
+                test.Do("answer \"Bild ändern\"");
+                test.Do("answer Galerie");
+                WarteBis(test, () => ChatVonServer(test).Bild != null);
+                test.WaitFor("upload-");
+                Assert.StartsWith("upload-", ChatVonServer(test).Bild);
+            }
+        }
+
+        [Fact]
+        public void EntfernterNutzerWirdZurueckgeschicktUndErfaehrtEs()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                test.Login("ben.pfleger", "ben123");
+                test.Do("tap Chats");
+                test.WaitFor("Team Frühdienst");
+                test.Do("tap \"Team Frühdienst\"");
+                test.WaitFor("page AppTabbedPage > OneNavigationPage > MessagePhonePage");
+
+                // The owner takes ben out of the group on her own phone.
+                using (ClientWebSocket anna = Verbinden(test, "anna.admin", "anna123"))
+                {
+                    string anfrage = "{\"event\":\"chat.update\",\"data\":{\"chatId\":1,\"participants\":[\"anna.admin\",\"clara.kraft\"]}}";
+                    anna.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(anfrage)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                    WarteBis(test, () => test.Host.PendingDialog != null);
+                }
+                Assert.Equal(AppTestHost.Text("kicked_title"), test.Host.PendingDialog.Title);
+                Assert.Contains("page AppTabbedPage > OneNavigationPage > ChatsPhonePage", test.Screen);
+                test.Do("answer OK");
+                WarteBis(test, () => GespeicherterChat(test).chatId == 0);
+            }
+        }
+
+        [Fact]
+        public void VerlassenFragtErstUndMeldetFehler()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                test.Login("ben.pfleger", "ben123");
+                test.Do("tap Chats");
+                test.WaitFor("Team Frühdienst");
+                OeffneInfo(test);
+
+                // Cancelled: nothing is sent.
+                test.Do("tap \"Gruppe verlassen\"");
+                Assert.Equal(AppTestHost.Text("chat_verlassen_title"), test.Host.PendingDialog.Title);
+                test.Do("answer Abbrechen");
+                Thread.Sleep(500);
+                Assert.NotNull(ChatVonServer(test).Teilnehmer.FirstOrDefault(t => t.OpenId == "ben.pfleger"));
+
+                // The server no longer has ben in the chat: the error bar, the page and the chat stay.
+                lock (Zustand(test).Sperre)
+                {
+                    ChatVonServer(test).Teilnehmer.RemoveAll(t => t.OpenId == "ben.pfleger");
+                }
+                test.Do("tap \"Gruppe verlassen\"");
+                test.Do("answer \"Gruppe verlassen\"");
+                WarteBis(test, () => MessageBar.LastMessage == "[MessageBar:Error] Fehler: Sie sind kein Teilnehmer dieses Chats.");
+                Assert.Contains("ChatInformationPage", test.Screen);
+                Assert.Equal(1, GespeicherterChat(test).chatId);
+
+                // Back in the chat, leaving from this page goes back to the list without the chat.
+                lock (Zustand(test).Sperre)
+                {
+                    ChatVonServer(test).Teilnehmer.Add(new Teilnehmer { OpenId = "ben.pfleger" });
+                }
+                test.Do("tap \"Gruppe verlassen\"");
+                test.Do("answer \"Gruppe verlassen\"");
+                test.WaitFor("page AppTabbedPage > OneNavigationPage > ChatsPhonePage");
+                WarteBis(test, () => GespeicherterChat(test).chatId == 0);
+                Assert.DoesNotContain("Team Frühdienst", test.Screen);
+            }
+        }
+
+        #region Helfer
+
+        /// <summary>Taps the chat's image in the list and waits for its participants.</summary>
+        private static void OeffneInfo(AppTestHost test)
+        {
+            test.Do("tap placeholder_image_large.png");
+            test.WaitFor("ChatInformationPage");
+            test.WaitFor("label \"Du\"");
+        }
+
+        /// <summary>
+        /// The owner's features hang on the admin flag of the chat the list hands on. After login
+        /// the user list (chat.users.get) replaces the stored participants and so drops that flag
+        /// until the chat comes again from the server; the information page asks for it
+        /// (chat.get), so the owner sees them from the second visit on.
+        /// </summary>
+        private static void OeffneInfoAlsBesitzer(AppTestHost test, string benutzer, string passwort)
+        {
+            test.Login(benutzer, passwort);
+            test.Do("tap Chats");
+            test.WaitFor("Team Frühdienst");
+            OeffneInfo(test);
+            WarteBis(test, () => GespeicherterChat(test).participants.Any(p => p.admin));
+            test.Do("tap ic_back.png");
+            WarteBis(test, () => test.Host.Invoke(() => (test.Host.ShownPages().Last().BindingContext as ChatsPhonePageViewModel)?.Chats?.FirstOrDefault()?.participants.Any(p => p.admin) == true));
+            OeffneInfo(test);
+            test.WaitFor("Teilnehmer hinzufügen...");
+        }
+
+        private static void WarteBis(AppTestHost test, Func<bool> bedingung, int sekunden = 15)
+        {
+            DateTime ende = DateTime.Now.AddSeconds(sekunden);
+            while (!bedingung())
+            {
+                Assert.True(DateTime.Now < ende, "waited in vain\n" + test.Screen);
+                Thread.Sleep(100);
+                test.Host.WaitIdle();
+            }
+        }
+
+        private static ChatDto GespeicherterChat(AppTestHost test)
+        {
+            return new SqliteLocalDataManager(DependencyServiceManager.DependencyService.Get<IMitaroLogger>()).getChatById(1).Result;
+        }
+
+        private static Zustand Zustand(AppTestHost test)
+        {
+            return (Zustand)test.Server.Services.GetService(typeof(Zustand));
+        }
+
+        private static Chat ChatVonServer(AppTestHost test)
+        {
+            return Zustand(test).ChatZuId(1);
+        }
+
+        /// <summary>Another user's phone: a chat websocket with that user's session.</summary>
+        private static ClientWebSocket Verbinden(AppTestHost test, string benutzer, string passwort)
+        {
+            string server = test.Server.Urls.First();
+            using (var http = new HttpClient())
+            {
+                JObject anmeldung = JObject.Parse(http.PostAsync(server + "/sso/json/authenticate", new StringContent("{}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                anmeldung["callbacks"][0]["input"][0]["value"] = benutzer;
+                anmeldung["callbacks"][1]["input"][0]["value"] = passwort;
+                JObject sitzung = JObject.Parse(http.PostAsync(server + "/sso/json/authenticate", new StringContent(anmeldung.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+                var socket = new ClientWebSocket();
+                socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + (string)sitzung["tokenId"]);
+                socket.ConnectAsync(new Uri(server.Replace("http://", "ws://") + "/chat-ws"), CancellationToken.None).Wait();
+                return socket;
+            }
+        }
+
+        #endregion
+    }
+}
