@@ -26,7 +26,7 @@ namespace One.Tests
         }
 
         [Fact]
-        public void BesitzerSiehtTeilnehmerUndEntferntEinen()
+        public void BesitzerSiehtTeilnehmerUndAendertSie()
         {
             using (var test = AppTestHost.Start())
             {
@@ -47,6 +47,15 @@ namespace One.Tests
                 Assert.DoesNotContain("Ben Pfleger", test.Screen);
                 Assert.Equal("[MessageBar:Info] : Der Chat wurde aktualisiert.", MessageBar.LastMessage);
                 Assert.Null(ChatVonServer(test).Teilnehmer.FirstOrDefault(t => t.OpenId == "ben.pfleger"));
+
+                // Adding him again: the members are preselected.
+                test.Do("tap \"Teilnehmer hinzufügen...\"");
+                test.WaitFor("label \"Ben Pfleger\"\n    checkbox \"unchecked\"");
+                Assert.Contains("label \"Clara Kraft\"\n    checkbox \"checked\"", test.Screen);
+                test.Do("tap \"Ben Pfleger\"");
+                test.Do("tap ic_save.png");
+                test.WaitFor("label \"3 Teilnehmer\"");
+                Assert.Contains("label \"Ben Pfleger\"", test.Screen);
             }
         }
 
