@@ -11,9 +11,9 @@ namespace One.Host
 
         /// <summary>
         /// Starts the phone with the app, as the launcher opens it: Forms.Init, new App(new HostInitializer()),
-        /// no chat to open, the screen size, LoadApplication, then the app's start.
+        /// the chat of a tapped push notification (0: none), the screen size, LoadApplication, then the app's start.
         /// </summary>
-        public static HostPlatform Start()
+        public static HostPlatform Start(long pushChatId = 0)
         {
             HostPlatform host = Start(() =>
             {
@@ -23,7 +23,7 @@ namespace One.Host
                 var app = new App(new HostInitializer());
                 IPushNotificationManager pushNotificationManager = PushNotificationManager.Instance;
                 // A chat id of 0 means the app was not opened from a notification.
-                pushNotificationManager.PushNotificationChatId = 0;
+                pushNotificationManager.PushNotificationChatId = pushChatId;
                 One.App.ScreenWidth = DefaultScreenWidth;
                 One.App.ScreenHeight = DefaultScreenHeight;
                 return app;

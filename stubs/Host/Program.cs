@@ -11,7 +11,9 @@ namespace One.Host
             HostPlatform host;
             try
             {
-                host = HostPlatform.Start();
+                // "--push-chat <id>": opened by tapping a push notification of that chat, as MainActivity's intent says.
+                int push = Array.IndexOf(args, "--push-chat");
+                host = HostPlatform.Start(push >= 0 && push + 1 < args.Length ? long.Parse(args[push + 1]) : 0);
             }
             catch (Exception ex)
             {

@@ -663,7 +663,8 @@ namespace One.Host
                     case Switch toggle:
                         ((IElementController)toggle).SetValueFromRenderer(Switch.IsToggledProperty, !toggle.IsToggled);
                         return "";
-                    case CheckBox checkBox:
+                    // A checkbox that handles its own tap (the toolkit's OneCheckbox) gets it below.
+                    case CheckBox checkBox when !checkBox.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                         ((IElementController)checkBox).SetValueFromRenderer(CheckBox.IsCheckedProperty, !checkBox.IsChecked);
                         return "";
                     case SwitchCell switchCell:

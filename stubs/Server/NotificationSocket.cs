@@ -169,6 +169,50 @@ namespace One.Server
         }
         #endregion
 
+        #region Organisation
+        /// <summary>
+        /// A user joins the organisation (done in the portal, not in the app): from now on the user
+        /// is known, and everyone connected hears it (UserDto).
+        /// </summary>
+        public void NutzerAufnehmen(Benutzer b)
+        {
+            lock (_zustand.Sperre)
+            {
+                _zustand.Benutzer.Add(b);
+                foreach (Verbindung v in _verbindungen.Where(v => v.OpenId != b.OpenId))
+                {
+                    v.Senden(Umschlag("addorganisationuser", _zustand.UserJson(b, v.Basis)));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A user moves to another organisation (done in the portal): the others hear that the
+        /// user left, the user hears the new organisation (UserDto).
+        /// </summary>
+        public void NutzerWechselt(string openId, string neueOrganisation)
+        {
+            lock (_zustand.Sperre)
+            {
+                Benutzer b = _zustand.BenutzerZuOpenId(openId);
+                _zustand.Benutzer.Remove(b);
+                foreach (Verbindung v in _verbindungen)
+                {
+                    JObject user = _zustand.UserJson(b, v.Basis);
+                    if (v.OpenId == openId)
+                    {
+                        user["organisation"]["name"] = neueOrganisation;
+                        v.Senden(Umschlag("organisationchanged", user));
+                    }
+                    else
+                    {
+                        v.Senden(Umschlag("removeorganisationuser", user));
+                    }
+                }
+            }
+        }
+        #endregion
+
         /// <summary>Closes every connection cleanly (server stop), so the app does not reconnect.</summary>
         public void AlleSchliessen()
         {

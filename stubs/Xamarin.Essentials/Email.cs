@@ -35,6 +35,9 @@ namespace Xamarin.Essentials
                 }
             }
             LastMessage = message;
+            // The composer shows what it was handed (as the toolkit's sendMail does).
+            System.Console.WriteLine("[Mail] an: " + string.Join(", ", message.To ?? new List<string>()) + " Betreff: " + message.Subject
+                + " Anhang: " + string.Join(", ", (message.Attachments ?? new List<EmailAttachment>()).ConvertAll(a => a.FullPath)));
             return Task.CompletedTask;
         }
     }
