@@ -56,14 +56,25 @@ namespace One.Server
             lock (_zustand.Sperre)
             {
                 _verbindungen.Add(verbindung);
-                // The stored notifications not yet sent in this session. The app reconnects this
-                // socket with the same cookie and keeps its list, so repeats would show twice.
-                foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
-                {
-                    Senden(verbindung, bn);
-                }
             }
             Verbunden(benutzer.OpenId);
+            // The stored notifications not yet sent in this session (the app reconnects this
+            // socket with the same cookie and keeps its list, so repeats would show twice). They
+            // wait a moment: the app's websocket-sharp client hands a message that arrives while
+            // it is still opening to BeginInvoke, which .NET does not support, and then stalls.
+            _ = Task.Delay(1000).ContinueWith(_ =>
+            {
+                lock (_zustand.Sperre)
+                {
+                    if (_verbindungen.Contains(verbindung))
+                    {
+                        foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
+                        {
+                            Senden(verbindung, bn);
+                        }
+                    }
+                }
+            });
             try
             {
                 while (await verbindung.EmpfangenAsync() != null)

@@ -90,7 +90,10 @@ namespace One.Tests
                 portal.NutzerAufnehmen(new Benutzer { UserId = "105", OpenId = "emil.neu", Benutzername = "emil.neu", Vorname = "Emil", Nachname = "Neu", Mail = "emil.neu@sonnenschein.example" });
                 test.WaitFor("Emil Neu");
                 portal.NutzerWechselt("clara.kraft", "Pflegedienst Mond");
-                test.WaitFor("Emil Neu");
+                for (int i = 0; i < 100 && test.Screen.Contains("Clara Kraft"); i++)
+                {
+                    Thread.Sleep(100);
+                }
                 Assert.DoesNotContain("Clara Kraft", test.Screen);
 
                 // Moved to another organisation: the message bar, the database gone, and the login again.
