@@ -56,14 +56,25 @@ namespace One.Server
             lock (_zustand.Sperre)
             {
                 _verbindungen.Add(verbindung);
-                // The stored notifications not yet sent in this session. The app reconnects this
-                // socket with the same cookie and keeps its list, so repeats would show twice.
-                foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
-                {
-                    Senden(verbindung, bn);
-                }
             }
             Verbunden(benutzer.OpenId);
+            // The stored notifications not yet sent in this session (the app reconnects this
+            // socket with the same cookie and keeps its list, so repeats would show twice). They
+            // wait a moment: the app's websocket-sharp client hands a message that arrives while
+            // it is still opening to BeginInvoke, which .NET does not support, and then stalls.
+            _ = Task.Delay(1000).ContinueWith(_ =>
+            {
+                lock (_zustand.Sperre)
+                {
+                    if (_verbindungen.Contains(verbindung))
+                    {
+                        foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
+                        {
+                            Senden(verbindung, bn);
+                        }
+                    }
+                }
+            });
             try
             {
                 while (await verbindung.EmpfangenAsync() != null)
@@ -165,6 +176,50 @@ namespace One.Server
             foreach (Verbindung v in _verbindungen.Where(v => v.OpenId != openId))
             {
                 v.Senden(text);
+            }
+        }
+        #endregion
+
+        #region Organisation
+        /// <summary>
+        /// A user joins the organisation (done in the portal, not in the app): from now on the user
+        /// is known, and everyone connected hears it (UserDto).
+        /// </summary>
+        public void NutzerAufnehmen(Benutzer b)
+        {
+            lock (_zustand.Sperre)
+            {
+                _zustand.Benutzer.Add(b);
+                foreach (Verbindung v in _verbindungen.Where(v => v.OpenId != b.OpenId))
+                {
+                    v.Senden(Umschlag("addorganisationuser", _zustand.UserJson(b, v.Basis)));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A user moves to another organisation (done in the portal): the others hear that the
+        /// user left, the user hears the new organisation (UserDto).
+        /// </summary>
+        public void NutzerWechselt(string openId, string neueOrganisation)
+        {
+            lock (_zustand.Sperre)
+            {
+                Benutzer b = _zustand.BenutzerZuOpenId(openId);
+                _zustand.Benutzer.Remove(b);
+                foreach (Verbindung v in _verbindungen)
+                {
+                    JObject user = _zustand.UserJson(b, v.Basis);
+                    if (v.OpenId == openId)
+                    {
+                        user["organisation"]["name"] = neueOrganisation;
+                        v.Senden(Umschlag("organisationchanged", user));
+                    }
+                    else
+                    {
+                        v.Senden(Umschlag("removeorganisationuser", user));
+                    }
+                }
             }
         }
         #endregion
