@@ -55,6 +55,13 @@ namespace One.Tests
         public void StartApp()
         {
             Host?.Dispose();
+            // A fresh process has no subscribers yet: the apps started before must not hear the
+            // connectivity changes and messages of this one.
+            typeof(Plugin.Connectivity.ConnectivityImplementation).GetField("ConnectivityChanged", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(Plugin.Connectivity.CrossConnectivity.Current, null);
+            typeof(Xamarin.Forms.MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            // The animation clock of the old phone ticks on its ended main thread; the new phone makes its own.
+            Xamarin.Forms.Internals.Ticker.SetDefault(null);
             Environment.SetEnvironmentVariable("ONE_APPDATA", AppData);
             foreach (Type type in typeof(App).Assembly.GetTypes().Where(t => t.Namespace == "One"))
             {

@@ -315,8 +315,8 @@ namespace One.ViewModels
             {
                 var users = await _localDataManager.getAllUsers();
                 // A new collection replaces the old one, so bindings see one property change
-                // instead of many item inserts.
-                Users = new ObservableCollection<UserDto>(users);
+                // instead of many item inserts. The current user is left out, as in OnTextChanged.
+                Users = new ObservableCollection<UserDto>(users.Where(u => u.openId != _currentUserManager.CurrentUser.openId).ToList());
 
                 // Checked before the group entries are added, so those entries do not count as
                 // existing data.

@@ -101,11 +101,13 @@ namespace One.Views
 
                 //Der eigentliche/echte Datensatz von der "Willkommen Seite" wird verwendet
                 item.SelectedPatient = vm.Pages.ElementAt(0).SelectedPatient;
+                // The participants are taken with or without a patient, so saving without one
+                // reports the missing patient rather than missing participants.
+                item.Users = vm.Pages.ElementAt(1).Users; //2. Page ist die Benutzer hinzufügen Seite
 
                 if (item.SelectedPatient != null)
                 {
                     item.IsUebergabebuch = true;
-                    item.Users = vm.Pages.ElementAt(1).Users; //2. Page ist die Benutzer hinzufügen Seite
                     item.Gruppenname = item.SelectedPatient.formattedName;
                 }
 
