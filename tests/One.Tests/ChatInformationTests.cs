@@ -18,13 +18,6 @@ namespace One.Tests
     /// </summary>
     public class ChatInformationTests
     {
-        public ChatInformationTests()
-        {
-            // The animation clock of a phone started before ticks on that phone's ended main
-            // thread, so the next phone's animations would never end; each phone gets its own.
-            Xamarin.Forms.Internals.Ticker.SetDefault(null);
-        }
-
         [Fact]
         public void BesitzerSiehtTeilnehmerUndAendertSie()
         {
@@ -97,7 +90,6 @@ namespace One.Tests
 
             // The owner: the last member can't be removed; a new picture from the gallery is
             // uploaded and becomes the chat's image.
-            Xamarin.Forms.Internals.Ticker.SetDefault(null);
             using (var test = AppTestHost.Start())
             {
                 lock (Zustand(test).Sperre)
