@@ -133,6 +133,9 @@ namespace One.Host
             LoadReferencedAssemblies(Assembly.GetEntryAssembly());
             LoadReferencedAssemblies(typeof(HostPlatform).Assembly);
             Device.PlatformServices = _platformServices;
+            // Forms keeps the first ticker it made; a second phone in the same process (tests) needs
+            // its own, on its own main thread, or its animations never run.
+            Ticker.SetDefault(null);
             Device.Info = new HostDeviceInfo(new Size(ScreenWidth, ScreenHeight), 3);
             Device.SetIdiom(TargetIdiom.Phone);
             // MainActivity calls Forms.SetFlags twice; the second call replaces the first.

@@ -53,6 +53,10 @@ namespace One.Server
                 return;
             }
 
+            // The app's websocket client (websocket-sharp) hands a message that comes in while its
+            // OnOpen runs on with delegate BeginInvoke, which .NET does not support: the message is
+            // lost and the socket takes no more. So nothing is pushed until the client is open.
+            await Task.Delay(200);
             lock (_zustand.Sperre)
             {
                 _verbindungen.Add(verbindung);
