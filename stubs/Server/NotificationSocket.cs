@@ -55,7 +55,7 @@ namespace One.Server
 
             // The app's websocket client (websocket-sharp) hands a message that comes in while its
             // OnOpen runs on with delegate BeginInvoke, which .NET does not support: the message is
-            // lost and the socket takes no more. So nothing is pushed until the client is open.
+            // lost and the socket takes no more. So pushing waits a moment, until its OnOpen is over.
             await Task.Delay(200);
             lock (_zustand.Sperre)
             {

@@ -41,11 +41,11 @@ namespace One.Tests
                 test.WaitFor("icon toggleIconView \"ic_carouselview.png\"");
                 Assert.DoesNotContain("web widgetWebView", test.Screen);
 
-                // The news widget switches to the News tab instead of its web view.
-                WidgetDto news = Dashboard(test).WidgetList.First(w => w.id == "cydelix.intranetnews");
-                test.Host.Invoke(() => Dashboard(test).WidgetTapped(news));
-                test.Host.WaitIdle();
-                Assert.Contains("tab \"News\" selected", test.Screen);
+                // The news widget shows the newest news title once the news are stored, else its
+                // icon; it switches to the News tab instead of its web view.
+                string newsIcon = Path.Combine(test.AppData, "documents", "cydelix.intranetnews.png");
+                test.Do("tap \"" + (test.Screen.Contains(newsIcon) ? newsIcon : "Qualitätszirkel: Sturzprophylaxe") + "\"");
+                test.WaitFor("tab \"News\" selected");
             }
         }
 
@@ -90,7 +90,7 @@ namespace One.Tests
             {
                 test.Login("ben.pfleger", "ben123");
                 test.Do("tap leftButton");
-                HostDialogAbwarten(test);
+                WaitUntil(() => test.Host.PendingDialog != null);
                 Assert.Equal(new[] { AppTestHost.Text("mein_profil_anzeigen"), AppTestHost.Text("ausloggen"), AppTestHost.Text("abbrechen") }, test.Host.PendingDialog.Buttons);
                 test.Do("answer \"" + AppTestHost.Text("mein_profil_anzeigen") + "\"");
                 test.WaitFor("UserInformationPage \"Ben Pfleger\"");
@@ -107,13 +107,16 @@ namespace One.Tests
         #region Rules
 
         [Fact]
-        public void BenachrichtigungOhneIhrWidgetMeldetEsUndNewsOeffnetDenArtikel()
+        public void OhneWidgetsMeldetDieBenachrichtigungDasFehlendeUndNewsOeffnetDenArtikel()
         {
             using (var test = AppTestHost.Start())
             {
                 Widget(test, "cydelix.widget.tasks", false);
                 Widget(test, "cydelix.intranetnews", false);
+                Widget(test, "sonnenschein.dienstplan", false);
                 test.Login("ben.pfleger", "ben123");
+                test.WaitFor(AppTestHost.Text("keine_widgets"));
+                Assert.DoesNotContain("toggleIconView", test.Screen);
                 test.WaitFor("Neue Aufgabe");
                 Kommentar(test, "anna.admin", "anna123", "n-1", "Ja, ab April.");
                 test.WaitFor("Neuer Kommentar");
@@ -331,11 +334,6 @@ namespace One.Tests
                 var inhalt = new JObject { ["newsId"] = newsId, ["commentValue"] = text };
                 http.PostAsync(test.Server.Urls.First() + "/widget-api/news/comments", new StringContent(inhalt.ToString(), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             }
-        }
-
-        private static void HostDialogAbwarten(AppTestHost test)
-        {
-            WaitUntil(() => test.Host.PendingDialog != null);
         }
 
         private static void WaitUntil(Func<bool> bedingung, int seconds = 15)
