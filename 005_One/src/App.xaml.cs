@@ -220,8 +220,10 @@ namespace One
             containerRegistry.RegisterInstance<IMitaroLogger>(logger);
             containerRegistry.RegisterSingleton<IOneAuthentication, Mitaro3Toolkit.Shared.OneAuthentication>();
 
+            // Each caller builds its own client (CreateClient..., then one request), so callers
+            // running at the same time must not share one.
+            containerRegistry.Register<IOneHttpClient, One.Shared.OneHttpClient>();
             // The One.X.Instance accessors resolve these, so each is one shared instance.
-            containerRegistry.RegisterSingleton<IOneHttpClient, One.Shared.OneHttpClient>();
             containerRegistry.RegisterSingleton<ILogoutManager, One.Shared.LogoutManager>();
             containerRegistry.RegisterSingleton<IAuthenticationManager, One.Shared.AuthenticationManager>();
             containerRegistry.RegisterSingleton<IChatManager, One.Shared.ChatManager>();
