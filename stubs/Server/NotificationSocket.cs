@@ -53,28 +53,21 @@ namespace One.Server
                 return;
             }
 
+            // The app's websocket client (websocket-sharp) hands a message that comes in while its
+            // OnOpen runs on with delegate BeginInvoke, which .NET does not support: the message is
+            // lost and the socket takes no more. So pushing waits a moment, until its OnOpen is over.
+            await Task.Delay(200);
             lock (_zustand.Sperre)
             {
                 _verbindungen.Add(verbindung);
+                // The stored notifications not yet sent in this session. The app reconnects this
+                // socket with the same cookie and keeps its list, so repeats would show twice.
+                foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
+                {
+                    Senden(verbindung, bn);
+                }
             }
             Verbunden(benutzer.OpenId);
-            // The stored notifications not yet sent in this session (the app reconnects this
-            // socket with the same cookie and keeps its list, so repeats would show twice). They
-            // wait a moment: the app's websocket-sharp client hands a message that arrives while
-            // it is still opening to BeginInvoke, which .NET does not support, and then stalls.
-            _ = Task.Delay(1000).ContinueWith(_ =>
-            {
-                lock (_zustand.Sperre)
-                {
-                    if (_verbindungen.Contains(verbindung))
-                    {
-                        foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
-                        {
-                            Senden(verbindung, bn);
-                        }
-                    }
-                }
-            });
             try
             {
                 while (await verbindung.EmpfangenAsync() != null)
