@@ -133,6 +133,9 @@ namespace One.Host
             LoadReferencedAssemblies(Assembly.GetEntryAssembly());
             LoadReferencedAssemblies(typeof(HostPlatform).Assembly);
             Device.PlatformServices = _platformServices;
+            // Forms keeps its animation clock once made; a clock of an earlier start would tick on its ended main
+            // thread, and animations would never finish.
+            Ticker.SetDefault(null);
             Device.Info = new HostDeviceInfo(new Size(ScreenWidth, ScreenHeight), 3);
             Device.SetIdiom(TargetIdiom.Phone);
             // MainActivity calls Forms.SetFlags twice; the second call replaces the first.

@@ -272,10 +272,16 @@ namespace One.Host
         {
             ITemplatedItemsList<Cell> cells = ((ITemplatedItemsView<Cell>)listView).TemplatedItems;
             snapshot.Add(Leaf("list", name, null, depth, listView));
+            // A header view (a title, icons) is drawn above the rows, a footer view below them.
+            var headerView = listView.Header as Element;
             var footer = listView.Footer as Element;
+            if (headerView != null)
+            {
+                Walk(snapshot, headerView, depth + 1);
+            }
             foreach (Element child in ((IElementController)listView).LogicalChildren.ToList())
             {
-                if (child != footer)
+                if (child != footer && child != headerView)
                 {
                     Walk(snapshot, child, depth + 1);
                 }

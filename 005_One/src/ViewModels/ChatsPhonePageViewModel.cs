@@ -532,14 +532,20 @@ namespace One.ViewModels
             {
                 if (antwortDto.socketevent == SocketEventsEnm.GET_TOURS.Name)
                 {
-                    try
+                    // The tour lists are bound to the view and also rebuilt by OnTextChanged on the
+                    // main thread; rebuilt here on the socket's thread at the same time, they were
+                    // torn (null groups, a changed collection while enumerated).
+                    Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await RefreshLocalDataTouren(false);
-                    }
-                    catch (Exception ex)
-                    {
-                        _mitaroLogger.Error(ex.Message, ex);
-                    }
+                        try
+                        {
+                            await RefreshLocalDataTouren(false);
+                        }
+                        catch (Exception ex)
+                        {
+                            _mitaroLogger.Error(ex.Message, ex);
+                        }
+                    });
                 }
                 else if (antwortDto.socketevent == SocketEventsEnm.CHAT_CREATE_OBSERVES.Name)
                 {
