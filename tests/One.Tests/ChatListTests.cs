@@ -205,7 +205,8 @@ namespace One.Tests
                     test.Do("tap ic_car.png");
                     test.WaitFor(Heute + " T1F");
 
-                    CrossConnectivity.Current.IsConnected = false;
+                    // The phone loses its network; Android reports it on the main thread.
+                    test.Host.Invoke(() => CrossConnectivity.Current.IsConnected = false);
                     test.Do("tap ic_message.png");
                     test.Do("tap ic_car.png");
                     test.WaitFor(Heute + " T1F");
@@ -228,7 +229,8 @@ namespace One.Tests
                 }
                 finally
                 {
-                    CrossConnectivity.Current.IsConnected = true;
+                    test.Host.Invoke(() => CrossConnectivity.Current.IsConnected = true);
+                    test.Host.WaitIdle();
                 }
             }
         }
