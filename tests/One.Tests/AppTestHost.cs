@@ -1,9 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Text;
 using System.Reflection;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using One.Host;
 using One.Server;
 using Xunit;
@@ -117,6 +121,29 @@ namespace One.Tests
         public static string Text(string key)
         {
             return new System.Resources.ResourceManager("One.AppResources", typeof(App).Assembly).GetString(key);
+        }
+
+        /// <summary>Signs a user on at the server with the app's two-step exchange; the session token.</summary>
+        public string Token(string user, string password)
+        {
+            using (var http = new HttpClient())
+            {
+                string url = Server.Urls.First() + "/sso/json/authenticate";
+                JObject anfrage = JObject.Parse(http.PostAsync(url, new StringContent("")).Result.Content.ReadAsStringAsync().Result);
+                anfrage["callbacks"][0]["input"][0]["value"] = user;
+                anfrage["callbacks"][1]["input"][0]["value"] = password;
+                string antwort = http.PostAsync(url, new StringContent(anfrage.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+                return (string)JObject.Parse(antwort)["tokenId"];
+            }
+        }
+
+        /// <summary>Another user's phone: that user's websocket at the path (/chat-ws, /notification-ws).</summary>
+        public ClientWebSocket Socket(string path, string user, string password)
+        {
+            var socket = new ClientWebSocket();
+            socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + Token(user, password));
+            socket.ConnectAsync(new Uri(Server.Urls.First().Replace("http", "ws") + path), CancellationToken.None).Wait();
+            return socket;
         }
 
         public void Login(string user, string password)

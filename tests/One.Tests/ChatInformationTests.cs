@@ -123,7 +123,7 @@ namespace One.Tests
                 test.WaitFor("page AppTabbedPage > OneNavigationPage > MessagePhonePage");
 
                 // The owner takes ben out of the group on her own phone.
-                using (ClientWebSocket anna = Verbinden(test, "anna.admin", "anna123"))
+                using (ClientWebSocket anna = test.Socket("/chat-ws", "anna.admin", "anna123"))
                 {
                     string anfrage = "{\"event\":\"chat.update\",\"data\":{\"chatId\":1,\"participants\":[\"anna.admin\",\"clara.kraft\"]}}";
                     anna.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(anfrage)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
@@ -230,23 +230,6 @@ namespace One.Tests
         private static Chat ChatVonServer(AppTestHost test)
         {
             return Zustand(test).ChatZuId(1);
-        }
-
-        /// <summary>Another user's phone: a chat websocket with that user's session.</summary>
-        private static ClientWebSocket Verbinden(AppTestHost test, string benutzer, string passwort)
-        {
-            string server = test.Server.Urls.First();
-            using (var http = new HttpClient())
-            {
-                JObject anmeldung = JObject.Parse(http.PostAsync(server + "/sso/json/authenticate", new StringContent("{}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-                anmeldung["callbacks"][0]["input"][0]["value"] = benutzer;
-                anmeldung["callbacks"][1]["input"][0]["value"] = passwort;
-                JObject sitzung = JObject.Parse(http.PostAsync(server + "/sso/json/authenticate", new StringContent(anmeldung.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-                var socket = new ClientWebSocket();
-                socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + (string)sitzung["tokenId"]);
-                socket.ConnectAsync(new Uri(server.Replace("http://", "ws://") + "/chat-ws"), CancellationToken.None).Wait();
-                return socket;
-            }
         }
 
         #endregion

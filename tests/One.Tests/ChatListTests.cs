@@ -292,18 +292,7 @@ namespace One.Tests
 
         public static Kollege Anmelden(AppTestHost test, string benutzer, string passwort)
         {
-            string basis = test.Server.Urls.First();
-            using (var http = new HttpClient())
-            {
-                JObject anfrage = JObject.Parse(http.PostAsync(basis + "/sso/json/authenticate", new StringContent("", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-                anfrage["callbacks"][0]["input"][0]["value"] = benutzer;
-                anfrage["callbacks"][1]["input"][0]["value"] = passwort;
-                string token = (string)JObject.Parse(http.PostAsync(basis + "/sso/json/authenticate", new StringContent(anfrage.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["tokenId"];
-                var socket = new ClientWebSocket();
-                socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + token);
-                socket.ConnectAsync(new Uri("ws" + basis.Substring("http".Length) + "/chat-ws"), CancellationToken.None).Wait();
-                return new Kollege(socket);
-            }
+            return new Kollege(test.Socket("/chat-ws", benutzer, passwort));
         }
 
         public void Senden(string ereignis, JObject daten)

@@ -330,7 +330,7 @@ namespace One.Tests
         {
             using (var http = new HttpClient())
             {
-                http.DefaultRequestHeaders.Add("iPlanetDirectoryPro", Token(test, user, password));
+                http.DefaultRequestHeaders.Add("iPlanetDirectoryPro", test.Token(user, password));
                 var inhalt = new JObject { ["newsId"] = newsId, ["commentValue"] = text };
                 http.PostAsync(test.Server.Urls.First() + "/widget-api/news/comments", new StringContent(inhalt.ToString(), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             }
@@ -356,26 +356,11 @@ namespace One.Tests
             }
         }
 
-        private static string Token(AppTestHost test, string user, string password)
-        {
-            using (var http = new HttpClient())
-            {
-                string url = test.Server.Urls.First() + "/sso/json/authenticate";
-                JObject anfrage = JObject.Parse(http.PostAsync(url, new StringContent("{}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-                anfrage["callbacks"][0]["input"][0]["value"] = user;
-                anfrage["callbacks"][1]["input"][0]["value"] = password;
-                string antwort = http.PostAsync(url, new StringContent(anfrage.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
-                return (string)JObject.Parse(antwort)["tokenId"];
-            }
-        }
-
         /// <summary>Another user writes in a chat, over a chat websocket of its own.</summary>
         private static void ChatNachricht(AppTestHost test, string user, string password, long chatId, params string[] texte)
         {
-            using (var socket = new ClientWebSocket())
+            using (var socket = test.Socket("/chat-ws", user, password))
             {
-                socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + Token(test, user, password));
-                socket.ConnectAsync(new Uri(test.Server.Urls.First().Replace("http", "ws") + "/chat-ws"), CancellationToken.None).Wait();
                 foreach (string text in texte)
                 {
                     string tmpId = Guid.NewGuid().ToString("N");

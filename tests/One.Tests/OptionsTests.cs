@@ -73,7 +73,7 @@ namespace One.Tests
                 test.WaitFor("Neue Aufgabe");
                 // Clara's app is online when the contacts load; when it closes, her dot turns red.
                 const string clara = "benutzer-103.png\"\n    image ";
-                using (ClientWebSocket socket = Verbinden(test, "clara.kraft", "clara123"))
+                using (ClientWebSocket socket = test.Socket("/notification-ws", "clara.kraft", "clara123"))
                 {
                     test.Do("tap ic_search.png");
                     test.WaitFor(clara + "\"green.png\"");
@@ -123,24 +123,6 @@ namespace One.Tests
                 test.Do("tap Chats");
                 test.WaitFor("Team Frühdienst");
                 Assert.Equal(1, test.Host.Invoke(() => test.Host.ShownPages().OfType<Views.ChatsPhonePage>().Single().BindingContext as ViewModels.ChatsPhonePageViewModel).SelectedChatListItem?.chatId);
-            }
-        }
-
-        /// <summary>Another user's app: signed on, with its notification websocket open.</summary>
-        private static ClientWebSocket Verbinden(AppTestHost test, string user, string password)
-        {
-            string basis = test.Server.Urls.First();
-            using (var http = new HttpClient())
-            {
-                string vorlage = http.PostAsync(basis + "/sso/json/authenticate", new StringContent("")).Result.Content.ReadAsStringAsync().Result;
-                JObject antwort = JObject.Parse(vorlage);
-                antwort["callbacks"][0]["input"][0]["value"] = user;
-                antwort["callbacks"][1]["input"][0]["value"] = password;
-                string token = (string)JObject.Parse(http.PostAsync(basis + "/sso/json/authenticate", new StringContent(antwort.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["tokenId"];
-                var socket = new ClientWebSocket();
-                socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + token);
-                socket.ConnectAsync(new Uri(basis.Replace("http", "ws") + "/notification-ws"), CancellationToken.None).Wait();
-                return socket;
             }
         }
     }
