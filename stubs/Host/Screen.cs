@@ -272,10 +272,16 @@ namespace One.Host
         {
             ITemplatedItemsList<Cell> cells = ((ITemplatedItemsView<Cell>)listView).TemplatedItems;
             snapshot.Add(Leaf("list", name, null, depth, listView));
+            // Header and footer views are the list's children but not among its logical children.
+            var kopf = listView.Header as Element;
             var footer = listView.Footer as Element;
+            if (kopf != null)
+            {
+                Walk(snapshot, kopf, depth + 1);
+            }
             foreach (Element child in ((IElementController)listView).LogicalChildren.ToList())
             {
-                if (child != footer)
+                if (child != kopf && child != footer)
                 {
                     Walk(snapshot, child, depth + 1);
                 }

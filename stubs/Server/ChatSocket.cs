@@ -437,8 +437,9 @@ namespace One.Server
 
             string typ = Text(daten, "type") ?? "text";
             string inhalt = Text(daten, "message") ?? "";
-            string bild = _zustand.MedienName(Text(daten, "image"));
-            if (typ == "image" && bild == null)
+            // A file (sent by the other clients; the app only receives them) names its upload in src.
+            string bild = _zustand.MedienName(Text(daten, typ == "file" ? "src" : "image"));
+            if ((typ == "image" || typ == "file") && bild == null)
             {
                 // The upload failed on the phone; what is left is the typed text, if any.
                 typ = "text";

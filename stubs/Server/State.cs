@@ -732,9 +732,9 @@ namespace One.Server
                 ["type"] = n.Typ,
                 ["message"] = n.Text ?? "",
                 ["submitter"] = UserJson(BenutzerZuOpenId(n.Von), basis),
-                ["image"] = MedienUrl(n.Bild, basis),
+                ["image"] = n.Typ == "file" ? null : MedienUrl(n.Bild, basis),
                 ["images"] = null,
-                ["src"] = null,
+                ["src"] = n.Typ == "file" ? MedienUrl(n.Bild, basis) : null,
             };
         }
 

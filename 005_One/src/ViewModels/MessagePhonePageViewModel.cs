@@ -561,8 +561,8 @@ namespace One.ViewModels
                 return;
             }
             
-            // The stored count gives the index of the newest stored message (count − 1). The query
-            // below reads that one message.
+            // The store pages newest first, as the server does, so the query below reads the newest
+            // stored message at offset 0.
             countLocalMessages = await _localDataManager.GetCountMessagesForChat(SelectedChat.chatId);
             List<MessageDto> oldMessagesList = Messages.ToList();
 
@@ -577,7 +577,7 @@ namespace One.ViewModels
             {
                 // New message from DB
                 var newMessagesList = await _localDataManager.GetMessagesForChat(_selectedChat.chatId,
-                    countLocalMessages - 1, 1);
+                    0, 1);
                 oldMessagesList.AddRange(newMessagesList);
             }
             
