@@ -214,6 +214,8 @@ namespace One.Tests
                 anna.Schreiben("Hallo Ben");
                 test.WaitFor("Hallo Ben");
                 Assert.Contains("Anna Admin - ", test.Screen);
+                var lokal = new SqliteLocalDataManager(new Mitaro3Toolkit.MitaroLogger().getLogger());
+                Gespeichert(() => lokal.GetMessagesForChat(CHAT, 0, 1).Result.Single().message == "Hallo Ben", "received message");
             }
         }
 
