@@ -207,6 +207,7 @@ namespace One
                     newsToEdit.IsLiked = news.IsLiked;
                     if (titleNewsLiked)
                     {
+                        IsNewsLiked = news.IsLiked;
                         RaisePropertyChanged("TitleNews");
                     }
                     else
@@ -349,6 +350,7 @@ namespace One
                                     isFirstNews = false;
                                     //save newsDtos to database
                                     TitleNews = newsDto;
+                                    IsNewsLiked = TitleNews.IsLiked;
                                     IsTitleNewsVisible = TitleNews != null ? true : false;
                                     // Saved once here and again after the loop, so the list is
                                     // stored early and again after every item is filled in.

@@ -199,6 +199,16 @@ namespace One.Tests
                 Warte(() => News(test, "n-3").Likes.SetEquals(new[] { "anna.admin", "ben.pfleger" }));
                 test.Do("back");
                 Assert.Equal("1/2", Zaehler(test.Screen, N3));
+                Assert.Contains("image \"ic_like_white\"", test.Screen);
+
+                // A reload takes the title news' icon from the server: the like is taken back elsewhere.
+                lock (Zustand(test).Sperre)
+                {
+                    News(test, "n-3").Likes.Remove("ben.pfleger");
+                }
+                test.Do("tap ic_refresh.png");
+                Warte(() => test.Screen.Contains("image \"ic_like_transparent\""));
+                Assert.Equal("1/1", Zaehler(test.Screen, N3));
                 Assert.Empty(test.Host.Errors);
             }
         }
