@@ -123,7 +123,15 @@ namespace One.Tests
                 Suche(test, "xyz");
                 Assert.DoesNotContain("Übergabe Wagner", test.Screen);
                 Assert.Contains(Heute + " T1F", test.Screen);
+                // ... and by its patient's name; opened from the tour, it keeps its patient in the chat list too.
+                Suche(test, "schneider");
+                test.WaitFor("Übergabe Wagner");
+                test.Do("tap \"Übergabe Wagner\"");
+                test.WaitFor("MessagePhonePage");
+                test.Do("back");
                 test.Do("tap ic_message.png");
+                Suche(test, "schneider");
+                Assert.Single(Zeilen(test, "Übergabe Wagner"));
 
                 Suche(test, "");
                 test.WaitFor("Team Frühdienst");

@@ -1143,6 +1143,12 @@ namespace One.ViewModels
                             // Chats inside each tour are shown newest activity first.
                             foreach (var chat in touren.chats.OrderByDescending(c => c.lastActivity).ToList())
                             {
+                                // The tour keeps its chats as JSON, which leaves out the
+                                // patient, so the locally stored client is attached here.
+                                if (chat.patientId != 0 && chat.patient == null)
+                                {
+                                    chat.patient = await _localDataManager.getKlient(chat.patientId);
+                                }
                                 if (!string.IsNullOrEmpty(Suchtext))
                                 {
                                     if (chat.name.ToLower().Contains(Suchtext.ToLower()) || (chat.patient != null && chat.patient.formattedName.ToLower().Contains(Suchtext.ToLower())))
