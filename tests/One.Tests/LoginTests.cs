@@ -36,6 +36,11 @@ namespace One.Tests
             using (var test = AppTestHost.Start())
             {
                 test.Login("ben.pfleger", "ben123");
+                // Asked to log in again on resume, the app replaces its chat socket and closes the earlier one.
+                test.Host.Sleep();
+                test.Host.Resume();
+                test.Host.WaitIdle();
+                test.Login("ben.pfleger", "ben123");
                 WarteAufGespeichertesKonto();
                 // Logged in once for all: the next start logs in by itself.
                 NeuStartMitKonto(test, "EINMAL", DateTime.Today);

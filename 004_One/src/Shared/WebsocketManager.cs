@@ -730,6 +730,9 @@ namespace One.Shared
         public void connect(string token, IEventAggregator eventAggregator, IMitaroLogger mitaroLogger)
         {
             List<KeyValuePair<String, String>> headers = new List<KeyValuePair<String, String>>();
+            // A new login replaces the socket, so the earlier one is closed first; otherwise it
+            // stays open on the server and keeps taking events.
+            websocket?.Close();
             websocket = new WebSocket(WSURL);
             WebSocketSharp.Net.Cookie iPlanetDirectoryProCookie = new WebSocketSharp.Net.Cookie("iPlanetDirectoryPro", token);
             WebSocketSharp.Net.Cookie anwendungCookie = new WebSocketSharp.Net.Cookie("anwendung", "mobile");
