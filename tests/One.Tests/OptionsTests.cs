@@ -108,6 +108,8 @@ namespace One.Tests
         {
             using (var test = AppTestHost.Start())
             {
+                // Started from a tapped push notification of chat 1 on a new phone, then again with the chat stored.
+                test.Host.Invoke(() => PushNotificationManager.Instance.PushNotificationChatId = 1);
                 test.Login("ben.pfleger", "ben123");
                 string token = File.ReadAllText(Path.Combine(test.AppData, "push-token"));
                 var zustand = test.Server.Services.GetRequiredService<Zustand>();
@@ -115,15 +117,22 @@ namespace One.Tests
                 {
                     Assert.Equal("ben.pfleger", (string)zustand.Geraete[token]["openId"]);
                 }
+                PushChatAusgewaehlt(test);
 
-                // The next start comes from tapping a push notification of chat 1.
                 test.StartApp();
                 test.Host.Invoke(() => PushNotificationManager.Instance.PushNotificationChatId = 1);
                 test.Login("ben.pfleger", "ben123");
-                test.Do("tap Chats");
-                test.WaitFor("Team Frühdienst");
-                Assert.Equal(1, test.Host.Invoke(() => test.Host.ShownPages().OfType<Views.ChatsPhonePage>().Single().BindingContext as ViewModels.ChatsPhonePageViewModel).SelectedChatListItem?.chatId);
+                PushChatAusgewaehlt(test);
             }
+        }
+
+        /// <summary>The chat list shown holds the pushed chat selected, its unread count cleared.</summary>
+        static void PushChatAusgewaehlt(AppTestHost test)
+        {
+            test.Do("tap Chats");
+            test.WaitFor("Team Frühdienst");
+            var vm = test.Host.Invoke(() => test.Host.ShownPages().OfType<Views.ChatsPhonePage>().Single().BindingContext as ViewModels.ChatsPhonePageViewModel);
+            Assert.True(test.Host.Invoke(() => vm.SelectedChatListItem == vm.Chats.Single(c => c.chatId == 1) && vm.SelectedChatListItem.countNewMessages == 0));
         }
     }
 }

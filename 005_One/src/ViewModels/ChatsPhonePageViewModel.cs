@@ -609,27 +609,10 @@ namespace One.ViewModels
                 else if (antwortDto.socketevent == SocketEventsEnm.GET_CHATS.Name)
                 {
                     await RefreshLocalData(_isArchivedChats);
-                    // A chat opened from a push notification is selected once the chats are
-                    // loaded, its badge is cleared, and the pending id is reset to 0 so it is
-                    // handled only once.
-                    if (_pushNotificationManager.PushNotificationChatId != 0)
-                    {
-                        SelectedChatListItem = Chats.FirstOrDefault(c => c.chatId == _pushNotificationManager.PushNotificationChatId);
-                        if (SelectedChatListItem != null)
-                            SelectedChatListItem.countNewMessages = 0;
-                        _pushNotificationManager.PushNotificationChatId = 0;
-                    }
                 }
                 else if (antwortDto.socketevent == SocketEventsEnm.GET_CHATS_PERIOD.Name)
                 {
                     await RefreshLocalData(_isArchivedChats);
-                    if (_pushNotificationManager.PushNotificationChatId != 0)
-                    {
-                        SelectedChatListItem = Chats.FirstOrDefault(c => c.chatId == _pushNotificationManager.PushNotificationChatId);
-                        if (SelectedChatListItem != null)
-                            SelectedChatListItem.countNewMessages = 0;
-                        _pushNotificationManager.PushNotificationChatId = 0;
-                    }
                 }
                 else if (antwortDto.socketevent == SocketEventsEnm.GET_CHAT.Name)
                 {
@@ -701,12 +684,13 @@ namespace One.ViewModels
 
         /// <summary>
         /// Leaving the page always resets it to active chats, so the next visit shows them unless
-        /// the archive parameter is passed again.
+        /// the archive parameter is passed again, and ends the selection of a pushed chat.
         /// </summary>
         public void OnNavigatedFrom(INavigationParameters parameters)
         {
             _isArchivedChats = false;
             Title = AppResources.aktive_chats;
+            _pushNotificationManager.PushNotificationChatId = 0;
         }
 
 
@@ -957,6 +941,14 @@ namespace One.ViewModels
                 }).ToList();
 
                 Chats = new ObservableCollection<ChatDto>(chats);
+                // A chat opened from a push notification is selected in each list shown that holds
+                // it, and its badge is cleared, until the page is left (OnNavigatedFrom).
+                var pushChat = Chats.FirstOrDefault(c => c.chatId == _pushNotificationManager.PushNotificationChatId);
+                if (_pushNotificationManager.PushNotificationChatId != 0 && pushChat != null)
+                {
+                    SelectedChatListItem = pushChat;
+                    SelectedChatListItem.countNewMessages = 0;
+                }
 
                 // The tour view is refreshed with isTextChanged true, so it keeps remembered
                 // expansions and does not set IsBusy.
