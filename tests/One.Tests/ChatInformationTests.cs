@@ -7,7 +7,7 @@ using System.Threading;
 using Mitaro3Toolkit;
 using Newtonsoft.Json.Linq;
 using One.Server;
-using One.ViewModels;
+using Prism.Events;
 using Xunit;
 
 namespace One.Tests
@@ -188,20 +188,22 @@ namespace One.Tests
         }
 
         /// <summary>
-        /// The owner's features hang on the admin flag of the chat the list hands on. After login
-        /// the user list (chat.users.get) replaces the stored participants and so drops that flag
-        /// until the chat comes again from the server; the information page asks for it
-        /// (chat.get), so the owner sees them from the second visit on.
+        /// The owner's features hang on the admin flag of the chat the list hands on. The user list
+        /// asked at login (chat.users.get) refreshes the stored participants and keeps their admin
+        /// flags and read times, so the owner sees them on the first visit.
         /// </summary>
         private static void OeffneInfoAlsBesitzer(AppTestHost test, string benutzer, string passwort)
         {
+            bool benutzerGeholt = false;
+            ((IEventAggregator)test.Host.App.Container.Resolve(typeof(IEventAggregator))).GetEvent<WebsocketProcessMessage>()
+                .Subscribe(antwort => benutzerGeholt |= antwort.socketevent == SocketEventsEnm.GET_USERS.Name);
             test.Login(benutzer, passwort);
             test.Do("tap Chats");
             test.WaitFor("Team Frühdienst");
-            OeffneInfo(test);
-            WarteBis(test, () => GespeicherterChat(test).participants.Any(p => p.admin));
-            test.Do("tap ic_back.png");
-            WarteBis(test, () => test.Host.Invoke(() => (test.Host.ShownPages().Last().BindingContext as ChatsPhonePageViewModel)?.Chats?.FirstOrDefault()?.participants.Any(p => p.admin) == true));
+            WarteBis(test, () => benutzerGeholt);
+            var teilnehmer = GespeicherterChat(test).participants;
+            Assert.True(teilnehmer.Single(p => p.openId == benutzer).admin);
+            Assert.Equal(ChatVonServer(test).Teilnehmer.Select(t => t.GelesenAm), teilnehmer.Select(p => p.lastMessageReadAt));
             OeffneInfo(test);
             test.WaitFor("Teilnehmer hinzufügen...");
         }

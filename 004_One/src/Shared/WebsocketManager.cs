@@ -244,8 +244,8 @@ namespace One.Shared
 
         /// <summary>
         /// Downloads user avatars, saves the users, then replaces every matching participant entry
-        /// in every local chat with the fresh user object. Every chat is re-saved, even those with
-        /// no matching participant.
+        /// in every local chat with the fresh user object, keeping the entry's admin flag and read
+        /// time. Every chat is re-saved, even those with no matching participant.
         /// </summary>
         private async Task processGetUsers(string json)
         {
@@ -278,6 +278,10 @@ namespace One.Shared
                         int inx = chatDto.participants.IndexOf(chatUserDto);
                         if (inx != -1)
                         {
+                            // The user list knows nothing of the chat, so the admin flag and read
+                            // time stay from the chat's own entry.
+                            userDto.admin = chatUserDto.admin;
+                            userDto.lastMessageReadAt = chatUserDto.lastMessageReadAt;
                             chatDto.participants[inx] = userDto;
                         }
                     }
