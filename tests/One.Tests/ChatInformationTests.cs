@@ -41,10 +41,16 @@ namespace One.Tests
                 Assert.Equal("[MessageBar:Info] : Der Chat wurde aktualisiert.", MessageBar.LastMessage);
                 Assert.Null(ChatVonServer(test).Teilnehmer.FirstOrDefault(t => t.OpenId == "ben.pfleger"));
 
-                // Adding him again: the members are preselected.
+                // Adding him again: the members are preselected; with nobody selected, saving is refused.
                 test.Do("tap \"Teilnehmer hinzufügen...\"");
                 test.WaitFor("label \"Ben Pfleger\"\n    checkbox \"unchecked\"");
                 Assert.Contains("label \"Clara Kraft\"\n    checkbox \"checked\"", test.Screen);
+                test.Do("tap \"Anna Admin\"");
+                test.Do("tap \"Clara Kraft\"");
+                test.Do("tap ic_save.png");
+                Assert.Equal(AppTestHost.Text("keine_teilnehmer"), test.Host.PendingDialog.Message);
+                test.Do("answer OK");
+                test.Do("tap \"Clara Kraft\"");
                 test.Do("tap \"Ben Pfleger\"");
                 test.Do("tap ic_save.png");
                 test.WaitFor("label \"3 Teilnehmer\"");

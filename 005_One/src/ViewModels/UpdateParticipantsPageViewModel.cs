@@ -479,6 +479,9 @@ namespace One.ViewModels
                 await _dialogService.DisplayAlertAsync(AppResources.achtung, AppResources.keine_teilnehmer, "OK");
                 return;
             }
+            // The current user is always appended, so the list sent to the server holds at least
+            // one entry besides the selected contacts.
+            participants.Add(_currentUserManager.CurrentUser);
             IsBusy = true;
             _remoteDataManager.updateChat(SelectedChat, participants);
             // Navigation back is not awaited and does not wait for the CHAT_UPDATE reply; the
@@ -491,9 +494,6 @@ namespace One.ViewModels
             // Every selected row is sent, including the "Alle" row when it is selected, because
             // nothing here filters out status "alleListElement".
             var selectedUsersWithoutAll = Users.Where(u => u.isSelected == true).ToList();
-            // The current user is always appended, so the list sent to the server holds at least
-            // one entry besides the selected contacts.
-            selectedUsersWithoutAll.Add(_currentUserManager.CurrentUser);
             return selectedUsersWithoutAll;
         }
 
