@@ -1,6 +1,23 @@
 using Mitaro3Toolkit;
 using Mitaro3Toolkit.Base;
+#if __IOS__
+using Mitaro3Toolkit.Command;
+using Mitaro3Toolkit.Communication;
+using Mitaro3Toolkit.Helpers;
+using Mitaro3Toolkit.NetService;
+using Mitaro3Toolkit.Reg.Page;
+using Mitaro3Toolkit.Reg.Provider;
+using Mitaro3Toolkit.Reg.Receiver;
+using Mitaro3Toolkit.Security;
+using Mitaro3Toolkit.ShellService;
+using Mitaro3Toolkit.Transfer.PropertyPage;
+using One.Dtos;
+using One.Events;
+#endif
 using One.ViewModels;
+#if __IOS__
+using One.Widgets;
+#endif
 using System;
 using System.Collections.Specialized;
 using System.Linq;
@@ -95,16 +112,65 @@ namespace One.Views
             }
         }
 
+#if __IOS__
+        private void NavigateToNativeWidget(WidgetDto widgetDto)
+        {
+            Task.Run(async () =>
+            {
+                var test = ReceiverManager.Receiver as OneReceiver;
+                // If the widget is still among NotYetLoadedWidgets, this waits once for 2000 ms
+                // and checks again. If it is still missing after the wait, the error view is shown
+                // instead of the widget.
+                if (test.NotYetLoadedWidgets.Contains(widgetDto))
+                {
+                    IsLoadingVisible = true;
+                    await System.Threading.Tasks.Task.Delay(2000);
+                    if (test.NotYetLoadedWidgets.Contains(widgetDto))
+                    {
+                        IsLoadingErrorVisible = true;
+                        IsLoadingVisible = false;
+                    }
+                    else
+                    {
+                        NativeWidget nativeWidget = pageContentPageView as NativeWidget;
+                        nativeWidget.OnSizeAllocatedIOS();
+                        IsLoadingVisible = false;
+                    }
+                }
+                else
+                {
+                    NativeWidget nativeWidget = pageContentPageView as NativeWidget;
+                    nativeWidget.OnSizeAllocatedIOS();
+                    IsLoadingVisible = false;
+                }
+            });
+
+
+        }
+#endif
+
         private void Handle_WidgetTapped(object sender, EventArgs e)
         {
             var frame = sender as Frame;
             var widgetDto = frame.BindingContext as WidgetDto;
 
+            // On iOS, NavigateToNativeWidget runs once before WidgetTapped. It runs again after
+            // WidgetTapped when the carousel already shows PositionWidget.
             if (Device.RuntimePlatform == Device.iOS)
             {
+#if __IOS__
+                NavigateToNativeWidget(widgetDto);
+#endif
+
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     ((DashboardPageViewModel)BindingContext).WidgetTapped(widgetDto);
+#if __IOS__
+                    if (carouselViewWidget.Position == ((DashboardPageViewModel)BindingContext).PositionWidget)
+                    {
+                        NavigateToNativeWidget(widgetDto);
+                    }
+#endif
                 });
             }
             else
