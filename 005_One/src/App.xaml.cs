@@ -256,7 +256,8 @@ namespace One
             containerRegistry.RegisterForNavigation<AllgemeineKontaktePage, AllgemeineKontaktePageViewModel>();
             containerRegistry.RegisterForNavigation<GroupAllgemeinCarouselPage, GroupAllgemeinCarouselPageViewModel>();
             containerRegistry.RegisterForNavigation<GroupUebergabebuchCarouselPage, GroupUebergabebuchCarouselPageViewModel>();
-            // "AddGroupPage" is the handover book wizard under its older name.
+            // "AddGroupPage" is the page that AllgemeineKontaktePageViewModel opens for a user with
+            // the handover book (hasUebergabebuch): the handover book wizard.
             containerRegistry.RegisterForNavigation<GroupUebergabebuchCarouselPage, GroupUebergabebuchCarouselPageViewModel>("AddGroupPage");
             containerRegistry.RegisterForNavigation<BenutzerinformationenPage, BenutzerinformationenPageViewModel>();
             containerRegistry.RegisterForNavigation<WebViewPage, WebViewPageViewModel>();

@@ -22,11 +22,10 @@ namespace One
         public string CurrentSubPageUri { get; set; }
 
         /// <summary>
-        /// Maps page keys to tab index 0 to 3; the order must match the tab order of AppTabbedPage
-        /// (Dashboard, News, Chats, Optionen), and MESSAGE_PHONE_PAGE and ALLGEMEINE_KONTAKTE_PAGE
-        /// have no tab.
+        /// Maps page keys to tab index 0 to 3; the order must match the tab order, and
+        /// MESSAGE_PHONE_PAGE has no tab.
         /// </summary>
-        public Dictionary<string, int> pageMap = new Dictionary<string, int>() { {DASHBOARD_PAGE, 0 }, {CHATS_PHONE_PAGE, 2 },{ OPTIONEN_PAGE, 3} };
+        public Dictionary<string, int> pageMap = new Dictionary<string, int>() { {DASHBOARD_PAGE, 0 }, {CHATS_PHONE_PAGE, 1 }, {ALLGEMEINE_KONTAKTE_PAGE,2 },{ OPTIONEN_PAGE, 3} };
 
         public const string NAVPARAMKEY_TAB = "NAVPARAMKEY_TAB";
 

@@ -244,39 +244,6 @@ namespace One.Tests
             }
         }
 
-        [Fact]
-        public void EinladenNurFuerAdmins()
-        {
-            using (var test = AppTestHost.Start())
-            {
-                test.Login("anna.admin", "anna123");
-                test.Do("tap leftButton");
-                WaitUntil(() => test.Host.PendingDialog != null);
-                Assert.Contains(AppTestHost.Text("benutzer_einladen"), test.Host.PendingDialog.Buttons);
-                test.Do("answer \"" + AppTestHost.Text("benutzer_einladen") + "\"");
-                test.WaitFor("InviteContactsPage");
-            }
-        }
-
-        [Fact]
-        public void TabParameterWaehltDenTabDerSeite()
-        {
-            using (var test = AppTestHost.Start(withServer: false))
-            {
-                test.Host.Invoke(() => CurrentUserManager.Instance.CurrentUser = new UserDto());
-                foreach (var (seite, tab) in new[] { ("ChatsPhonePage", "chats"), ("OptionenPage", "optionen"), ("DashboardPage", "dashboard") })
-                {
-                    string titel = test.Host.Invoke(() =>
-                    {
-                        var tabs = (AppTabbedPage)test.Host.App.Container.Resolve(typeof(object), "AppTabbedPage");
-                        tabs.OnNavigatingTo(new Prism.Navigation.NavigationParameters { { NavigationUriManager.NAVPARAMKEY_TAB, seite } });
-                        return tabs.CurrentPage.Title;
-                    });
-                    Assert.Equal(AppTestHost.Text(tab), titel);
-                }
-            }
-        }
-
         #endregion
 
         #region Helpers

@@ -46,14 +46,7 @@ namespace One.Shared
             {
                 if (_client.Timeout != value)
                 {
-                    try
-                    {
-                        _client.Timeout = value;
-                    }
-                    catch (InvalidOperationException)
-                    {
-                        // Another caller already sent through the client just created; it keeps its timeout.
-                    }
+                    _client.Timeout = value;
                 }
             }
         }
