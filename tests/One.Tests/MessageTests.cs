@@ -25,27 +25,17 @@ namespace One.Tests
         /// <summary>The other user: signs on over REST and talks on the chat websocket.</summary>
         private sealed class ZweiterNutzer : IDisposable
         {
-            private readonly ClientWebSocket _socket = new ClientWebSocket();
+            private ClientWebSocket _socket;
             private readonly BlockingCollection<JObject> _eingang = new BlockingCollection<JObject>();
             private readonly List<JObject> _gelesen = new List<JObject>();
             private string _server;
             private string _token;
 
-            public static ZweiterNutzer Anmelden(string server, string name, string passwort)
+            public static ZweiterNutzer Anmelden(AppTestHost test, string name, string passwort)
             {
-                using (var http = new HttpClient())
-                {
-                    string url = server + "/sso/json/authenticate";
-                    JObject schritt = JObject.Parse(http.PostAsync(url, new StringContent("", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-                    schritt["callbacks"][0]["input"][0]["value"] = name;
-                    schritt["callbacks"][1]["input"][0]["value"] = passwort;
-                    JObject antwort = JObject.Parse(http.PostAsync(url, new StringContent(schritt.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-                    var nutzer = new ZweiterNutzer { _server = server, _token = (string)antwort["tokenId"] };
-                    nutzer._socket.Options.SetRequestHeader("Cookie", "iPlanetDirectoryPro=" + nutzer._token);
-                    nutzer._socket.ConnectAsync(new Uri(server.Replace("http", "ws") + "/chat-ws"), CancellationToken.None).Wait();
-                    Task.Run(nutzer.Empfangen);
-                    return nutzer;
-                }
+                var nutzer = new ZweiterNutzer { _server = test.Server.Urls.First(), _token = test.Token(name, passwort), _socket = test.Socket("/chat-ws", name, passwort) };
+                Task.Run(nutzer.Empfangen);
+                return nutzer;
             }
 
             private async Task Empfangen()
@@ -146,7 +136,7 @@ namespace One.Tests
 
         private static ZweiterNutzer Anna(AppTestHost test)
         {
-            return ZweiterNutzer.Anmelden(test.Server.Urls.First(), "anna.admin", "anna123");
+            return ZweiterNutzer.Anmelden(test, "anna.admin", "anna123");
         }
 
         /// <summary>ben logs in and opens chat 1 from the chat list, as a user does.</summary>

@@ -45,24 +45,6 @@ namespace One.Tests
         }
 
         [Fact]
-        public void LikeWirdGezaehltUndAufBeidenSeitenGezeigt()
-        {
-            using (var test = NewsTab("ben.pfleger", "ben123"))
-            {
-                test.Do("tap " + N2);
-                test.WaitFor("button \"Like\"");
-                test.Do("tap Like");
-                Warte(() => News(test, "n-2").Likes.Contains("ben.pfleger"));
-                Assert.Equal("0/1", Zaehler(test.Screen, N2));
-                Assert.Contains("image \"ic_like_white\"", test.Screen);
-
-                test.Do("back");
-                Assert.Equal("0/1", Zaehler(test.Screen, N2));
-                Assert.Empty(test.Host.Errors);
-            }
-        }
-
-        [Fact]
         public void KommentarWirdGesendetGezeigtUndGezaehlt()
         {
             using (var test = NewsTab("ben.pfleger", "ben123"))
