@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Mitaro3Toolkit;
 using One.Shared;
 using SQLite;
 using Xamarin.Forms;
@@ -43,36 +44,23 @@ namespace One
 
         public SqliteDbHelper()
         {
-            _dbPath = ermittleDbPath();
+            // The database lies in the app data folder, beside the toolkit's documents folders.
+            _dbPath = Path.Combine(CommonUtils.getAppDataPath(), DB_DATEINAME);
         }
 
-        #region Verbindung
-        /// <summary>
-        /// The app data folder is ONE_APPDATA if set, else LocalApplicationData/One, the rule the
-        /// toolkit's folders follow (its own helper for it is internal).
-        /// </summary>
-        private static string ermittleDbPath()
-        {
-            string ordner = Environment.GetEnvironmentVariable("ONE_APPDATA");
-            if (string.IsNullOrWhiteSpace(ordner))
-            {
-                ordner = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "One");
-            }
-            Directory.CreateDirectory(ordner);
-            return Path.Combine(ordner, DB_DATEINAME);
-        }
+        #region Connection
 
         public string getDbPath()
         {
             return _dbPath;
         }
 
-        private Task<SQLiteAsyncConnection> getVerbindung()
+        private Task<SQLiteAsyncConnection> GetConnection()
         {
-            return _verbindungen.GetOrAdd(_dbPath, pfad => new Lazy<Task<SQLiteAsyncConnection>>(() => oeffneDatenbank(pfad))).Value;
+            return _verbindungen.GetOrAdd(_dbPath, pfad => new Lazy<Task<SQLiteAsyncConnection>>(() => OpenDatabase(pfad))).Value;
         }
 
-        private static async Task<SQLiteAsyncConnection> oeffneDatenbank(string pfad)
+        private static async Task<SQLiteAsyncConnection> OpenDatabase(string pfad)
         {
             SQLiteAsyncConnection verbindung = new SQLiteAsyncConnection(pfad);
             await verbindung.CreateTableAsync<UserTable>().ConfigureAwait(false);
@@ -94,9 +82,9 @@ namespace One
         /// Writes of more than one row go through one transaction, so a list is stored whole or not
         /// at all.
         /// </summary>
-        private async Task inTransaktion(Action<SQLiteConnection> aktion)
+        private async Task RunInTransaction(Action<SQLiteConnection> aktion)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.RunInTransactionAsync(aktion).ConfigureAwait(false);
         }
         #endregion
@@ -108,14 +96,14 @@ namespace One
         /// </summary>
         public async Task<List<ChatDto>> getAllChats()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<ChatTable> chats = await db.QueryAsync<ChatTable>("SELECT * FROM Chat WHERE " + SQL_NICHT_ARCHIVIERT + " ORDER BY dateForSort DESC", ARCHIV_STATUS[0], ARCHIV_STATUS[1]).ConfigureAwait(false);
             return chats.Select(c => SqliteDtoFactory.Create(c)).ToList();
         }
 
         public async Task<List<ChatDto>> getArchivedChats()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<ChatTable> chats = await db.QueryAsync<ChatTable>("SELECT * FROM Chat WHERE " + SQL_ARCHIVIERT + " ORDER BY dateForSort DESC", ARCHIV_STATUS[0], ARCHIV_STATUS[1]).ConfigureAwait(false);
             return chats.Select(c => SqliteDtoFactory.Create(c)).ToList();
         }
@@ -125,7 +113,7 @@ namespace One
         /// </summary>
         public async Task<List<ChatDto>> getChatsByName(string name)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             string muster = "%" + name + "%";
             List<ChatTable> chats = await db.QueryAsync<ChatTable>("SELECT * FROM Chat WHERE " + SQL_NICHT_ARCHIVIERT + " AND (name LIKE ? OR formattedPatientName LIKE ?) ORDER BY dateForSort DESC", ARCHIV_STATUS[0], ARCHIV_STATUS[1], muster, muster).ConfigureAwait(false);
             return chats.Select(c => SqliteDtoFactory.Create(c)).ToList();
@@ -133,7 +121,7 @@ namespace One
 
         public async Task<List<ChatDto>> getArchivedChatsByName(string name)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             string muster = "%" + name + "%";
             List<ChatTable> chats = await db.QueryAsync<ChatTable>("SELECT * FROM Chat WHERE " + SQL_ARCHIVIERT + " AND (name LIKE ? OR formattedPatientName LIKE ?) ORDER BY dateForSort DESC", ARCHIV_STATUS[0], ARCHIV_STATUS[1], muster, muster).ConfigureAwait(false);
             return chats.Select(c => SqliteDtoFactory.Create(c)).ToList();
@@ -144,7 +132,7 @@ namespace One
         /// </summary>
         public async Task<ChatDto> getChatById(long chatId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             ChatTable chat = await db.FindAsync<ChatTable>(chatId).ConfigureAwait(false);
             return SqliteDtoFactory.Create(chat);
         }
@@ -160,7 +148,7 @@ namespace One
                 return;
             }
             List<ChatTable> chats = chatDtos.Select(c => SqliteEntityFactory.Create(c)).Where(c => c != null).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (ChatTable chat in chats)
                 {
@@ -173,12 +161,12 @@ namespace One
                     {
                         if (!gelistet.Contains(chatId))
                         {
-                            loescheChat(conn, chatId);
+                            DeleteChatWithItsData(conn, chatId);
                         }
                     }
                 }
             }).ConfigureAwait(false);
-            await sendeBadgeCount().ConfigureAwait(false);
+            await SendBadgeCount().ConfigureAwait(false);
         }
 
         public async Task saveChatDto(ChatDto chatDto)
@@ -192,15 +180,15 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(chat).ConfigureAwait(false);
-            await sendeBadgeCount().ConfigureAwait(false);
+            await SendBadgeCount().ConfigureAwait(false);
         }
 
         public async Task deleteChat(long chatId)
         {
-            await inTransaktion(conn => loescheChat(conn, chatId)).ConfigureAwait(false);
-            await sendeBadgeCount().ConfigureAwait(false);
+            await RunInTransaction(conn => DeleteChatWithItsData(conn, chatId)).ConfigureAwait(false);
+            await SendBadgeCount().ConfigureAwait(false);
         }
 
         public async Task deleteChats(List<ChatDto> chatDtos)
@@ -209,21 +197,21 @@ namespace One
             {
                 return;
             }
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (ChatDto chatDto in chatDtos.Where(c => c != null))
                 {
-                    loescheChat(conn, chatDto.chatId);
+                    DeleteChatWithItsData(conn, chatDto.chatId);
                 }
             }).ConfigureAwait(false);
-            await sendeBadgeCount().ConfigureAwait(false);
+            await SendBadgeCount().ConfigureAwait(false);
         }
 
         /// <summary>
         /// A chat goes with everything kept for it: messages, unsent messages and its sync point,
         /// so a chat that comes back is loaded afresh.
         /// </summary>
-        private static void loescheChat(SQLiteConnection conn, long chatId)
+        private static void DeleteChatWithItsData(SQLiteConnection conn, long chatId)
         {
             conn.Delete<ChatTable>(chatId);
             conn.Execute("DELETE FROM Message WHERE chatId = ?", chatId);
@@ -235,18 +223,18 @@ namespace One
         /// The chat tab's badge listens for this message from an ISqliteHelper: the unread count of
         /// all chats in the chat list, sent after every change to the stored chats.
         /// </summary>
-        private async Task sendeBadgeCount()
+        private async Task SendBadgeCount()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             long anzahl = await db.ExecuteScalarAsync<long>("SELECT IFNULL(SUM(countNewMessages), 0) FROM Chat WHERE " + SQL_NICHT_ARCHIVIERT, ARCHIV_STATUS[0], ARCHIV_STATUS[1]).ConfigureAwait(false);
             MessagingCenter.Send<ISqliteHelper, long>(this, Constants.MESSAGE_UPDATE_BADGE_COUNT, anzahl);
         }
         #endregion
 
-        #region Nachrichten
+        #region Messages
         public async Task<int> GetCountMessagesForChat(long chatId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             return await db.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM Message WHERE chatId = ?", chatId).ConfigureAwait(false);
         }
 
@@ -255,9 +243,9 @@ namespace One
         /// </summary>
         public async Task<List<MessageDto>> getAllMessagesForChat(long chatId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<MessageTable> messages = await db.QueryAsync<MessageTable>("SELECT * FROM Message WHERE chatId = ? ORDER BY timestamp, messageId", chatId).ConfigureAwait(false);
-            return erzeugeMessageDtos(messages);
+            return CreateMessageDtos(messages);
         }
 
         /// <summary>
@@ -266,11 +254,11 @@ namespace One
         /// </summary>
         public async Task<List<MessageDto>> GetMessagesForChat(long chatId, long offset, long limit)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<MessageTable> messages = await db.QueryAsync<MessageTable>("SELECT * FROM Message WHERE chatId = ? ORDER BY timestamp DESC, messageId DESC LIMIT ? OFFSET ?", chatId, limit, offset).ConfigureAwait(false);
             // Grouping needs each message's predecessor, so the page is converted oldest first.
             messages.Reverse();
-            List<MessageDto> messageDtos = erzeugeMessageDtos(messages);
+            List<MessageDto> messageDtos = CreateMessageDtos(messages);
             messageDtos.Reverse();
             return messageDtos;
         }
@@ -281,17 +269,17 @@ namespace One
         /// </summary>
         public async Task<List<MessageDto>> GetMessagesForChatTimeStamp(long chatId, long lastTimeStamp, long limit)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<MessageTable> messages = await db.QueryAsync<MessageTable>("SELECT * FROM Message WHERE chatId = ? AND timestamp < ? ORDER BY timestamp DESC, messageId DESC LIMIT ?", chatId, lastTimeStamp, limit).ConfigureAwait(false);
             messages.Reverse();
-            return erzeugeMessageDtos(messages);
+            return CreateMessageDtos(messages);
         }
 
         /// <summary>
         /// Takes the messages oldest first and hands each one its predecessor, which decides avatar
         /// and detail line.
         /// </summary>
-        private static List<MessageDto> erzeugeMessageDtos(List<MessageTable> messages)
+        private static List<MessageDto> CreateMessageDtos(List<MessageTable> messages)
         {
             List<MessageDto> messageDtos = new List<MessageDto>();
             MessageTable vorgaenger = null;
@@ -318,7 +306,7 @@ namespace One
             {
                 message.chatId = chatId;
             }
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (MessageTable message in messages)
                 {
@@ -344,7 +332,7 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(SqliteEntityFactory.Create(messageDto)).ConfigureAwait(false);
         }
 
@@ -359,7 +347,7 @@ namespace One
                 return;
             }
             List<MessageTable> messages = messageDtos.Where(m => m != null).Select(m => SqliteEntityFactory.Create(m)).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (MessageTable message in messages)
                 {
@@ -373,12 +361,12 @@ namespace One
         /// </summary>
         public async Task deleteMessagesForChat(long chatId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.ExecuteAsync("DELETE FROM Message WHERE chatId = ?", chatId).ConfigureAwait(false);
         }
         #endregion
 
-        #region Offline-Nachrichten
+        #region Offline messages
         /// <summary>
         /// Unsent messages are kept apart from the server's, keyed by their tmpId, because they have
         /// no messageId yet.
@@ -389,7 +377,7 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(SqliteEntityFactory.CreateOfflineMessage(messageDto)).ConfigureAwait(false);
         }
 
@@ -402,7 +390,7 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.DeleteAsync<OfflineMessageTable>(tmpId).ConfigureAwait(false);
         }
 
@@ -411,24 +399,24 @@ namespace One
         /// </summary>
         public async Task<List<MessageDto>> GetOfflineMessages()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<OfflineMessageTable> messages = await db.QueryAsync<OfflineMessageTable>("SELECT * FROM OfflineMessage ORDER BY Timestamp").ConfigureAwait(false);
             return messages.Select(m => SqliteDtoFactory.Create(m)).ToList();
         }
 
         public async Task<List<MessageDto>> GetOfflineMessagesTimeStamp(long chatId, long timeStamp, long limit)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<OfflineMessageTable> messages = await db.QueryAsync<OfflineMessageTable>("SELECT * FROM OfflineMessage WHERE ChatId = ? AND Timestamp < ? ORDER BY Timestamp DESC LIMIT ?", chatId, timeStamp, limit).ConfigureAwait(false);
             messages.Reverse();
             return messages.Select(m => SqliteDtoFactory.Create(m)).ToList();
         }
         #endregion
 
-        #region Benutzer
+        #region Users
         public async Task<List<UserDto>> getAllUsers()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<UserTable> users = await db.QueryAsync<UserTable>("SELECT * FROM \"User\" ORDER BY lastName COLLATE NOCASE, firstName COLLATE NOCASE").ConfigureAwait(false);
             return users.Select(u => SqliteDtoFactory.Create(u)).ToList();
         }
@@ -439,7 +427,7 @@ namespace One
         /// </summary>
         public async Task<List<UserDto>> getUsersByName(string name)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             string muster = "%" + name + "%";
             List<UserTable> users = await db.QueryAsync<UserTable>("SELECT * FROM \"User\" WHERE name LIKE ? OR firstName LIKE ? OR lastName LIKE ? OR (firstName || ' ' || lastName) LIKE ? ORDER BY lastName COLLATE NOCASE, firstName COLLATE NOCASE", muster, muster, muster, muster).ConfigureAwait(false);
             return users.Select(u => SqliteDtoFactory.Create(u)).ToList();
@@ -456,7 +444,7 @@ namespace One
                 return;
             }
             List<UserTable> users = userDtos.Where(u => u != null).Select(u => SqliteEntityFactory.Create(u)).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (UserTable user in users)
                 {
@@ -482,7 +470,7 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(SqliteEntityFactory.Create(userDto)).ConfigureAwait(false);
         }
 
@@ -492,7 +480,7 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.DeleteAsync<UserTable>(id).ConfigureAwait(false);
         }
 
@@ -501,16 +489,16 @@ namespace One
         /// </summary>
         public async Task<UserDto> GetUserForComment(string UserId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             UserTable user = string.IsNullOrEmpty(UserId) ? null : await db.FindAsync<UserTable>(UserId).ConfigureAwait(false);
             return SqliteDtoFactory.Create(user);
         }
         #endregion
 
-        #region Klienten
+        #region Clients
         public async Task<List<KlientDto>> getKlienten()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<KlientTable> klienten = await db.QueryAsync<KlientTable>("SELECT * FROM Klient ORDER BY nachname COLLATE NOCASE, vorname COLLATE NOCASE").ConfigureAwait(false);
             return klienten.Select(k => SqliteDtoFactory.Create(k)).ToList();
         }
@@ -520,7 +508,7 @@ namespace One
         /// </summary>
         public async Task<KlientDto> getKlient(long klientId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             KlientTable klient = await db.FindAsync<KlientTable>(klientId).ConfigureAwait(false);
             return SqliteDtoFactory.Create(klient);
         }
@@ -532,7 +520,7 @@ namespace One
                 return;
             }
             List<KlientTable> klienten = klientDtos.Where(k => k != null).Select(k => SqliteEntityFactory.Create(k)).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (KlientTable klient in klienten)
                 {
@@ -547,15 +535,15 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(SqliteEntityFactory.Create(klientDto)).ConfigureAwait(false);
         }
         #endregion
 
-        #region Touren
+        #region Tours
         public async Task<List<TourDto>> GetTouren()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<TourTable> touren = await db.Table<TourTable>().ToListAsync().ConfigureAwait(false);
             return touren.Select(t => SqliteDtoFactory.Create(t)).ToList();
         }
@@ -570,7 +558,7 @@ namespace One
                 return;
             }
             List<TourTable> touren = tourDtos.Where(t => t != null).Select(t => SqliteEntityFactory.Create(t)).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (TourTable tour in touren)
                 {
@@ -592,7 +580,7 @@ namespace One
 
         public async Task<bool> DeleteTourDtos()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.DeleteAllAsync<TourTable>().ConfigureAwait(false);
             return true;
         }
@@ -605,14 +593,14 @@ namespace One
         /// </summary>
         public async Task<WebservicelogDto> getWebservicelog(long chatId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             WebservicelogTable webservicelog = await db.FindAsync<WebservicelogTable>(chatId).ConfigureAwait(false);
             return SqliteDtoFactory.Create(webservicelog);
         }
 
         public async Task updateWebservicelog(long chatId, long lastRefreshDate)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(new WebservicelogTable { logid = chatId, lastRefreshDate = lastRefreshDate }).ConfigureAwait(false);
         }
 
@@ -621,7 +609,7 @@ namespace One
         /// </summary>
         public async Task<bool> deleteWebserviceLog()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.DeleteAllAsync<WebservicelogTable>().ConfigureAwait(false);
             return true;
         }
@@ -633,14 +621,14 @@ namespace One
         /// </summary>
         public async Task<UserserviceDto> getUserserviceDto()
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             UserserviceTable userservice = await db.Table<UserserviceTable>().FirstOrDefaultAsync().ConfigureAwait(false);
             return SqliteDtoFactory.Create(userservice);
         }
 
         public async Task updateUserservice(string guid)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             UserserviceTable userservice = await db.Table<UserserviceTable>().FirstOrDefaultAsync().ConfigureAwait(false);
             if (userservice == null)
             {
@@ -659,7 +647,7 @@ namespace One
                 return;
             }
             List<NewsTable> news = newsDtos.Where(n => n != null).Select(n => SqliteEntityFactory.Create(n)).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 foreach (NewsTable eintrag in news)
                 {
@@ -674,7 +662,7 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(SqliteEntityFactory.Create(newsDto)).ConfigureAwait(false);
         }
 
@@ -683,7 +671,7 @@ namespace One
         /// </summary>
         public async Task<List<NewsDto>> GetAllNewsForOrganisation(string organisationId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<NewsTable> news = await db.QueryAsync<NewsTable>("SELECT * FROM News WHERE OrganisationId = ? ORDER BY CreatedAt DESC", organisationId).ConfigureAwait(false);
             return news.Select(n => SqliteDtoFactory.Create(n)).ToList();
         }
@@ -693,7 +681,7 @@ namespace One
         /// </summary>
         public async Task<string> GetLatestNewsTitle(string organisationId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             return await db.ExecuteScalarAsync<string>("SELECT Title FROM News WHERE OrganisationId = ? ORDER BY CreatedAt DESC LIMIT 1", organisationId).ConfigureAwait(false);
         }
 
@@ -707,7 +695,7 @@ namespace One
                 return;
             }
             List<NewsCommentTable> comments = allCommentsForNewsDto.AllCommentsOfNews.Where(c => c != null).Select(c => SqliteEntityFactory.Create(c)).ToList();
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 HashSet<string> gelistet = new HashSet<string>(comments.Select(c => c.Id));
                 foreach (string newsId in comments.Select(c => c.NewsId).Where(n => n != null).Distinct())
@@ -729,7 +717,7 @@ namespace One
 
         public async Task<List<NewsCommentDto>> GetAllCommentsForNewsLocal(string newsId)
         {
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             List<NewsCommentTable> comments = await db.QueryAsync<NewsCommentTable>("SELECT * FROM NewsComment WHERE NewsId = ?", newsId).ConfigureAwait(false);
             return comments.Select(c => SqliteDtoFactory.Create(c)).ToList();
         }
@@ -740,19 +728,19 @@ namespace One
             {
                 return;
             }
-            SQLiteAsyncConnection db = await getVerbindung().ConfigureAwait(false);
+            SQLiteAsyncConnection db = await GetConnection().ConfigureAwait(false);
             await db.InsertOrReplaceAsync(SqliteEntityFactory.Create(newComment)).ConfigureAwait(false);
         }
         #endregion
 
-        #region Datenbank
+        #region Database
         /// <summary>
         /// Empties every table (logout, change of user or organisation). The file and the shared
         /// connection stay, so other instances keep working.
         /// </summary>
         public async Task<bool> deleteDatabase()
         {
-            await inTransaktion(conn =>
+            await RunInTransaction(conn =>
             {
                 conn.DeleteAll<UserTable>();
                 conn.DeleteAll<CalrerelUserTable>();
@@ -767,7 +755,7 @@ namespace One
                 conn.DeleteAll<SequenceTable>();
                 conn.DeleteAll<UserserviceTable>();
             }).ConfigureAwait(false);
-            await sendeBadgeCount().ConfigureAwait(false);
+            await SendBadgeCount().ConfigureAwait(false);
             return true;
         }
         #endregion

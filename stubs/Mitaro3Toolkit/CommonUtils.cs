@@ -28,7 +28,7 @@ namespace Mitaro3Toolkit
         /// <summary>
         /// The app data folder: ONE_APPDATA if set, else LocalApplicationData/One.
         /// </summary>
-        internal static string getAppDataPath()
+        public static string getAppDataPath()
         {
             string path = Environment.GetEnvironmentVariable("ONE_APPDATA");
             if (string.IsNullOrWhiteSpace(path))
