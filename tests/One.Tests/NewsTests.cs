@@ -89,7 +89,7 @@ namespace One.Tests
                 {
                     // Older than all, then newer than all: the server's order is not the seed's.
                     z.News.Add(new NewsEintrag { Id = "n-alt", Titel = "Alte News", Autor = "anna.admin", ErstelltAm = DateTime.Now.AddDays(-30) });
-                    z.News.Add(new NewsEintrag { Id = "n-neu", Titel = "Neueste News", Autor = "anna.admin", ErstelltAm = DateTime.Now.AddMinutes(-1) });
+                    z.News.Add(new NewsEintrag { Id = "n-neu", Titel = "Neueste News", Autor = "anna.admin", ErstelltAm = z.News.Max(n => n.ErstelltAm).AddMinutes(1) });
                 }
                 test.Do("tap ic_refresh.png");
                 test.WaitFor("Alte News");
