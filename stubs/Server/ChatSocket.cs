@@ -35,24 +35,9 @@ namespace One.Server
         /// </summary>
         public async Task Annehmen(HttpContext context)
         {
-            if (!context.WebSockets.IsWebSocketRequest)
+            Verbindung verbindung = await Verbindung.OeffnenAsync(context, _zustand);
+            if (verbindung == null)
             {
-                context.Response.StatusCode = StatusCodes.Status400BadRequest;
-                return;
-            }
-            WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
-            Benutzer benutzer;
-            lock (_zustand.Sperre)
-            {
-                benutzer = _zustand.BenutzerAus(context.Request);
-            }
-            var verbindung = new Verbindung(socket, benutzer?.OpenId, Zustand.BasisAus(context.Request));
-            if (benutzer == null)
-            {
-                // A clean close: the app then stays closed instead of retrying every 10 seconds.
-                verbindung.Schliessen(WebSocketCloseStatus.PolicyViolation, "Sitzung ungueltig");
-                await verbindung.EmpfangenAsync();
-                await verbindung.BeendenAsync();
                 return;
             }
 
@@ -60,7 +45,7 @@ namespace One.Server
             {
                 _verbindungen.Add(verbindung);
             }
-            _notificationSocket.Verbunden(benutzer.OpenId);
+            _notificationSocket.Verbunden(verbindung.OpenId);
             try
             {
                 string text;
@@ -75,7 +60,7 @@ namespace One.Server
                 {
                     _verbindungen.Remove(verbindung);
                 }
-                _notificationSocket.Getrennt(benutzer.OpenId);
+                _notificationSocket.Getrennt(verbindung.OpenId);
                 await verbindung.BeendenAsync();
             }
         }

@@ -29,27 +29,9 @@ namespace One.Server
         /// </summary>
         public async Task Annehmen(HttpContext context)
         {
-            if (!context.WebSockets.IsWebSocketRequest)
+            Verbindung verbindung = await Verbindung.OeffnenAsync(context, _zustand);
+            if (verbindung == null)
             {
-                context.Response.StatusCode = StatusCodes.Status400BadRequest;
-                return;
-            }
-            WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
-            Benutzer benutzer;
-            string token;
-            lock (_zustand.Sperre)
-            {
-                token = _zustand.SitzungAus(context.Request);
-                benutzer = _zustand.BenutzerZuToken(token);
-            }
-            var verbindung = new Verbindung(socket, benutzer?.OpenId, Zustand.BasisAus(context.Request)) { Token = token };
-            if (benutzer == null)
-            {
-                // Accepted and closed cleanly rather than refused: a refused handshake makes the
-                // app's client reconnect at once, over and over.
-                verbindung.Schliessen(WebSocketCloseStatus.PolicyViolation, "Sitzung ungueltig");
-                await verbindung.EmpfangenAsync();
-                await verbindung.BeendenAsync();
                 return;
             }
 
@@ -62,12 +44,12 @@ namespace One.Server
                 _verbindungen.Add(verbindung);
                 // The stored notifications not yet sent in this session. The app reconnects this
                 // socket with the same cookie and keeps its list, so repeats would show twice.
-                foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == benutzer.OpenId).OrderBy(b => b.Datum))
+                foreach (Benachrichtigung bn in _zustand.Benachrichtigungen.Where(b => b.Empfaenger == verbindung.OpenId).OrderBy(b => b.Datum))
                 {
                     Senden(verbindung, bn);
                 }
             }
-            Verbunden(benutzer.OpenId);
+            Verbunden(verbindung.OpenId);
             try
             {
                 while (await verbindung.EmpfangenAsync() != null)
@@ -80,7 +62,7 @@ namespace One.Server
                 {
                     _verbindungen.Remove(verbindung);
                 }
-                Getrennt(benutzer.OpenId);
+                Getrennt(verbindung.OpenId);
                 await verbindung.BeendenAsync();
             }
         }

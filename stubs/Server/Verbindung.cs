@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 
 namespace One.Server
 {
@@ -45,6 +46,38 @@ namespace One.Server
             OpenId = openId;
             Basis = basis;
             _schreiber = SchreibenAsync();
+        }
+
+        /// <summary>
+        /// Takes a websocket handshake with its session token (cookie). Returns the open connection of
+        /// a signed-in user, or null when the request is no websocket (400) or the session is not
+        /// valid. Such a socket is accepted and closed cleanly (1008) rather than refused: a refused
+        /// handshake makes the app's client reconnect at once, over and over.
+        /// </summary>
+        public static async Task<Verbindung> OeffnenAsync(HttpContext context, Zustand zustand)
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                return null;
+            }
+            WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
+            Benutzer benutzer;
+            string token;
+            lock (zustand.Sperre)
+            {
+                token = zustand.SitzungAus(context.Request);
+                benutzer = zustand.BenutzerZuToken(token);
+            }
+            var verbindung = new Verbindung(socket, benutzer?.OpenId, Zustand.BasisAus(context.Request)) { Token = token };
+            if (benutzer == null)
+            {
+                verbindung.Schliessen(WebSocketCloseStatus.PolicyViolation, "Sitzung ungueltig");
+                await verbindung.EmpfangenAsync();
+                await verbindung.BeendenAsync();
+                return null;
+            }
+            return verbindung;
         }
 
         public void Senden(string text)
