@@ -372,8 +372,9 @@ namespace One.Server
         }
 
         /// <summary>
-        /// Marks the chat read for this user; the other participants get the chat again, so they
-        /// see the new read time.
+        /// Marks the chat read for this user; every participant gets the chat again, so the others
+        /// see the new read time and the reader the cleared unread count (the app asks chat.get
+        /// before it sends the read).
         /// </summary>
         private void Gelesen(Benutzer ich, JToken daten)
         {
@@ -390,9 +391,9 @@ namespace One.Server
             t.GelesenAm = Zustand.Jetzt();
             t.Ungelesen = 0;
             chat.GeaendertAm = t.GelesenAm.Value;
-            foreach (Teilnehmer andere in chat.Teilnehmer.Where(x => x.OpenId != ich.OpenId))
+            foreach (Teilnehmer jeder in chat.Teilnehmer)
             {
-                ChatAnBenutzer("chat.get", chat, andere.OpenId);
+                ChatAnBenutzer("chat.get", chat, jeder.OpenId);
             }
         }
         #endregion

@@ -292,6 +292,10 @@ namespace One.Tests
                 zeit = (long)anna.Erwarten("chat.message.in", d => (string)d["message"] == "Noch eine")["timestamp"];
                 test.WaitFor("Noch eine");
                 anna.Erwarten("chat.get", d => Teilnehmer(d.ToObject<ChatDto>(), "ben.pfleger").lastMessageReadAt >= zeit);
+                // ben's own unread count is cleared too: the Chats tab shows none.
+                var lokal = new SqliteLocalDataManager(new Mitaro3Toolkit.MitaroLogger().getLogger());
+                Gespeichert(() => Teilnehmer(lokal.getChatById(CHAT).Result, "ben.pfleger").lastMessageReadAt >= zeit, "ben read");
+                test.WaitFor("tab \"Chats\" selected badge \"0\"");
 
                 // ben's chat data (the read marks of the information page) follows anna's reading.
                 Schreiben(test, "Gelesen?");
