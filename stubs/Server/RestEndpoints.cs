@@ -546,7 +546,7 @@ namespace One.Server
             lock (z.Sperre)
             {
                 n = z.News.FirstOrDefault(x => x.Id == newsId);
-                if (n == null || string.IsNullOrWhiteSpace(text))
+                if (n == null || text == null)
                 {
                     k = null;
                 }

@@ -87,8 +87,16 @@ namespace One.Tests
                 Assert.Equal("1/0", Zaehler(test.Screen, N2));
                 Assert.Single(News(test, "n-2").Kommentare);
 
+                // A comment of spaces is sent and stored as any other.
+                test.Do("type \"Kommentar schreiben\" \"   \"");
+                test.Do("tap ic_send.png");
+                Warte(() => News(test, "n-2").Kommentare.Count == 2);
+                string leer = News(test, "n-2").Kommentare[1].Id;
+                Warte(() => db.GetAllCommentsForNewsLocal("n-2").Result.Any(k => k.Id == leer && k.CommentValue == "   "));
+                Assert.Contains("label \"   \"", test.Screen);
+
                 test.Do("back");
-                Assert.Equal("1/0", Zaehler(test.Screen, N2));
+                Assert.Equal("2/0", Zaehler(test.Screen, N2));
                 Assert.Empty(test.Host.Errors);
             }
         }
