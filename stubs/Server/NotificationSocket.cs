@@ -173,8 +173,8 @@ namespace One.Server
         }
 
         /// <summary>
-        /// A user moves to another organisation (done in the portal): the others hear that the
-        /// user left, the user hears the new organisation (UserDto).
+        /// A user moves to another organisation, or with none is removed (done in the portal): the
+        /// others hear that the user left, the user hears the new organisation, or none (UserDto).
         /// </summary>
         public void NutzerWechselt(string openId, string neueOrganisation)
         {
@@ -187,7 +187,14 @@ namespace One.Server
                     JObject user = _zustand.UserJson(b, v.Basis);
                     if (v.OpenId == openId)
                     {
-                        user["organisation"]["name"] = neueOrganisation;
+                        if (neueOrganisation == null)
+                        {
+                            user["organisation"] = null;
+                        }
+                        else
+                        {
+                            user["organisation"]["name"] = neueOrganisation;
+                        }
                         v.Senden(Umschlag("organisationchanged", user));
                     }
                     else

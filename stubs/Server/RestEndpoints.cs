@@ -83,6 +83,13 @@ namespace One.Server
             app.MapGet("/widget-api/projectgroupusers/{id}", (HttpContext c) => MitBenutzer(c, z, ich => Projektgruppe(c, z)));
             app.MapGet("/widget-app/{id}", (HttpContext c) => WidgetSeite(c, z));
             #endregion
+
+            #region Portal
+            // What the organisation's web portal does; the app never calls these, a person does (curl).
+            app.MapPost("/portal/users", (HttpContext c) => Aufnehmen(c, z, notificationSocket));
+            app.MapDelete("/portal/users/{openId}", (HttpContext c) => Verlassen(c, z, notificationSocket));
+            app.MapPut("/portal/users/{openId}/organisation", (HttpContext c) => Verlassen(c, z, notificationSocket));
+            #endregion
         }
 
         #region Hilfen
@@ -624,6 +631,54 @@ namespace One.Server
             c.Response.ContentType = "text/html; charset=utf-8";
             return c.Response.WriteAsync("<!DOCTYPE html><html lang=\"de\"><head><meta charset=\"utf-8\"><title>" + WebUtility.HtmlEncode(w.Titel)
                 + "</title></head><body><h1>" + WebUtility.HtmlEncode(w.Titel) + "</h1><p>" + WebUtility.HtmlEncode(w.Beschreibung) + "</p></body></html>", Encoding.UTF8);
+        }
+        #endregion
+
+        #region Portal
+        /// <summary>Adds the user of the body (fields as in data.json) to the organisation.</summary>
+        private static async Task Aufnehmen(HttpContext c, Zustand z, NotificationSocket notificationSocket)
+        {
+            Benutzer b = (await KoerperLesen(c))?.ToObject<Benutzer>();
+            bool neu;
+            lock (z.Sperre)
+            {
+                neu = b?.OpenId != null && z.BenutzerZuOpenId(b.OpenId) == null;
+                if (neu)
+                {
+                    notificationSocket.NutzerAufnehmen(b);
+                }
+            }
+            if (!neu)
+            {
+                await Fehler(c, StatusCodes.Status400BadRequest, "openId fehlt oder ist schon vergeben.");
+                return;
+            }
+            await Json(c, new JObject { ["error"] = false, ["message"] = b.VollerName + " aufgenommen." });
+        }
+
+        /// <summary>
+        /// The user leaves the organisation: moved to the one the body names ({"name"}), or removed
+        /// when it names none.
+        /// </summary>
+        private static async Task Verlassen(HttpContext c, Zustand z, NotificationSocket notificationSocket)
+        {
+            string organisation = Text(await KoerperLesen(c), "name");
+            string openId = (string)c.Request.RouteValues["openId"];
+            bool bekannt;
+            lock (z.Sperre)
+            {
+                bekannt = z.BenutzerZuOpenId(openId) != null;
+                if (bekannt)
+                {
+                    notificationSocket.NutzerWechselt(openId, organisation);
+                }
+            }
+            if (!bekannt)
+            {
+                await Fehler(c, StatusCodes.Status404NotFound, "Benutzer nicht gefunden.");
+                return;
+            }
+            await Json(c, new JObject { ["error"] = false, ["message"] = openId + (organisation == null ? " entfernt." : " wechselt zu " + organisation + ".") });
         }
         #endregion
     }
