@@ -35,24 +35,9 @@ namespace One.Server
         /// </summary>
         public async Task Annehmen(HttpContext context)
         {
-            if (!context.WebSockets.IsWebSocketRequest)
+            Verbindung verbindung = await Verbindung.OeffnenAsync(context, _zustand);
+            if (verbindung == null)
             {
-                context.Response.StatusCode = StatusCodes.Status400BadRequest;
-                return;
-            }
-            WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
-            Benutzer benutzer;
-            lock (_zustand.Sperre)
-            {
-                benutzer = _zustand.BenutzerAus(context.Request);
-            }
-            var verbindung = new Verbindung(socket, benutzer?.OpenId, Zustand.BasisAus(context.Request));
-            if (benutzer == null)
-            {
-                // A clean close: the app then stays closed instead of retrying every 10 seconds.
-                verbindung.Schliessen(WebSocketCloseStatus.PolicyViolation, "Sitzung ungueltig");
-                await verbindung.EmpfangenAsync();
-                await verbindung.BeendenAsync();
                 return;
             }
 
@@ -60,7 +45,7 @@ namespace One.Server
             {
                 _verbindungen.Add(verbindung);
             }
-            _notificationSocket.Verbunden(benutzer.OpenId);
+            _notificationSocket.Verbunden(verbindung.OpenId);
             try
             {
                 string text;
@@ -75,7 +60,7 @@ namespace One.Server
                 {
                     _verbindungen.Remove(verbindung);
                 }
-                _notificationSocket.Getrennt(benutzer.OpenId);
+                _notificationSocket.Getrennt(verbindung.OpenId);
                 await verbindung.BeendenAsync();
             }
         }
@@ -387,8 +372,9 @@ namespace One.Server
         }
 
         /// <summary>
-        /// Marks the chat read for this user; the other participants get the chat again, so they
-        /// see the new read time.
+        /// Marks the chat read for this user; every participant gets the chat again, so the others
+        /// see the new read time and the reader the cleared unread count (the app asks chat.get
+        /// before it sends the read).
         /// </summary>
         private void Gelesen(Benutzer ich, JToken daten)
         {
@@ -405,9 +391,9 @@ namespace One.Server
             t.GelesenAm = Zustand.Jetzt();
             t.Ungelesen = 0;
             chat.GeaendertAm = t.GelesenAm.Value;
-            foreach (Teilnehmer andere in chat.Teilnehmer.Where(x => x.OpenId != ich.OpenId))
+            foreach (Teilnehmer jeder in chat.Teilnehmer)
             {
-                ChatAnBenutzer("chat.get", chat, andere.OpenId);
+                ChatAnBenutzer("chat.get", chat, jeder.OpenId);
             }
         }
         #endregion
