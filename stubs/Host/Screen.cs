@@ -16,7 +16,7 @@ namespace One.Host
     /// <summary>
     /// Render prints the page on top: its title, tabs, toolbar and each visible label, entry, button, image, icon
     /// and list row with its x:Name and text, then an open dialog and the platform's messages. Execute runs one
-    /// command: type, enter, tap, swipe, back, sleep, resume, answer.
+    /// command: type, set, enter, tap, swipe, back, sleep, resume, answer.
     /// </summary>
     public sealed class Screen
     {
@@ -30,7 +30,7 @@ namespace One.Host
             _host = host;
         }
 
-        public const string Commands = "commands: type <name> <text> | enter <name> | tap <name or text> | swipe <row> <action> | back | sleep | resume | answer <button> | quit";
+        public const string Commands = "commands: type <name> <text> | set <name> <address, date or time> | enter <name> | tap <name or text> | swipe <row> <action> | back | sleep | resume | answer <button> | quit";
 
         #region Render
 
@@ -250,7 +250,13 @@ namespace One.Host
             }
             if (IsIcon(element))
             {
-                snapshot.Add(Leaf("icon", name, ImageText(SourceOf(element)), depth, element));
+                ScreenItem icon = Leaf("icon", name, ImageText(SourceOf(element)), depth, element);
+                // The icon's colour (the toolkit's Foreground), where it has one.
+                if (element.GetType().GetProperty("Foreground")?.GetValue(element) is Color tint && tint != Color.Default)
+                {
+                    icon.Notes.Add("tint " + (tint.A < 1 ? tint.ToHex() : "#" + tint.ToHex().Substring(3)));
+                }
+                snapshot.Add(icon);
                 return;
             }
             if (IsImage(element))
@@ -321,6 +327,19 @@ namespace One.Host
         void AddRow(ScreenSnapshot snapshot, ListView listView, Cell cell, int group, int index, int depth)
         {
             var row = new ScreenItem("row", null, (++snapshot.RowCount).ToString(CultureInfo.InvariantCulture), depth, cell);
+            // A chat bubble's side: the app's own messages are drawn by its Right... cells, the others' by its Left... cells.
+            if (cell.GetType().Name.StartsWith("Right", StringComparison.Ordinal))
+            {
+                row.Notes.Add("right");
+            }
+            else if (cell.GetType().Name.StartsWith("Left", StringComparison.Ordinal))
+            {
+                row.Notes.Add("left");
+            }
+            if (listView.SelectionMode != ListViewSelectionMode.None && listView.SelectedItem != null && Equals(listView.SelectedItem, cell.BindingContext))
+            {
+                row.Notes.Add("selected");
+            }
             if (cell.HasContextActions)
             {
                 row.Notes.Add("actions " + string.Join(" ", cell.ContextActions.Select(a => Quote(a.Text))));
@@ -451,6 +470,16 @@ namespace One.Host
             if (element is VisualElement visual && !visual.IsEnabled)
             {
                 item.Notes.Add("disabled");
+            }
+            // Drawn at the opacity of the element and the views around it (e.g. an unsent message's bubble).
+            double opacity = 1;
+            for (Element around = element as Element; around != null && !(around is Page); around = around.Parent)
+            {
+                opacity *= (around as VisualElement)?.Opacity ?? 1;
+            }
+            if (opacity < 1)
+            {
+                item.Notes.Add("opacity " + opacity.ToString("0.##", CultureInfo.InvariantCulture));
             }
             return item;
         }
@@ -585,8 +614,9 @@ namespace One.Host
                 case "tap":
                     return _host.Invoke(() => Tap(Unquote(rest)));
                 case "type":
+                case "set":
                 {
-                    // The target is one word or a quoted text; the rest of the line is typed.
+                    // The target is one word or a quoted text; the rest of the line is typed (or set).
                     int split = rest.StartsWith("\"", StringComparison.Ordinal) ? rest.IndexOf('"', 1) + 1 : rest.IndexOf(' ');
                     if (split <= 0)
                     {
@@ -594,7 +624,7 @@ namespace One.Host
                     }
                     string target = Unquote(rest.Substring(0, split));
                     string text = Unquote(rest.Substring(split));
-                    return _host.Invoke(() => Type(target, text));
+                    return _host.Invoke(() => verb == "type" ? Type(target, text) : Set(target, text));
                 }
                 case "enter":
                     return _host.Invoke(() => Enter(Unquote(rest)));
@@ -782,6 +812,47 @@ namespace One.Host
                     return Quote(target) + " takes no text";
             }
             return "";
+        }
+
+        /// <summary>
+        /// What a tapped link or a picker's dialog does: a web view is sent to the address (Navigating, then, unless
+        /// cancelled, the page loads: Navigated), a date picker takes the date, a time picker the time. An unnamed one
+        /// is named by its kind (web, date, time).
+        /// </summary>
+        string Set(string target, string value)
+        {
+            ScreenSnapshot snapshot = Snapshot();
+            Func<ScreenItem, bool> settable = i => i.Element is WebView || i.Element is DatePicker || i.Element is TimePicker;
+            ScreenItem item = Find(snapshot, target, settable) ?? snapshot.Items.FirstOrDefault(i => i.Kind == target && settable(i));
+            if (item == null)
+            {
+                return "no web view, date or time is named " + Quote(target);
+            }
+            if (!((VisualElement)item.Element).IsEnabled)
+            {
+                return Quote(target) + " is disabled";
+            }
+            var controller = (IElementController)item.Element;
+            switch (item.Element)
+            {
+                case WebView webView:
+                    var source = new UrlWebViewSource { Url = value };
+                    var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, source, value);
+                    ((IWebViewController)webView).SendNavigating(navigating);
+                    if (!navigating.Cancel)
+                    {
+                        controller.SetValueFromRenderer(WebView.SourceProperty, source);
+                        ((IWebViewController)webView).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, value, WebNavigationResult.Success));
+                    }
+                    return "";
+                case DatePicker _ when DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out DateTime date):
+                    controller.SetValueFromRenderer(DatePicker.DateProperty, date.Date);
+                    return "";
+                case TimePicker _ when TimeSpan.TryParse(value, CultureInfo.CurrentCulture, out TimeSpan time):
+                    controller.SetValueFromRenderer(TimePicker.TimeProperty, time);
+                    return "";
+            }
+            return Quote(value) + " is no " + item.Kind;
         }
 
         /// <summary>The keyboard's enter key: Completed of an entry, the search of a search bar.</summary>
@@ -973,7 +1044,7 @@ namespace One.Host
         #endregion
     }
 
-    /// <summary>One line of the screen: what kind of thing it is, its x:Name, its text, and notes (disabled, placeholder, ...).</summary>
+    /// <summary>One line of the screen: what kind of thing it is, its x:Name, its text, and notes (disabled, placeholder, opacity, tint, a bubble's side, selected, ...).</summary>
     public sealed class ScreenItem
     {
         internal ScreenItem(string kind, string name, string text, int depth, object element)

@@ -141,9 +141,11 @@ namespace One.Tests
 
                 DateTime gestern = DateTime.Today.AddDays(-1);
                 test.Do("tap " + AppTestHost.Text("ereigniszeitpunkt"));
-                Waehle(test, gestern, new TimeSpan(14, 30, 0));
+                test.Do("set date " + gestern.ToString("yyyy-MM-dd"));
+                test.Do("set time 14:30");
                 test.Do("tap Speichern");
                 test.WaitFor("MessagePhonePage \"Erna Schneider\"");
+                test.WaitFor("Ereigniszeitpunkt: " + gestern.ToString("dd.MM.yyyy") + " 14:30");
 
                 Chat chat = Assert.Single(Chats(test), c => c.Name == "Erna Schneider");
                 Assert.Equal(5001, chat.PatientId);
@@ -249,7 +251,7 @@ namespace One.Tests
                 test.Do("tap Weiter");
                 test.WaitFor("entry \"Erna Schneider\"");
                 test.Do("tap " + AppTestHost.Text("ereigniszeitpunkt"));
-                Waehle(test, DateTime.Today.AddDays(1), new TimeSpan(8, 0, 0));
+                test.Do("set date " + DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
                 test.Do("tap " + AppTestHost.Text("ereigniszeitpunkt"));
                 test.Do("tap Speichern");
                 Warnung(test, AppTestHost.Text("ereigniszeitpunkt_in_zukunft"));
@@ -304,17 +306,6 @@ namespace One.Tests
             test.WaitFor("alert ");
             Assert.Equal(text, test.Host.PendingDialog?.Message);
             test.Do("answer OK");
-        }
-
-        /// <summary>Picks date and time in the pickers of the information page, as their dialogs would.</summary>
-        static void Waehle(AppTestHost test, DateTime datum, TimeSpan zeit)
-        {
-            test.Host.Invoke(() =>
-            {
-                ((IElementController)Finde<DatePicker>(test, p => true)).SetValueFromRenderer(DatePicker.DateProperty, datum);
-                ((IElementController)Finde<TimePicker>(test, p => true)).SetValueFromRenderer(TimePicker.TimeProperty, zeit);
-            });
-            test.Host.WaitIdle();
         }
 
         /// <summary>The first element of that kind on the page on top.</summary>

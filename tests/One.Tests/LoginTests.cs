@@ -3,7 +3,6 @@ using System.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using One.Server;
 using Plugin.Connectivity;
-using Xamarin.Forms;
 using Xunit;
 
 namespace One.Tests
@@ -69,12 +68,7 @@ namespace One.Tests
 
                 // The web page ends on the portal: the registration succeeded.
                 test.Do("tap registrieren");
-                test.Host.Invoke(() =>
-                {
-                    WebView web = (WebView)((ScrollView)((ContentPage)test.Host.ShownPages()[1]).Content).Content;
-                    ((IWebViewController)web).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, web.Source, "https://portal.registration-service.example/"));
-                });
-                test.Host.WaitIdle();
+                test.Do("set web https://portal.registration-service.example/");
                 Assert.StartsWith("page MainPage", test.Screen);
                 Assert.Equal("E-Mail Adresse bestätigen", test.Host.PendingDialog?.Title);
             }
