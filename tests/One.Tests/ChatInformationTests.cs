@@ -164,11 +164,15 @@ namespace One.Tests
                 Assert.Contains("ChatInformationPage", test.Screen);
                 Assert.Equal(1, GespeicherterChat(test).chatId);
 
-                // Back in the chat, leaving from this page goes back to the list without the chat.
+                // Back in the chat, leaving from the page opened in the chat goes back to the list without the chat.
                 lock (Zustand(test).Sperre)
                 {
                     ChatVonServer(test).Teilnehmer.Add(new Teilnehmer { OpenId = "ben.pfleger" });
                 }
+                test.Do("tap ic_back.png");
+                test.Do("tap \"Team Frühdienst\"");
+                test.Do("tap ic_info.png");
+                test.WaitFor("label \"Du\"");
                 test.Do("tap \"Gruppe verlassen\"");
                 test.Do("answer \"Gruppe verlassen\"");
                 test.WaitFor("page AppTabbedPage > OneNavigationPage > ChatsPhonePage");

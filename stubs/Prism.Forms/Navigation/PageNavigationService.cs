@@ -129,7 +129,6 @@ namespace Prism.Navigation
                         throw new InvalidOperationException("There is no modal page to go back from.");
                     }
                     reached = GetLeafPage(modalStack.Count > 1 ? modalStack[modalStack.Count - 2] : _application.MainPage);
-                    popped = await _application.MainPage.Navigation.PopModalAsync(animated);
                 }
                 else
                 {
@@ -139,8 +138,10 @@ namespace Prism.Navigation
                         throw new InvalidOperationException("There is no page to go back to in this NavigationPage.");
                     }
                     reached = GetLeafPage(stack[stack.Count - 2]);
-                    popped = await navigationPage.PopAsync(animated);
                 }
+                // As in Prism, the page gone back to hears OnNavigatingTo before the pop, with the same parameters.
+                OnNavigatingTo(reached, segmentParameters);
+                popped = modal ? await _application.MainPage.Navigation.PopModalAsync(animated) : await navigationPage.PopAsync(animated);
                 OnNavigatedFrom(GetLeafPage(popped), segmentParameters);
                 OnNavigatedTo(reached, segmentParameters);
                 return NavigationResult.Succeeded;
