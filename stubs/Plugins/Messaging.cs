@@ -24,7 +24,7 @@ namespace Plugin.Messaging
     }
 
     /// <summary>
-    /// The dialer of this machine: it keeps the last number handed to it.
+    /// The dialer of this machine: it keeps the last number handed to it and shows it.
     /// </summary>
     public class PhoneCallTask
     {
@@ -38,15 +38,11 @@ namespace Plugin.Messaging
         /// </summary>
         public string LastNumber { get; set; }
 
-        /// <summary>
-        /// The name given with the last call, or null.
-        /// </summary>
-        public string LastName { get; set; }
-
         public void MakePhoneCall(string number, string name = null)
         {
             LastNumber = number;
-            LastName = name;
+            // The dialer shows the number it was handed (as the mail composer shows its mail).
+            System.Console.WriteLine("[Anruf] " + number);
         }
     }
 }
