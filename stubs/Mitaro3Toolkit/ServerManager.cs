@@ -53,7 +53,6 @@ namespace Mitaro3Toolkit
         public static string WIDGET_URL => U + "/widget-api/dashboard/order";
         public static string URL_NEWS => U + "/widget-api/news";
         public static string WSURL => W + "/chat-ws";
-        public static string URL_WEBSOCKET => WSURL;
         public static string NWSURL => W + "/notification-ws";
         public static string APPID => "one";
     }

@@ -25,18 +25,13 @@ namespace Plugin.Permissions
         /// </summary>
         public Dictionary<Permission, PermissionStatus> Statuses { get; } = new Dictionary<Permission, PermissionStatus>();
 
-        /// <summary>
-        /// The user's answer when the app asks for a permission it does not hold.
-        /// </summary>
-        public bool GrantOnRequest { get; set; } = true;
-
         public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission)
         {
             return Task.FromResult(StatusOf(permission));
         }
 
         /// <summary>
-        /// Asks the user for each permission not yet granted and keeps the answer.
+        /// Asks the user for each permission not yet granted; the user grants it.
         /// </summary>
         public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
         {
@@ -47,7 +42,7 @@ namespace Plugin.Permissions
                 {
                     if (StatusOf(permission) != PermissionStatus.Granted)
                     {
-                        Statuses[permission] = GrantOnRequest ? PermissionStatus.Granted : PermissionStatus.Denied;
+                        Statuses[permission] = PermissionStatus.Granted;
                     }
                     results[permission] = StatusOf(permission);
                 }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Prism.Events;
 using Prism.Ioc;
-using Prism.Logging;
 using Prism.Mvvm;
 using Prism.Navigation;
 using Prism.Services;
@@ -44,13 +43,12 @@ namespace Prism
         }
 
         /// <summary>
-        /// Prism's own services; a registration of the app for the same type replaces the one made here
-        /// (the app registers its own ILoggerFacade).
+        /// Prism's own services; a registration of the app for the same type replaces the one made here.
+        /// Prism's default logger is left out: the app registers its own ILoggerFacade.
         /// </summary>
         private void RegisterRequiredTypes()
         {
             _container.RegisterSingleton(typeof(IEventAggregator), typeof(EventAggregator));
-            _container.RegisterSingleton(typeof(ILoggerFacade), typeof(DebugLogger));
             _container.RegisterFactory(typeof(IPageDialogService), c => new PageDialogService(this), true);
             _container.RegisterFactory(typeof(INavigationService), c => new PageNavigationService(this, c, null), false);
         }

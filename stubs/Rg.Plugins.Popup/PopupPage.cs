@@ -3,14 +3,13 @@
 // BackgroundClicked="PopupPage_BackgroundClicked", Resources and one content child; the C# part
 // calls base.OnAppearing/OnDisappearing).
 using System;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 
 namespace Rg.Plugins.Popup.Pages
 {
     /// <summary>
-    /// A content page shown over the current page; a click beside its content is reported by
-    /// BackgroundClicked and closes it when CloseWhenBackgroundIsClicked is set.
+    /// A content page shown over the current page. The text phone has no room beside its content,
+    /// so BackgroundClicked never comes.
     /// </summary>
     public class PopupPage : ContentPage
     {
@@ -23,18 +22,8 @@ namespace Rg.Plugins.Popup.Pages
             set { SetValue(CloseWhenBackgroundIsClickedProperty, value); }
         }
 
+#pragma warning disable CS0067 // the app's XAML subscribes to it; nothing here raises it
         public event EventHandler BackgroundClicked;
-
-        /// <summary>
-        /// Called by the platform when the user taps beside the content.
-        /// </summary>
-        public async void SendBackgroundClick()
-        {
-            BackgroundClicked?.Invoke(this, EventArgs.Empty);
-            if (CloseWhenBackgroundIsClicked)
-            {
-                await PopupNavigation.RemovePageAsync(this);
-            }
-        }
+#pragma warning restore CS0067
     }
 }
