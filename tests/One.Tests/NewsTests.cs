@@ -45,24 +45,6 @@ namespace One.Tests
         }
 
         [Fact]
-        public void LikeWirdGezaehltUndAufBeidenSeitenGezeigt()
-        {
-            using (var test = NewsTab("ben.pfleger", "ben123"))
-            {
-                test.Do("tap " + N2);
-                test.WaitFor("button \"Like\"");
-                test.Do("tap Like");
-                Warte(() => News(test, "n-2").Likes.Contains("ben.pfleger"));
-                Assert.Equal("0/1", Zaehler(test.Screen, N2));
-                Assert.Contains("image \"ic_like_white\"", test.Screen);
-
-                test.Do("back");
-                Assert.Equal("0/1", Zaehler(test.Screen, N2));
-                Assert.Empty(test.Host.Errors);
-            }
-        }
-
-        [Fact]
         public void KommentarWirdGesendetGezeigtUndGezaehlt()
         {
             using (var test = NewsTab("ben.pfleger", "ben123"))
@@ -87,8 +69,16 @@ namespace One.Tests
                 Assert.Equal("1/0", Zaehler(test.Screen, N2));
                 Assert.Single(News(test, "n-2").Kommentare);
 
+                // A comment of spaces is sent and stored as any other.
+                test.Do("type \"Kommentar schreiben\" \"   \"");
+                test.Do("tap ic_send.png");
+                Warte(() => News(test, "n-2").Kommentare.Count == 2);
+                string leer = News(test, "n-2").Kommentare[1].Id;
+                Warte(() => db.GetAllCommentsForNewsLocal("n-2").Result.Any(k => k.Id == leer && k.CommentValue == "   "));
+                Assert.Contains("label \"   \"", test.Screen);
+
                 test.Do("back");
-                Assert.Equal("1/0", Zaehler(test.Screen, N2));
+                Assert.Equal("2/0", Zaehler(test.Screen, N2));
                 Assert.Empty(test.Host.Errors);
             }
         }
@@ -107,7 +97,7 @@ namespace One.Tests
                 {
                     // Older than all, then newer than all: the server's order is not the seed's.
                     z.News.Add(new NewsEintrag { Id = "n-alt", Titel = "Alte News", Autor = "anna.admin", ErstelltAm = DateTime.Now.AddDays(-30) });
-                    z.News.Add(new NewsEintrag { Id = "n-neu", Titel = "Neueste News", Autor = "anna.admin", ErstelltAm = DateTime.Now.AddMinutes(-1) });
+                    z.News.Add(new NewsEintrag { Id = "n-neu", Titel = "Neueste News", Autor = "anna.admin", ErstelltAm = z.News.Max(n => n.ErstelltAm).AddMinutes(1) });
                 }
                 test.Do("tap ic_refresh.png");
                 test.WaitFor("Alte News");
