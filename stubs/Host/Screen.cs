@@ -839,6 +839,8 @@ namespace One.Host
                     var source = new UrlWebViewSource { Url = value };
                     var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, source, value);
                     ((IWebViewController)webView).SendNavigating(navigating);
+                    // A widget's web view also tells the page that starts loading, as its Android renderer does.
+                    (webView as WidgetWebView)?.OnNavigating(new CookieNavigationEventArgs { Url = value });
                     if (!navigating.Cancel)
                     {
                         controller.SetValueFromRenderer(WebView.SourceProperty, source);

@@ -46,6 +46,15 @@ namespace One.Tests
                 string newsIcon = Path.Combine(test.AppData, "documents", "cydelix.intranetnews.png");
                 test.Do("tap \"" + (test.Screen.Contains(newsIcon) ? newsIcon : "Qualitätszirkel: Sturzprophylaxe") + "\"");
                 test.WaitFor("tab \"News\" selected");
+
+                // A link to the chats in a widget's page opens the chat list.
+                test.Do("tap Dashboard");
+                test.Do("tap \"" + tasksIcon + "\"");
+                test.WaitFor("web widgetWebView");
+                test.Do("set widgetWebView " + test.Server.Urls.First() + "/widget-app/cydelix.widget.tasks/app/chat");
+                test.WaitFor("label \"Team Frühdienst\"");
+                Assert.Contains("> ChatsPhonePage", test.Screen);
+                Assert.DoesNotContain("Keine Chats", test.Screen);
             }
         }
 

@@ -479,8 +479,8 @@ namespace One.ViewModels
 
         /// <summary>
         /// Only raises and clears the busy and refreshing flags. The chats it loads are discarded,
-        /// and the visible list is rebuilt by OnTextChanged using the current search text. Because
-        /// that call is not awaited, the flags can clear before the list is replaced.
+        /// and the visible list is rebuilt by OnTextChanged using the current search text; it is
+        /// awaited, so callers see the replaced list.
         /// </summary>
         public async Task RefreshLocalData(bool showArchivedChats)
         {
@@ -492,7 +492,7 @@ namespace One.ViewModels
             else
                 await _localDataManager.getAllChats();
 
-            OnTextChanged(Suchtext);
+            await OnTextChanged(Suchtext);
 
             // Posted to the main thread so the refresh indicator clears after updates queued there
             // earlier.
@@ -900,10 +900,9 @@ namespace One.ViewModels
 
         /// <summary>
         /// Reloads the chat list from local storage, filtered by name when eingabe is not empty,
-        /// then rebuilds the tour view. The method is async void, so callers continue before the
-        /// list is replaced.
+        /// then rebuilds the tour view. The returned task ends once the list is replaced.
         /// </summary>
-        private async void OnTextChanged(string eingabe)
+        private async Task OnTextChanged(string eingabe)
         {
             List<ChatDto> chats = new List<ChatDto>();
             if (string.IsNullOrEmpty(eingabe))
@@ -929,7 +928,7 @@ namespace One.ViewModels
 
             // Collection and flag updates are done on the main thread because they are bound to
             // the view.
-            Device.BeginInvokeOnMainThread(async () =>
+            await Device.InvokeOnMainThreadAsync(async () =>
             {
                 IsDataNotAvailable = !DataListChecker.CheckForExistingData(chats);
 

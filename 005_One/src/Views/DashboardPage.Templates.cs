@@ -47,6 +47,8 @@ namespace One.Views
                 // page is bound to.
                 widgetPage.SetBinding(VisualElement.HeightRequestProperty,
                     new Binding("BindingContext.WebViewHeight", source: this));
+                // A link to the chats in a widget opens the Chats page.
+                widgetPage.FindByName<WidgetWebView>("widgetWebView").CustomNavigating += WebOnNavigating;
                 return widgetPage;
             });
         }
