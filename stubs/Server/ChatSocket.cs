@@ -90,10 +90,10 @@ namespace One.Server
                             Antworten(v, ereignis, new JObject { ["hasUebergabebuch"] = ich.Uebergabebuch });
                             break;
                         case "chat.users.get":
-                            Antworten(v, ereignis, new JArray(_zustand.Benutzer.Select(b => _zustand.UserJson(b, v.Basis))));
+                            Antworten(v, ereignis, new JArray(_zustand.Kollegen(ich).Select(b => _zustand.UserJson(b, v.Basis))));
                             break;
                         case "chat.mitarbeiter.get":
-                            Antworten(v, ereignis, new JArray(_zustand.Benutzer.Where(b => b.Mitarbeiter).Select(b => _zustand.UserJson(b, v.Basis))));
+                            Antworten(v, ereignis, new JArray(_zustand.Kollegen(ich).Where(b => b.Mitarbeiter).Select(b => _zustand.UserJson(b, v.Basis))));
                             break;
                         case "chat.klients.get":
                             KlientenSenden(v, ereignis, daten);

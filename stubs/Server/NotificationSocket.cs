@@ -158,50 +158,56 @@ namespace One.Server
         #region Organisation
         /// <summary>
         /// A user joins the organisation (done in the portal, not in the app): from now on the user
-        /// is known, and everyone connected hears it (UserDto).
+        /// is known, and everyone connected of that organisation hears it (UserDto).
         /// </summary>
         public void NutzerAufnehmen(Benutzer b)
         {
             lock (_zustand.Sperre)
             {
+                b.Organisation = b.Organisation ?? _zustand.Organisation;
                 _zustand.Benutzer.Add(b);
-                foreach (Verbindung v in _verbindungen.Where(v => v.OpenId != b.OpenId))
-                {
-                    v.Senden(Umschlag("addorganisationuser", _zustand.UserJson(b, v.Basis)));
-                }
+                Melden("addorganisationuser", b);
             }
         }
 
         /// <summary>
         /// A user moves to another organisation, or with none is removed (done in the portal): the
-        /// others hear that the user left, the user hears the new organisation, or none (UserDto).
+        /// others of the old organisation hear that the user left, those of the new one that the
+        /// user joined, the user hears the new organisation, or none (UserDto).
         /// </summary>
         public void NutzerWechselt(string openId, string neueOrganisation)
         {
             lock (_zustand.Sperre)
             {
                 Benutzer b = _zustand.BenutzerZuOpenId(openId);
-                _zustand.Benutzer.Remove(b);
-                foreach (Verbindung v in _verbindungen)
+                Melden("removeorganisationuser", b);
+                if (neueOrganisation == null)
+                {
+                    _zustand.Benutzer.Remove(b);
+                }
+                else
+                {
+                    b.Organisation = _zustand.OrganisationNamens(neueOrganisation);
+                    Melden("addorganisationuser", b);
+                }
+                foreach (Verbindung v in _verbindungen.Where(v => v.OpenId == openId))
                 {
                     JObject user = _zustand.UserJson(b, v.Basis);
-                    if (v.OpenId == openId)
+                    if (neueOrganisation == null)
                     {
-                        if (neueOrganisation == null)
-                        {
-                            user["organisation"] = null;
-                        }
-                        else
-                        {
-                            user["organisation"]["name"] = neueOrganisation;
-                        }
-                        v.Senden(Umschlag("organisationchanged", user));
+                        user["organisation"] = null;
                     }
-                    else
-                    {
-                        v.Senden(Umschlag("removeorganisationuser", user));
-                    }
+                    v.Senden(Umschlag("organisationchanged", user));
                 }
+            }
+        }
+
+        /// <summary>Tells the others connected of the user's organisation about the user (UserDto).</summary>
+        private void Melden(string ereignis, Benutzer b)
+        {
+            foreach (Verbindung v in _verbindungen.Where(v => v.OpenId != b.OpenId && _zustand.BenutzerZuOpenId(v.OpenId)?.Organisation == b.Organisation))
+            {
+                v.Senden(Umschlag(ereignis, _zustand.UserJson(b, v.Basis)));
             }
         }
         #endregion

@@ -33,7 +33,7 @@ namespace One.Server
             #region Chat-Service
             app.MapGet("/chat-api/currentuser", (HttpContext c) => MitBenutzer(c, z, ich => Json(c, z.UserJson(ich, Zustand.BasisAus(c.Request)))));
             app.MapGet("/chat-api/users", (HttpContext c) => MitBenutzer(c, z, ich =>
-                Json(c, new JArray(z.Benutzer.Select(b => z.UserinfoJson(b, Zustand.BasisAus(c.Request)))))));
+                Json(c, new JArray(z.Kollegen(ich).Select(b => z.UserinfoJson(b, Zustand.BasisAus(c.Request)))))));
             app.MapGet("/chat-api/users/{userId}", (HttpContext c) => MitBenutzer(c, z, ich => BenutzerLesen(c, z, ich)));
             app.MapPost("/chat-api/users/{userId}", (HttpContext c) => MitBenutzerAsync(c, z, ich => BenutzerSchreiben(c, z, chatSocket, ich)));
             app.MapGet("/chat-api/customfields", (HttpContext c) => MitBenutzer(c, z, ich =>
@@ -487,9 +487,9 @@ namespace One.Server
                         meldung = "Ungültige E-Mail-Adresse: " + a;
                         break;
                     }
-                    if (z.Benutzer.Any(b => string.Equals(b.Mail, a, StringComparison.OrdinalIgnoreCase)))
+                    if (z.Kollegen(ich).Any(b => string.Equals(b.Mail, a, StringComparison.OrdinalIgnoreCase)))
                     {
-                        meldung = a + " ist bereits Mitglied von " + z.Organisation.Name + ".";
+                        meldung = a + " ist bereits Mitglied von " + ich.Organisation.Name + ".";
                         break;
                     }
                 }

@@ -62,6 +62,8 @@ namespace One.Server
         /// <summary>A media name of this server, or any other URL.</summary>
         public string Bild { get; set; }
         public Dictionary<string, string> Zusatzfelder { get; set; } = new Dictionary<string, string>();
+        /// <summary>Without one, the organisation of the seed.</summary>
+        public Organisation Organisation { get; set; }
 
         [JsonIgnore]
         public string VollerName => $"{Vorname} {Nachname}".Trim();
@@ -347,6 +349,7 @@ namespace One.Server
             foreach (var b in z.Benutzer)
             {
                 b.Zusatzfelder = b.Zusatzfelder ?? new Dictionary<string, string>();
+                b.Organisation = b.Organisation ?? z.Organisation;
                 b.Bild = "benutzer-" + b.UserId + ".png";
                 z.Medien.Ablegen(b.Bild, Medien.Png(32, 32, b.Farbe), "image/png");
             }
@@ -429,6 +432,19 @@ namespace One.Server
         public Benutzer BenutzerZuOpenId(string openId)
         {
             return openId == null ? null : Benutzer.FirstOrDefault(b => b.OpenId == openId);
+        }
+
+        /// <summary>The users of that user's organisation.</summary>
+        public IEnumerable<Benutzer> Kollegen(Benutzer b)
+        {
+            return Benutzer.Where(k => k.Organisation == b.Organisation);
+        }
+
+        /// <summary>The organisation of that name a user is in, or a new one.</summary>
+        public Organisation OrganisationNamens(string name)
+        {
+            return Benutzer.Select(b => b.Organisation).Prepend(Organisation).FirstOrDefault(o => o.Name == name)
+                ?? new Organisation { Id = Benutzer.Max(b => b.Organisation.Id) + 1, Name = name };
         }
 
         /// <summary>A login name is the user name or the mail address, in any letter case.</summary>
@@ -624,7 +640,7 @@ namespace One.Server
                 ["zipcode"] = b.Plz,
                 ["city"] = b.Ort,
                 ["group"] = new JObject { ["name"] = b.Gruppe, ["label"] = b.GruppenLabel, ["admin"] = b.Admin ? "true" : "false" },
-                ["organisation"] = new JObject { ["id"] = Organisation.Id, ["name"] = Organisation.Name },
+                ["organisation"] = new JObject { ["id"] = b.Organisation.Id, ["name"] = b.Organisation.Name },
                 ["lastMessageReadAt"] = t?.GelesenAm,
                 ["admin"] = t != null && t.Admin,
             };
@@ -661,7 +677,7 @@ namespace One.Server
                 ["street"] = b.Strasse,
                 ["zipcode"] = b.Plz,
                 ["city"] = b.Ort,
-                ["organisation"] = new JObject { ["id"] = Organisation.Id, ["name"] = Organisation.Name, ["inviteCode"] = Organisation.InviteCode },
+                ["organisation"] = new JObject { ["id"] = b.Organisation.Id, ["name"] = b.Organisation.Name, ["inviteCode"] = b.Organisation.InviteCode },
             };
         }
 

@@ -33,7 +33,7 @@ namespace One.Tests
                 // Pull to refresh asks the server anew: a user added there since the login shows up.
                 lock (Zustand(test).Sperre)
                 {
-                    Zustand(test).Benutzer.Add(new Benutzer { UserId = "105", OpenId = "emil.neu", Benutzername = "emil.neu", Passwort = "x", Vorname = "Emil", Nachname = "Neu", Position = "Praktikant" });
+                    Zustand(test).Benutzer.Add(new Benutzer { UserId = "105", OpenId = "emil.neu", Benutzername = "emil.neu", Passwort = "x", Vorname = "Emil", Nachname = "Neu", Position = "Praktikant", Organisation = Zustand(test).Organisation });
                 }
                 test.Host.Invoke(() => ((IListViewController)Finde<ListView>(test, l => l.ItemsSource != null)).SendRefreshing());
                 test.WaitFor("Emil Neu");

@@ -100,6 +100,12 @@ namespace One.Tests
                 portal.NutzerWechselt("ben.pfleger", "Pflegedienst Mond");
                 test.WaitFor("page MainPage");
                 Assert.Contains(MessageContentEnm.INTRANET_CHANGED.Message, Mitaro3Toolkit.MessageBar.LastMessage);
+
+                // He logs in again, and his contacts are those of his new organisation.
+                test.Login("ben.pfleger", "ben123");
+                test.Do("tap ic_search.png");
+                test.WaitFor("Clara Kraft");
+                Assert.DoesNotContain("Anna Admin", test.Screen);
             }
         }
 
