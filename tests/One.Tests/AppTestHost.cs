@@ -59,20 +59,7 @@ namespace One.Tests
         /// </summary>
         public void StartApp()
         {
-            if (Host != null)
-            {
-                // A process that ends drops its connections: the old app's websockets close with it.
-                try
-                {
-                    ((IWebsocketManager)Host.App.Container.Resolve(typeof(IWebsocketManager))).close();
-                    ((INotificationWebsocketManager)Host.App.Container.Resolve(typeof(INotificationWebsocketManager))).close();
-                }
-                catch (NullReferenceException)
-                {
-                    // The chat websocket was never connected.
-                }
-                Host.Dispose();
-            }
+            AppBeenden();
             // A fresh process has no subscribers yet: the apps started before must not hear the
             // connectivity changes and messages of this one.
             typeof(Plugin.Connectivity.ConnectivityImplementation).GetField("ConnectivityChanged", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -154,11 +141,36 @@ namespace One.Tests
             WaitFor("AppTabbedPage");
         }
 
+        /// <summary>
+        /// The app's process ends, which drops its connections: the old app's websockets close. Its
+        /// chat socket's timed reconnects would end with the process too; here they go on, so they
+        /// are marked as past the first failed connect, which would send the next app to a new dashboard.
+        /// </summary>
+        private void AppBeenden()
+        {
+            if (Host == null)
+            {
+                return;
+            }
+            var chatSocket = (IWebsocketManager)Host.App.Container.Resolve(typeof(IWebsocketManager));
+            typeof(One.Shared.WebsocketManager).GetField("_isAlreadyNavigatedToDashboard", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(chatSocket, true);
+            try
+            {
+                chatSocket.close();
+                ((INotificationWebsocketManager)Host.App.Container.Resolve(typeof(INotificationWebsocketManager))).close();
+            }
+            catch (NullReferenceException)
+            {
+                // The chat websocket was never connected.
+            }
+            Host.Dispose();
+        }
+
         public void Dispose()
         {
             // The server closes the websockets first, so the app does not try to reconnect.
             Server?.StopAsync().Wait();
-            Host?.Dispose();
+            AppBeenden();
             try
             {
                 Directory.Delete(AppData, true);
