@@ -56,6 +56,7 @@ namespace One.ViewModels
         readonly IPushNotificationManager _pushNotificationManager;
         private int _countAllChats;
         private int _countCalrerelChats;
+        readonly System.Threading.SemaphoreSlim _refreshLock = new System.Threading.SemaphoreSlim(1, 1);
         private bool _isTourenanzeigeVisible;
         private bool _hasUebergabebuch;
         private bool _isFilterTouren;
@@ -487,12 +488,22 @@ namespace One.ViewModels
             IsBusy = true;
             IsRefreshing = true;
 
-            if (showArchivedChats)
-                await _localDataManager.getArchivedChats();
-            else
-                await _localDataManager.getAllChats();
+            // Overlapping refreshes each read the store and replace the list in their own order,
+            // so a list read before the latest change could be shown last.
+            await _refreshLock.WaitAsync();
+            try
+            {
+                if (showArchivedChats)
+                    await _localDataManager.getArchivedChats();
+                else
+                    await _localDataManager.getAllChats();
 
-            await OnTextChanged(Suchtext);
+                await OnTextChanged(Suchtext);
+            }
+            finally
+            {
+                _refreshLock.Release();
+            }
 
             // Posted to the main thread so the refresh indicator clears after updates queued there
             // earlier.
