@@ -146,7 +146,7 @@ namespace One.Tests
         /// chat socket's timed reconnects would end with the process too; here they go on, so they
         /// are marked as past the first failed connect, which would send the next app to a new dashboard.
         /// </summary>
-        private void AppBeenden()
+        public void AppBeenden()
         {
             if (Host == null)
             {
@@ -164,6 +164,7 @@ namespace One.Tests
                 // The chat websocket was never connected.
             }
             Host.Dispose();
+            Host = null;
         }
 
         public void Dispose()

@@ -179,8 +179,7 @@ namespace One.Tests
 
                 // The app ends, and its sockets with it. While it is closed anna leaves the group on
                 // another phone, and ben starts a chat with her.
-                test.Host.Invoke(() => Mitaro3Toolkit.DependencyServiceManager.DependencyService.Get<IWebsocketManager>().close());
-                test.Host.Dispose();
+                test.AppBeenden();
                 using (var anna = Kollege.Anmelden(test, "anna.admin", "anna123"))
                 using (var ben = Kollege.Anmelden(test, "ben.pfleger", "ben123"))
                 {

@@ -181,7 +181,7 @@ namespace One.Tests
         /// <summary>The phone is off while the stored account gets its login frequency and last login; then the app starts.</summary>
         static void NeuStartMitKonto(AppTestHost test, string haeufigkeit, DateTime letzteAnmeldung)
         {
-            test.Host.Dispose();
+            test.AppBeenden();
             var konto = new One.Shared.AccountInformation();
             konto.StoreLoginPreference(haeufigkeit).Wait();
             konto.SetLastLoginDate(letzteAnmeldung);
