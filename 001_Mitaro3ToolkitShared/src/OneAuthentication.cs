@@ -142,15 +142,15 @@ namespace Mitaro3Toolkit.Shared
                         if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         {
                             _mitaroLogger.Error($"{response.StatusCode}");
+                            return Tuple.Create(false, "OpenId konnte nicht empfangen werden.");
                         }
                         else
                         {
                             String res = await response.Content.ReadAsStringAsync();
                             ContentIniToDictionary(res);
                         }
-                        // Without a 200 response, _attributes keeps its previous value, or stays
-                        // null on a first call. A null _attributes or a missing "uid" key throws
-                        // here, and the catch returns false with the exception message.
+                        // A missing "uid" key throws here, and the catch returns false with the
+                        // exception message.
                         OpenId = _attributes["uid"];
                         if (OpenId != null)
                         {
@@ -186,7 +186,7 @@ namespace Mitaro3Toolkit.Shared
                     // The session token travels as the iPlanetDirectoryPro cookie. It is set as a
                     // raw header, not through the handler's cookie container.
                     request.Headers.Add("Cookie", "iPlanetDirectoryPro=" + Token);
-                    string content = string.Format("response_type=code&clientId={0}", clientID);
+                    string content = string.Format("response_type=code&client_id={0}", clientID);
                     request.Content = new StringContent(content, Encoding.UTF8, contentType);
                     // ContentLength is set from the character count. That equals the UTF-8 byte
                     // count only while the body stays ASCII.
@@ -522,17 +522,12 @@ namespace Mitaro3Toolkit.Shared
             }
         }
         /// <summary>
-        /// The raw JSON is scanned for "authId" before "tokenId". Any response that contains the
-        /// text "authId" anywhere yields that value, even if a tokenId is also present. Null means
-        /// neither key was found.
+        /// Returns the session "tokenId" of the raw JSON. Null means there is none, for example
+        /// when the server still asks for callbacks under an "authId".
         /// </summary>
         private String ParseHttpResponse(String json)
         {
-            if (json.Contains("authId"))
-            {
-                return (JsonConvert.DeserializeObject<TokenResultLong>(json)).AuthId;
-            }
-            else if (json.Contains("tokenId"))
+            if (json.Contains("tokenId"))
             {
                 return (JsonConvert.DeserializeObject<TokenResultShort>(json)).TokenId;
             }

@@ -20,11 +20,6 @@ namespace Mitaro3Toolkit
 
 namespace Mitaro3Toolkit.Shared
 {
-    public class TokenResultLong
-    {
-        public string AuthId { get; set; }
-    }
-
     public class TokenResultShort
     {
         public string TokenId { get; set; }
