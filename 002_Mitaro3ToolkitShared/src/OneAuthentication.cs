@@ -96,8 +96,7 @@ namespace Mitaro3Toolkit.Shared
 
                     string requestRaw = await response.Content.ReadAsStringAsync();
                     // A successful second POST can still carry an authId, meaning more callbacks
-                    // are expected. In that case the authId is stored as Token, not a session
-                    // token.
+                    // are expected. Only a session tokenId is stored as Token.
                     string responseString = ParseHttpResponse(requestRaw);
                     if (responseString != null)
                     {
@@ -134,16 +133,17 @@ namespace Mitaro3Toolkit.Shared
                     response = await httpClient.SendAsync(httpRequest);
 
                     if (response.StatusCode != System.Net.HttpStatusCode.OK)
+                    {
                         _mitaroLogger.Error(response.StatusCode.ToString(), null);
+                        return Tuple.Create(false, "OpenId konnte nicht empfangen werden.");
+                    }
                     else
                     {
                         string responseText = await response.Content.ReadAsStringAsync();
                         ContentIniToDictionary(responseText);
                     }
-                    // Runs on the non-OK path too. If no earlier call filled _attributes, or the
-                    // body had no uid, this throws (NullReferenceException or
-                    // KeyNotFoundException) and the catch returns false with the exception
-                    // message.
+                    // If the body had no uid, this throws (KeyNotFoundException) and the catch
+                    // returns false with the exception message.
                     OpenId = _attributes["uid"];
                     if (OpenId != null)
                     {
@@ -181,7 +181,7 @@ namespace Mitaro3Toolkit.Shared
                 // from AuthenticateAsync.
                 httpRequest.Headers.Add("Cookie", "iPlanetDirectoryPro=" + Token);
 
-                string postData = string.Format("response_type=code&clientId={0}", clientId);
+                string postData = string.Format("response_type=code&client_id={0}", clientId);
                 httpRequest.Content = new StringContent(postData, Encoding.UTF8, mediaType);
                 // The length is the number of chars. It matches the UTF-8 byte count only while
                 // the body is ASCII; clientId is inserted without escaping.
@@ -514,19 +514,12 @@ namespace Mitaro3Toolkit.Shared
             }
         }
         /// <summary>
-        /// Returns null when neither key occurs anywhere in the body; AuthenticateAsync treats null
-        /// as "no token received".
+        /// Returns null when the body holds no session tokenId, e.g. only an authId with further
+        /// callbacks; AuthenticateAsync treats null as "no token received".
         /// </summary>
         string ParseHttpResponse(string json)
         {
-            // "authId" is checked first, so a body holding both keys yields the authId and not the
-            // tokenId. Both checks are plain substring matches on the raw text, not a JSON key
-            // lookup.
-            if (json.Contains("authId"))
-            {
-                var result = JsonConvert.DeserializeObject<TokenResultLong>(json);
-                return result.AuthId;
-            }
+            // The check is a plain substring match on the raw text, not a JSON key lookup.
             if (json.Contains("tokenId"))
             {
                 var result = JsonConvert.DeserializeObject<TokenResultShort>(json);
