@@ -721,7 +721,16 @@ namespace One.Shared
         public async Task<bool> IsCareplanServerAvailable()
         {
             HttpClient httpClient = new HttpClient();
-            var responseMessage = await httpClient.GetAsync(new Uri(ServerManager.CAREPLAN_SERVER));
+            HttpResponseMessage responseMessage;
+            try
+            {
+                responseMessage = await httpClient.GetAsync(new Uri(ServerManager.CAREPLAN_SERVER));
+            }
+            catch (Exception e)
+            {
+                _mitaroLogger.Error(e.Message, e);
+                return false;
+            }
             if (responseMessage != null && responseMessage.IsSuccessStatusCode)
             {
                 return true;
@@ -735,7 +744,16 @@ namespace One.Shared
         public async Task<bool> IsDatenbankServerAvailable()
         {
             HttpClient httpClient = new HttpClient();
-            var responseMessage = await httpClient.GetAsync(new Uri(ServerManager.DATENBANK_SERVER));
+            HttpResponseMessage responseMessage;
+            try
+            {
+                responseMessage = await httpClient.GetAsync(new Uri(ServerManager.DATENBANK_SERVER));
+            }
+            catch (Exception e)
+            {
+                _mitaroLogger.Error(e.Message, e);
+                return false;
+            }
             if (responseMessage != null && responseMessage.IsSuccessStatusCode)
             {
                 return true;
