@@ -46,6 +46,7 @@ namespace One.Shared
 		private const string CHAT_ERSTELLT = "Chat erstellt.";
         private List<NotificationDataDto> _tempList;
 		private bool _reconnectRequired;
+		private string _token;
 
         /// <summary>
         /// the url of the ws-server
@@ -174,14 +175,17 @@ namespace One.Shared
 			}
 			if (notificationDto.Event == SocketEventsEnm.USERSTATUS_CHANGED.Name)
 			{
-				// data is not null-checked here, unlike the other branches.
-				processUserStatusChanged(notificationDto.data.ToString());
+				// data is null-checked here, like in the other branches.
+				if (notificationDto.data != null)
+				{
+					processUserStatusChanged(notificationDto.data.ToString());
+				}
 			}
 
 			else if (notificationDto.Event == SocketEventsEnm.NOTIFICATION.Name && notificationDto.data != null)
 			{
 				var notificationDataDto = await JsonParser.ParseNotificationDataDtoAsync(notificationDto.data.ToString());
-				if (notificationDataDto != null && notificationDataDto.Actions != null)
+				if (notificationDataDto != null)
 				{
 					if (notificationDataDto.Actions != null)
 					{
@@ -236,8 +240,7 @@ namespace One.Shared
 					});
 				}
 
-				// This runs even when the DTO is null or has no Actions, because it sits outside
-				// the check above.
+				// This runs even when the DTO is null, because it sits outside the check above.
 				await NotificationHelperManager.Instance.IntegrateNotificationDataDto(notificationDataDto);
 			}
 		}
@@ -305,7 +308,7 @@ namespace One.Shared
 			else if (_reconnectRequired)
 			{
 				_reconnectRequired = false;
-				reconnect();
+				connect(_token, _eventAggregator, _mitaroLogger);
 			}
 			
         }
@@ -316,10 +319,11 @@ namespace One.Shared
 		/// <param name="token">the authentication-token as string</param>
         public void connect(string token, IEventAggregator eventAggregator, IMitaroLogger mitaroLogger)
         {
-            // Connecting to an open socket closes it instead. OnClosed then reconnects, but with
-            // the cookie set earlier, not this token.
+            // Connecting to an open socket closes it instead. OnClosed then connects again with
+            // this token.
             if (websocket.IsAlive)
             {
+                _token = token;
                 _reconnectRequired = true;
                 close();
                 return;
