@@ -70,11 +70,22 @@ namespace One.Shared
         /// </summary>
         private async void OnMessageReceived(object sender, MessageEventArgs e)
         {
-            AntwortDto antwort = await JsonParser.ParseAntwortDtoAsync(e.Data);
-            await this.processAnwort(antwort);
-            if (antwort.socketevent != SocketEventsEnm.GET_CHATS_DELETED.Name)
+            try
             {
-                _eventAggregator.GetEvent<WebsocketProcessMessage>().Publish(antwort);
+                AntwortDto antwort = await JsonParser.ParseAntwortDtoAsync(e.Data);
+                if (antwort == null)
+                {
+                    return;
+                }
+                await this.processAnwort(antwort);
+                if (antwort.socketevent != SocketEventsEnm.GET_CHATS_DELETED.Name)
+                {
+                    _eventAggregator.GetEvent<WebsocketProcessMessage>().Publish(antwort);
+                }
+            }
+            catch (Exception ex)
+            {
+                _mitaroLogger.Error(ex.Message, ex);
             }
         }
 
@@ -817,8 +828,8 @@ namespace One.Shared
 
         /// <summary>
         /// The image is uploaded before the request is built. An upload failure is outside the try
-        /// block, and since this method is async void, any exception, including the rethrown one,
-        /// is raised on the caller's synchronization context.
+        /// block, and since this method is async void, such an exception is raised on the caller's
+        /// synchronization context. Failures to build or send the request are logged.
         /// </summary>
         public async void createChat(string groupname, List<string> participants, string imagePath, long? patientId, long? ereigniszeitpunkt, string firstMessage)
         {
@@ -835,7 +846,6 @@ namespace One.Shared
             catch(Exception ex)
             {
                 _mitaroLogger.Error(ex.Message, ex);
-                throw;
             }
         }
 
