@@ -28,8 +28,7 @@ namespace One.Droid
         private BottomBar _bottomBar;
         private Page _currentPage;
         /// <summary>
-        /// Milliseconds OnTabAdded waits before it looks up the new child's index and adds its
-        /// badge.
+        /// Milliseconds OnTabAdded waits before it rebuilds the bar for the new child.
         /// </summary>
         private const int DeleayBeforeTabAdded = 10;
         /// <summary>
@@ -84,6 +83,11 @@ namespace One.Droid
             if (e.NewElement != null)
             {
                 InitializeElement(e.NewElement);
+            }
+
+            if (Element == null || _bottomBar == null)
+            {
+                return;
             }
 
             // Runs after InitializeElement has built the bar. Each AddTabBadge call also
@@ -249,6 +253,7 @@ namespace One.Droid
             AddView(_bottomBar);
 
             // Always starts on the first tab.
+            _lastSelectedTabIndex = -1;
             LoadPageContent(0);
         }
 
@@ -506,8 +511,8 @@ namespace One.Droid
         }
 
         /// <summary>
-        /// Tabs added after the bar was built fall at or beyond Items.Length, so this returns false
-        /// for them.
+        /// A tab added after the bar was built falls at or beyond Items.Length until OnTabAdded
+        /// rebuilds the bar, so this returns false for it until then.
         /// </summary>
         public bool CheckValidTabIndex(Page page, out int tabIndex)
         {
@@ -517,12 +522,39 @@ namespace One.Droid
         }
 
         /// <summary>
-        /// Unsubscribes and forgets the badge entry for the removed child.
+        /// Unsubscribes and forgets the badge entry for the removed child, then rebuilds the bar.
         /// </summary>
         private void OnTabRemoved(object sender, ElementEventArgs e)
         {
             e.Element.PropertyChanged -= OnTabbedPagePropertyChanged;
             BadgeViews.Remove(e.Element);
+            RebuildBottomBar();
+        }
+
+        private void RebuildBottomBar()
+        {
+            if (Element == null)
+            {
+                return;
+            }
+
+            var current = Element.CurrentPage;
+            foreach (var child in Element.Children)
+            {
+                child.PropertyChanged -= OnTabbedPagePropertyChanged;
+            }
+
+            PopulateChildren(Element);
+            for (int i = 0; i < _bottomBar.Items.Count(); i++)
+            {
+                AddTabBadge(i);
+            }
+
+            var currentIndex = Element.Children.IndexOf(current);
+            if (currentIndex > 0)
+            {
+                LoadPageContent(currentIndex);
+            }
         }
 
         /// <summary>
@@ -538,8 +570,12 @@ namespace One.Droid
                 return;
             }
 
-            var index = Element.Children.IndexOf(page);
-            AddTabBadge(index);
+            if (Element == null || !Element.Children.Contains(page))
+            {
+                return;
+            }
+
+            RebuildBottomBar();
         }
     }
 }
