@@ -26,10 +26,9 @@ namespace One.Droid.Components
                     await Task.Delay(200);
                 }
                 _control.HeightRequest = view.ContentHeight;
+                _control.IsVisible = true;
             }
 
-            // This line is outside the null check.
-            _control.IsVisible = true;
             base.OnPageFinished(view, url);
         }
     }
