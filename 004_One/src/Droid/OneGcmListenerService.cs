@@ -30,9 +30,9 @@ namespace One.Droid
             // The only payload used is the "notificationData" data entry, a JSON string.
             base.OnMessageReceived(message);
 
-            // The Data indexer throws when the key is absent, so only a null value reaches the
-            // check below.
-            string notificationJSONString = message.Data["notificationData"];
+            // A missing key leaves the string null, so the message is ignored by the check below.
+            string notificationJSONString = null;
+            message.Data?.TryGetValue("notificationData", out notificationJSONString);
             JObject notification = null;
 
             if (notificationJSONString != null)
@@ -121,9 +121,10 @@ namespace One.Droid
 
             uiIntent.PutExtra("BUNDLE_EXTRA_GCM", nbundle);
 
-            // Request code 0 together with UpdateCurrent makes every notification share one
-            // PendingIntent, so the most recent extras apply to all of them.
-            var pendingIntent = PendingIntent.GetActivity(this, 0, uiIntent, PendingIntentFlags.UpdateCurrent);
+            // The request code is derived from the notification and chat ids, so each notification
+            // keeps its own PendingIntent and its own extras.
+            int requestCode = unchecked((id ?? string.Empty).GetHashCode() * 31 + chatId.GetHashCode());
+            var pendingIntent = PendingIntent.GetActivity(this, requestCode, uiIntent, PendingIntentFlags.UpdateCurrent);
 
             // create the notification 
             var builder = new Notification.Builder(this, CHANNEL_ID);  
