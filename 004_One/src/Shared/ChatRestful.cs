@@ -709,7 +709,16 @@ namespace One.Shared
             HttpClient httpClient = new HttpClient();
             Uri uri = new Uri(CAREPLAN_SERVER);
             HttpResponseMessage response;
-            var task = await httpClient.GetAsync(uri);
+            HttpResponseMessage task;
+            try
+            {
+                task = await httpClient.GetAsync(uri);
+            }
+            catch (Exception e)
+            {
+                _mitaroLogger.Error(e.Message, e);
+                return false;
+            }
             response = task;
             if (response != null && response.IsSuccessStatusCode)
             {
@@ -723,7 +732,16 @@ namespace One.Shared
             HttpClient httpClient = new HttpClient();
             Uri uri = new Uri(DATENBANK_SERVER);
             HttpResponseMessage response;
-            var task = await httpClient.GetAsync(uri);
+            HttpResponseMessage task;
+            try
+            {
+                task = await httpClient.GetAsync(uri);
+            }
+            catch (Exception e)
+            {
+                _mitaroLogger.Error(e.Message, e);
+                return false;
+            }
             response = task;
             if (response != null && response.IsSuccessStatusCode)
             {
