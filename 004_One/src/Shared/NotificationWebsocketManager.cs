@@ -40,6 +40,8 @@ namespace One.Shared
         List<NotificationDataDto> _tempList;
 
         private bool _reconnectRequired;
+
+        private string _token;
         
         IEventAggregator _eventAggregator;
 
@@ -164,9 +166,9 @@ namespace One.Shared
                     MessagingCenter.Send(Application.Current, "USER_REMOVED_FROM_ORGANISATION");
                 }
             }
-            else if (notificationDto.Event == SocketEventsEnm.USERSTATUS_CHANGED.Name)
+            else if (notificationDto.Event == SocketEventsEnm.USERSTATUS_CHANGED.Name && notificationDto.data != null)
             {
-                // Unlike the other branches, this one does not check data for null before calling
+                // Like the other branches, this one checks data for null before calling
                 // ToString.
                 this.processUserStatusChanged(notificationDto.data.ToString());
             }
@@ -176,7 +178,7 @@ namespace One.Shared
             {
                 var notificationDataDto = await JsonParser.ParseNotificationDataDtoAsync(notificationDto.data.ToString());
 
-                if (notificationDataDto != null && notificationDataDto.Actions != null)
+                if (notificationDataDto != null)
                 {
                     if (notificationDataDto.Actions != null)
                     {
@@ -235,8 +237,7 @@ namespace One.Shared
                         }
                     });
                 }
-                // This call runs even when parsing failed or Actions was null, so it can receive
-                // null.
+                // This call runs even when parsing failed, so it can receive null.
                 await One.NotificationHelperManager.Instance.IntegrateNotificationDataDto(notificationDataDto);
             }
         }
@@ -287,7 +288,7 @@ namespace One.Shared
                 if (_reconnectRequired)
                 {
                     _reconnectRequired = false;
-                    this.reconnect();
+                    this.connect(_token, _eventAggregator, _mitaroLogger);
                 }
             }
         }
@@ -295,9 +296,12 @@ namespace One.Shared
         public void connect(string token, IEventAggregator eventAggregator, IMitaroLogger mitaroLogger)
         {
             // When the socket is already open it is closed with the reconnect flag set, and
-            // OnClosed then reconnects. The new token is not applied on that path.
+            // OnClosed then connects again with the new token.
             if (websocket.IsAlive)
             {
+                _token = token;
+                _eventAggregator = eventAggregator;
+                _mitaroLogger = mitaroLogger;
                 _reconnectRequired = true;
                 this.close();
                 return;
