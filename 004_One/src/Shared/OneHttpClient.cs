@@ -56,8 +56,8 @@ namespace One.Shared
         #region SERVICES
 
         /// <summary>
-        /// With no connection this returns a null Task, not a Task holding null, so awaiting it
-        /// throws NullReferenceException.
+        /// With no connection this returns a Task holding null, so callers must check the result
+        /// before using it.
         /// </summary>
         public Task<HttpResponseMessage> DeleteAsync(Uri requestUri)
         {
@@ -65,7 +65,7 @@ namespace One.Shared
             {
                 return _client.DeleteAsync(requestUri);
             }
-            return null;
+            return Task.FromResult<HttpResponseMessage>(null);
         }
 
         /// <summary>
