@@ -92,7 +92,7 @@ namespace One.Shared
             await processAnwort(antwortDto);
             // GET_CHATS_DELETED is not published here. Its handler immediately requests
             // GET_CHATS_PERIOD, and that response is published in turn.
-            if (antwortDto.socketevent != SocketEventsEnm.GET_CHATS_DELETED.Name)
+            if (antwortDto != null && antwortDto.socketevent != SocketEventsEnm.GET_CHATS_DELETED.Name)
             {
                 _eventAggregator.GetEvent<WebsocketProcessMessage>().Publish(antwortDto);
             }
@@ -463,15 +463,22 @@ namespace One.Shared
 
         private async Task processChatCreateObserves(string json)
         {
-            ChatDto chatDto = await JsonParser.ParseChatDtoAsync(json);
-            IChatRestful chatRestful = DependencyServiceManager.DependencyService.Get<IChatRestful>();
-            if (!string.IsNullOrEmpty(chatDto.image))
+            try
             {
-                await chatRestful.downloadImage(chatDto.image, false, 200);
+                ChatDto chatDto = await JsonParser.ParseChatDtoAsync(json);
+                IChatRestful chatRestful = DependencyServiceManager.DependencyService.Get<IChatRestful>();
+                if (!string.IsNullOrEmpty(chatDto.image))
+                {
+                    await chatRestful.downloadImage(chatDto.image, false, 200);
+                }
+                await _localDataManager.saveChatDto(chatDto);
+                List<MessageDto> messageDtos = await chatRestful.GetNachrichtenAsync(chatDto.chatId);
+                await _localDataManager.saveMessageDtos(messageDtos, chatDto.chatId, false);
             }
-            await _localDataManager.saveChatDto(chatDto);
-            List<MessageDto> messageDtos = await chatRestful.GetNachrichtenAsync(chatDto.chatId);
-            await _localDataManager.saveMessageDtos(messageDtos, chatDto.chatId, false);
+            catch (Exception ex)
+            {
+                _mitaroLogger.Error(ex.Message, ex);
+            }
         }
 
         /// <summary>
@@ -845,8 +852,7 @@ namespace One.Shared
             catch (Exception ex)
             {
                 _mitaroLogger.Error(ex.Message, ex);
-                // Rethrowing from an async void method is not observable by the caller.
-                throw;
+                // The error is only logged, since an async void caller cannot observe it.
             }
         }
 
