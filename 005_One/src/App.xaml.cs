@@ -86,9 +86,9 @@ namespace One
                 }
                 catch(Exception)
                 {
-                    // If the last login date cannot be read, resume ends here without asking for a
-                    // login.
-                    return;
+                    // If the last login date cannot be read, it is treated as unknown, so a daily
+                    // login preference does not skip the login.
+                    lastLoginDate = DateTime.MinValue;
                 }
                 
 
