@@ -273,7 +273,7 @@ namespace One
 
         public override int GetHashCode()
         {
-            return ((int)messageId) * message.Length;
+            return messageId.GetHashCode();
         }
 
         /// <summary>
