@@ -315,9 +315,19 @@ namespace One
                 // assigned yet, this throws NullReferenceException.
                 CommentList.Add(newComment);
                 NewsCommentsCounter += 1;
-                // Sent to the server before the local save; an exception here leaves the comment
-                // shown but saved nowhere.
-                await _widgetRestful.SaveNewsComment(newComment);
+                // Sent to the server before the local save; if that fails, the comment is taken
+                // off the list again and the typed text is kept.
+                try
+                {
+                    await _widgetRestful.SaveNewsComment(newComment);
+                }
+                catch (Exception e)
+                {
+                    _mitaroLogger.Error(e.Message, e);
+                    CommentList.Remove(newComment);
+                    NewsCommentsCounter -= 1;
+                    return;
+                }
                 await _dbHelper.SaveCommentDto(newComment);
                 // NewsPageViewModel adds one to its CommentCount for the item matching NewsId.
                 MessagingCenter.Send(this, "NewsCommented", newComment);
