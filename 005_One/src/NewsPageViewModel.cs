@@ -189,9 +189,9 @@ namespace One
             {
                 bool titleNewsLiked = false;
                 NewsDto newsToEdit = null;
-                // Throws if TitleNews is null, for example while InitNews is running or when there
+                // TitleNews can be null, for example while InitNews is running or when there
                 // is no news.
-                if (TitleNews.Id == news.Id)
+                if (TitleNews != null && TitleNews.Id == news.Id)
                 {
                     newsToEdit = TitleNews;
                     titleNewsLiked = true;
@@ -222,7 +222,7 @@ namespace One
             {
                 bool titleNewsLiked = false;
                 NewsDto newsToEdit = null;
-                if (TitleNews.Id == comment.NewsId)
+                if (TitleNews != null && TitleNews.Id == comment.NewsId)
                 {
                     newsToEdit = TitleNews;
                     titleNewsLiked = true;
@@ -375,8 +375,8 @@ namespace One
                         }
 
                         IsLoadingNewsImages = false;
-                        // If an exception is thrown above, this is skipped and canRefresh stays
-                        // false, blocking every later refresh.
+                        // If an exception is thrown above, this is skipped and the catch block
+                        // resets canRefresh instead.
                         canRefresh = true;
                         if (TitleNews == null)
                         {
@@ -390,6 +390,8 @@ namespace One
                     catch (Exception e)
                     {
                         _mitaroLogger.Error(e.Message, e);
+                        IsLoadingNewsImages = false;
+                        canRefresh = true;
                     }
                 }
             }
