@@ -71,7 +71,7 @@ namespace One
                                                                    .Request.Height);
             // Y is half the parent height minus half the measured image height, e.g. parent 60 and
             // image 40 gives 10, which centres the image.
-            Children.Add(circleImageAvatar, Constraint.RelativeToParent((parent) => { return parent.X; }), Constraint.RelativeToParent(parent => parent.Height / 2 - getAvatarHeight(parent) / 2));
+            Children.Add(circleImageAvatar, Constraint.RelativeToParent((parent) => { return 0; }), Constraint.RelativeToParent(parent => parent.Height / 2 - getAvatarHeight(parent) / 2));
         }
     }
 }
