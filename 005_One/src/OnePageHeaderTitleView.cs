@@ -7,10 +7,10 @@ namespace One
     public class OnePageHeaderTitleView: View
     {
         /// <summary>
-        /// Static, so every instance shares one layout and label; each new instance replaces them.
+        /// Each instance has its own layout and label.
         /// </summary>
-        static RelativeLayout _relativeLayout;
-        static Label _labelTitle;
+        RelativeLayout _relativeLayout;
+        Label _labelTitle;
 
         public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(OnePageHeaderTitleView), null,
                                                                                         BindingMode.OneWay, null, OnTitlePropertyChanged);
@@ -33,9 +33,8 @@ namespace One
             // Asks for a new measure because the title length can change the view's size.
             view.InvalidateMeasure();
 
-            // Writes to the shared label, so the most recently created header shows the title of
-            // whichever instance changed last; a null title leaves the old text.
-            if (newvalue != null) _labelTitle.Text = newvalue.ToString();
+            // Writes to this instance's label; a null title leaves the old text.
+            if (newvalue != null) view._labelTitle.Text = newvalue.ToString();
         }
 
         public OnePageHeaderTitleView() : base()
