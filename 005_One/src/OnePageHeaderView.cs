@@ -33,6 +33,7 @@ namespace One
         private Label labelTitle;
         private IconView leftButton;
         private BoxView boxViewBottomLine;
+        private EventHandler<TextChangedEventArgs> searchTextChangedHandler;
         
         
         /// <summary>
@@ -199,19 +200,21 @@ namespace One
             headerView.searchBarCancelButton.IsVisible = (bool) newValue;
             headerView.rightIconViewCollectionStackLayout.IsVisible = !(bool) newValue;
             headerView.searchBar.IsVisible = headerView.IsSearchBarVisible;
-            // Which pair is swapped depends on the title text at this moment: with no title, the
-            // logo and avatar; with a title, the label and left button. The cancel button, search
-            // bar and right icons are swapped in every case.
+            // Which view is swapped depends on the title text at this moment: with no title, the
+            // logo; with a title, the label. The avatar and left button are hidden during search;
+            // after it, the avatar shows when LeftButtonImage is empty, and the left button unless
+            // it is "none" (with no image, the left button lies over the avatar and takes its
+            // taps). The cancel button, search bar and right icons are swapped in every case.
             if (string.IsNullOrEmpty(headerView.labelTitle.Text))
             {
                 headerView.image.IsVisible = !headerView.IsSearchBarVisible;
-                headerView.cachedImage.IsVisible = !headerView.IsSearchBarVisible;
             }
             else
             {
                 headerView.labelTitle.IsVisible = !headerView.IsSearchBarVisible;
-                headerView.leftButton.IsVisible = !headerView.IsSearchBarVisible;
             }
+            headerView.cachedImage.IsVisible = !headerView.IsSearchBarVisible && string.IsNullOrEmpty(headerView.LeftButtonImage);
+            headerView.leftButton.IsVisible = !headerView.IsSearchBarVisible && headerView.LeftButtonImage != "none";
         }
 
         public ICommand SearchTextEnteredCommand
@@ -242,7 +245,9 @@ namespace One
             OnePageHeaderView headerView = (OnePageHeaderView) bindable;
             // Runs the command with the full new text on every change, including the empty string
             // when the text is cleared.
-            headerView.searchBar.TextChanged += ((sender, e) => { (newValue as ICommand)?.Execute(e.NewTextValue); });
+            headerView.searchBar.TextChanged -= headerView.searchTextChangedHandler;
+            headerView.searchTextChangedHandler = ((sender, e) => { (newValue as ICommand)?.Execute(e.NewTextValue); });
+            headerView.searchBar.TextChanged += headerView.searchTextChangedHandler;
         }
 
         public string OnePageHeaderTitle
@@ -647,10 +652,10 @@ namespace One
                 this.Children.Add(this.image,
                                   Constraint.RelativeToParent((parent) =>                     {                       return parent.Width / 2 - getImageWidth(parent) / 2;                     }),                     Constraint.RelativeToParent((parent) =>                     {                       return parent.Height / 2 - getImageHeight(parent) / 2;                     }));
                 
-                // x is the header's own X within its container, which is 0 only while the header
-                // sits at its container's left edge.
+                // x is 0, the header's own left edge, since child coordinates are relative to the
+                // header.
                 this.Children.Add(this.cachedImage,
-                                  Constraint.RelativeToParent((parent) =>                     {                       return parent.X;                     }),                     Constraint.RelativeToParent((parent) =>                     {                       return parent.Height / 2 - getCachedImageHeight(parent) / 2;                     }));
+                                  Constraint.RelativeToParent((parent) =>                     {                       return 0;                     }),                     Constraint.RelativeToParent((parent) =>                     {                       return parent.Height / 2 - getCachedImageHeight(parent) / 2;                     }));
 
                 // Width leaves room for the cancel button: in a 400-wide header with a cancel
                 // button measuring 90, the bar gets 310. RelativeToView makes RelativeLayout solve
@@ -668,11 +673,11 @@ namespace One
                                   Constraint.RelativeToParent((parent) =>                   {                     return parent.Width / 2 - getLabelTitleWidth(parent) / 2;                   }),                                            Constraint.RelativeToParent((parent) =>                   {                     return parent.Height / 2 - getLabelTitleHeight(parent) / 2;                   }));
 
                 this.Children.Add(this.leftButton,
-                                  Constraint.RelativeToParent((parent) =>                     {                       return parent.X;                     }),                     Constraint.RelativeToParent((parent) =>                     {                       return parent.Height / 2 - getLeftButtonHeight(parent) / 2;                     }));
+                                  Constraint.RelativeToParent((parent) =>                     {                       return 0;                     }),                     Constraint.RelativeToParent((parent) =>                     {                       return parent.Height / 2 - getLeftButtonHeight(parent) / 2;                     }));
 
-                // Stretches the line across the full width at the bottom: with Y = 0 and a height
-                // of 56, a 1-high line sits at y = 55.
-                this.Children.Add(this.boxViewBottomLine, Constraint.RelativeToParent((parent) => { return parent.X; }),Constraint.RelativeToParent((parent) => { return parent.Y + parent.Height - getBottomLineHeight(parent); }), Constraint.RelativeToParent((parent) => { return parent.Width; }), Constraint.RelativeToParent((parent) => { return getBottomLineHeight(parent); }));
+                // Stretches the line across the full width at the bottom: with a height of 56, a
+                // 1-high line sits at y = 55.
+                this.Children.Add(this.boxViewBottomLine, Constraint.RelativeToParent((parent) => { return 0; }),Constraint.RelativeToParent((parent) => { return parent.Height - getBottomLineHeight(parent); }), Constraint.RelativeToParent((parent) => { return parent.Width; }), Constraint.RelativeToParent((parent) => { return getBottomLineHeight(parent); }));
             
                 
                 // Only the title needs this, since its width changes with its text while its x
@@ -702,6 +707,7 @@ namespace One
         private void CreateLeftButtonGestureRecognizer()
         {
             var tapGestureRecognizer = new TapGestureRecognizer {NumberOfTapsRequired = 1, Command = this.LeftButtonCommand};
+            this.leftButton.GestureRecognizers.Clear();
             this.leftButton.GestureRecognizers.Add(tapGestureRecognizer);
         }
 
