@@ -222,11 +222,18 @@ namespace One
             
             if (selectedItem.IsUebergabebuch)
             {
-                if (selectedItem.SelectedPatient == null) return AppResources.kein_patient;
+                if (selectedItem.SelectedPatient == null)
+                {
+                    selectedItem.IsBusy = false;
+                    return AppResources.kein_patient;
+                }
                 // The date is compared before the checkbox is looked at, so a future date blocks
                 // creation even when no event time will be sent.
                 if (selectedItem.Ereigniszeitpunkt > DateTime.Now)
+                {
+                    selectedItem.IsBusy = false;
                     return AppResources.ereigniszeitpunkt_in_zukunft;
+                }
                 long? ereigniszeitpunktLong = null;
                 if (selectedItem.IsEreigniszeitpunktChecked)
                 {
