@@ -206,6 +206,10 @@ namespace One.ViewModels
         /// </summary>
         private async void RefreshLocalData()
         {
+            if (PageItem == null || _localDataManager == null || _currentUsermanager == null)
+            {
+                return;
+            }
             IsBusy = true;
             ValidateUsers(await _localDataManager.getAllUsers());
         }
@@ -274,8 +278,7 @@ namespace One.ViewModels
                 await _dialogService.DisplayAlertAsync(AppResources.achtung, AppResources.keine_internetverbindung, "OK");
                 return;
             }
-            // Only openIds of selected users. The "everyone" entry is included only if it is
-            // selected and has an openId.
+            // Only openIds of selected users. The "everyone" entry is never included.
             List<String> participants = GetParticipants();
             if (participants.Count == 0)
             {
@@ -288,7 +291,7 @@ namespace One.ViewModels
             {
                 // Whole UserDto objects are passed back here, while an existing chat only receives
                 // openIds.
-                List<UserDto> teilnehmer = PageItem.Users.Where(u => u.isSelected).ToList();
+                List<UserDto> teilnehmer = PageItem.Users.Where(u => u.isSelected && u.status != "alleListElement").ToList();
                 INavigationParameters naviagtionParameters = new NavigationParameters();
                 naviagtionParameters.Add("NAVPARAMKEY_REFRESH", true);
                 naviagtionParameters.Add("PARAM_NAVIGATEDFROM", typeof(AddParticipantsPageViewModel));
@@ -311,7 +314,7 @@ namespace One.ViewModels
         private List<string> GetParticipants()
         {
             List<String> teilnehmer = new List<String>();
-            foreach (UserDto selectedUser in PageItem.Users.Where(u => u.isSelected).ToList())
+            foreach (UserDto selectedUser in PageItem.Users.Where(u => u.isSelected && u.status != "alleListElement").ToList())
             {
                 teilnehmer.Add(selectedUser.openId);
             }
