@@ -331,7 +331,8 @@ namespace One.ViewModels
             }
          
             // Checked after the connectivity check. IsRefreshing stays set until a GET_USERS reply
-            // arrives, so a request with no reply blocks further refreshes.
+            // arrives or the page appears again, so until then a request with no reply blocks
+            // further refreshes.
             if (IsRefreshing)
             {
                 return;
@@ -511,6 +512,11 @@ namespace One.ViewModels
             // only reach the page while it is visible.
             _eventAggregator.GetEvent<WebsocketProcessMessage>().Subscribe(OnWebsocketProcessMessage);
 #pragma warning restore DF0010
+
+            // A GET_USERS reply that arrived while the page was hidden was not received, so a
+            // refresh started then is not blocking anymore.
+            IsRefreshing = false;
+            RefreshDataCommand.RaiseCanExecuteChanged();
 
             // A set CreatedChatDto means the page is being shown again after a chat was created.
             // The marker is cleared once, and this appearance skips both refreshes.
