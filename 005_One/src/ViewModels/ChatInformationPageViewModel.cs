@@ -296,7 +296,7 @@ namespace One.ViewModels
 				else if (antwortDto.socketevent == SocketEventsEnm.GET_CHAT.Name)
 				{
 					IsBusy = false;
-					ProcessGetChat(antwortDto);
+					await ProcessGetChat(antwortDto);
 					// The linked client is only requested after the chat arrives, because
 					// patientId comes from the chat.
 					GetPatientRemote();
@@ -317,7 +317,7 @@ namespace One.ViewModels
 			}
 		}
 
-		private async void ProcessGetChat(AntwortDto antwortDto)
+		private async Task ProcessGetChat(AntwortDto antwortDto)
 		{
 			if (antwortDto == null || antwortDto.data == null)
 			{
@@ -362,6 +362,7 @@ namespace One.ViewModels
 					DependencyServiceManager.DependencyService.Get<IMessageBar>().showMessage(AppResources.achtung, updateChatDto.message, MessageTypeEnm.Error);
 				});
 				_mitaroLogger.Error(updateChatDto.message, null);
+				IsBusy = false;
 				return;
 			}
 
@@ -664,11 +665,11 @@ namespace One.ViewModels
 					userDto.image = "add_group.png";
 					userDto.name = "Teilnehmer hinzufügen...";
 					SelectedChat.participants.Insert(0, userDto);
-					// The list is rebuilt rather than inserted into, so the view sees the new
-					// first row through a single property change.
-					ParticipantsList = new ObservableCollection<UserDto>(SelectedChat.participants);
 				}
 			}
+			// The list is rebuilt rather than inserted into, so the view sees the new
+			// first row through a single property change.
+			ParticipantsList = new ObservableCollection<UserDto>(SelectedChat.participants);
 		}
 
 		/// <summary>
@@ -870,16 +871,23 @@ namespace One.ViewModels
 				// The file is uploaded first because the chat must refer to the server path, not
 				// the local file. The image is then fetched from that path with the arguments
 				// false and 200.
-				string remoteImagePath = await _chatRestful.uploadFile(_mediaFile.Path);
-
-				await _chatRestful.downloadImage(remoteImagePath, false, 200);
-
-				// The image fields are set on the main thread because they drive bound UI.
-				Device.BeginInvokeOnMainThread(() =>
+				string remoteImagePath;
+				try
 				{
-					SelectedChat.image = remoteImagePath;
-					ChatImage = remoteImagePath;
-				});
+					remoteImagePath = await _chatRestful.uploadFile(_mediaFile.Path);
+
+					await _chatRestful.downloadImage(remoteImagePath, false, 200);
+				}
+				catch (Exception)
+				{
+					ChatImage = SelectedChat.image;
+					IsBusy = false;
+					throw;
+				}
+
+				// The image fields are set here, before the chat is saved and sent.
+				SelectedChat.image = remoteImagePath;
+				ChatImage = remoteImagePath;
 
 				IsBusy = false;
 				// The chat with the new image path is stored locally before the server update is
