@@ -289,7 +289,7 @@ namespace One.ViewModels
 
                 if(userStatusDto != null)
                 {
-                    var user = Users.FirstOrDefault(u => u.openId == userStatusDto.OpenId);
+                    var user = Users?.FirstOrDefault(u => u.openId == userStatusDto.OpenId);
 
                     if (user != null)
                     {
