@@ -1243,12 +1243,12 @@ namespace One.ViewModels
                 UpdateDashboardBadgeCount();
                 UpdateWidgetBadgeCount(notificationDataDto.Category);
                 // Removing a tapped item shrinks the visible window by one. The item at index
-                // _maxNumberOfNotifications is the first one still hidden, so it is appended to
+                // _maxNumberOfNotifications - 1 is the first one still hidden, so it is appended to
                 // keep the window full. Example: with a cap of 20 and 25 items, 24 remain after
-                // removal and item 20 is shown.
-                if (NotificationsList.Count > _maxNumberOfNotifications)
+                // removal and item 19 is shown.
+                if (NotificationsList.Count >= _maxNumberOfNotifications)
                 {
-                    DisplayedNotificationList.Add(NotificationsList[_maxNumberOfNotifications]);
+                    DisplayedNotificationList.Add(NotificationsList[_maxNumberOfNotifications - 1]);
                 }
 
                 RaisePropertyChanged(nameof(DisplayedNotificationList));
