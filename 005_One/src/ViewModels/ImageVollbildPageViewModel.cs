@@ -109,9 +109,11 @@ namespace One.ViewModels
             {
                 await _chatRestful.downloadImageVollbild(_imagePath, true);
             }
-            // Always points at the public folder, even when the file was found only in the private
-            // one.
-            LocalImagePath = Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName);
+            // Points at the public folder, unless the file exists only in the private one.
+            LocalImagePath = !CommonUtils.FileExists(Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName))
+                && CommonUtils.FileExists(Path.Combine(CommonUtils.getDocumentsPath(), vollbildName))
+                ? Path.Combine(CommonUtils.getDocumentsPath(), vollbildName)
+                : Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName);
         }
 
         public void OnNavigatedFrom(INavigationParameters parameters)
