@@ -511,6 +511,7 @@ namespace One.ViewModels
                 var isAuthenticated = await authentication.AuthenticateAsync(_benutzername, _passwort);
                 if (isAuthenticated.Item1)
                 {
+                    var isFirstConnect = _isFirstConnect;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         MessagingCenter.Send<MainPageViewModel>(this, "Login");
@@ -542,7 +543,7 @@ namespace One.ViewModels
 
                         MessagingCenter.Send<MainPageViewModel>(this, "LoadWidgets");
 
-                        if (_isFirstConnect)
+                        if (isFirstConnect)
                         {
                             MessagingCenter.Send<MainPageViewModel>(this, "FirstConnect");
                         }
@@ -561,6 +562,12 @@ namespace One.ViewModels
             catch (Exception e)
             {
                 _mitaroLogger.Error(e.Message, e);
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    Errortext = e.Message;
+                    IsRunning = false;
+                    IsEnabled = true;
+                });
             }
         }
 
