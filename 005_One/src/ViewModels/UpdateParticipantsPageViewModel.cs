@@ -472,9 +472,9 @@ namespace One.ViewModels
             }
 
             var participants = GetParticipants();
-            // This check counts the selected rows before the current user is appended, so it fails
-            // only when no row in Users is selected.
-            if (participants.Count == 0)
+            // This check ignores the current user, who is always appended, so it fails when no
+            // other participant is selected.
+            if (participants.All(u => u.openId == _currentUserManager.CurrentUser.openId))
             {
                 await _dialogService.DisplayAlertAsync(AppResources.achtung, AppResources.keine_teilnehmer, "OK");
                 return;
@@ -491,9 +491,9 @@ namespace One.ViewModels
 
         private List<UserDto> GetParticipants()
         {
-            // Every selected row is sent, including the "Alle" row when it is selected, because
-            // nothing here filters out status "alleListElement".
-            var selectedUsersWithoutAll = Users.Where(u => u.isSelected == true).ToList();
+            // Every selected row is sent, including rows hidden by the current search, but never
+            // the "Alle" row with status "alleListElement".
+            var selectedUsersWithoutAll = AllUsers.Where(u => u.isSelected == true && u.status != "alleListElement").ToList();
             return selectedUsersWithoutAll;
         }
 
