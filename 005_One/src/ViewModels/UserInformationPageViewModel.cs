@@ -390,7 +390,15 @@ namespace One.ViewModels
 
                 if (_mediaFile != null)
                 {
-                    await SaveProfilePicAsync();
+                    try
+                    {
+                        await SaveProfilePicAsync();
+                    }
+                    catch (Exception e)
+                    {
+                        IsBusy = false;
+                        _mitaroLogger.Error(e.Message, e);
+                    }
                 }
             }
         }
@@ -471,8 +479,8 @@ namespace One.ViewModels
 
         /// <summary>
         /// Uploads the file, writes the returned reference into the profile dictionary under
-        /// "image", and sends the whole dictionary back. The dictionary must already be loaded by
-        /// RefreshRemoteData.
+        /// "image", and sends the whole dictionary back. Nothing is uploaded until RefreshRemoteData
+        /// has loaded the dictionary.
         /// </summary>
         private async Task SaveProfilePicAsync()
         {
@@ -484,6 +492,7 @@ namespace One.ViewModels
                 return;
             }
 
+            if (_userinfoDict == null || _userinfoDto == null) return;
             IsBusy = true;
             String newImage = null;
             if (!string.IsNullOrEmpty(_mediaFile.Path))
@@ -732,6 +741,8 @@ namespace One.ViewModels
                     if (parameters.ContainsKey(PARAM_USERINFO))
                     {
                         _userDto = parameters[PARAM_USERINFO] as UserDto;
+                        IsAngemeldeterBenutzer = false;
+                        AreContactIconsVisible = true;
 
                         if (_userDto != null)
                         {
