@@ -102,7 +102,7 @@ namespace One.ViewModels
                 {
                     // A missing key, an empty string or a null value all fall back to the title
                     // "one". A non-empty value is used as given.
-                    if (parameters[NAVPARAMKEY_TITLE]?.ToString() != "")
+                    if (!string.IsNullOrEmpty(parameters[NAVPARAMKEY_TITLE]?.ToString()))
                     {
                         Title = parameters[NAVPARAMKEY_TITLE].ToString();
                     }
