@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Mitaro3Toolkit;
 using One.ViewModels;
 using Xamarin.Essentials;
@@ -17,6 +18,7 @@ namespace One.Views
         /// </summary>
         private double stackLayoutX = 0;
         private double stackLayoutY = 0;
+        private readonly SemaphoreSlim animationLock = new SemaphoreSlim(1, 1);
 
         public ChatsPhonePage()
         {
@@ -121,9 +123,10 @@ namespace One.Views
         private void AnimateToTouransicht()
         {
             // Each step awaits the previous one, so the lists move one after another. Repeated
-            // taps queue another sequence, which can interleave with a running one.
+            // taps queue another sequence, which waits for a running one to finish.
             Device.BeginInvokeOnMainThread(async () =>
             {
+                await animationLock.WaitAsync();
                 await listViewChats.ScaleTo(0.8, 100);
                 // Slides the chat list left by its own width, e.g. X 0 and Width 360 give -360,
                 // fully off screen.
@@ -140,6 +143,7 @@ namespace One.Views
                 // Parks the hidden list past the right screen edge, so the next switch slides it
                 // in from the right.
                 await listViewChats.TranslateTo(App.ScreenWidth, stackLayoutY, 0);
+                animationLock.Release();
             });
         }
 
@@ -147,6 +151,7 @@ namespace One.Views
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
+                await animationLock.WaitAsync();
                 await listViewTouren.ScaleTo(0.8, 100);
                 await listViewTouren.TranslateTo(stackLayoutX - listViewTouren.Width, stackLayoutY, 50);
                 listViewTouren.IsVisible = false;
@@ -157,6 +162,7 @@ namespace One.Views
                 await listViewChats.ScaleTo(1, 100);
                 await listViewTouren.FadeTo(0, 250);
                 await listViewTouren.TranslateTo(App.ScreenWidth, stackLayoutY, 0);
+                animationLock.Release();
             });
         }
 
