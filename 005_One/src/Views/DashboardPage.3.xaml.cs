@@ -36,6 +36,8 @@ namespace One.Views
         async void OnItemTapped(object sender, ItemTappedEventArgs e)
         {
             await semaphoreSlim.WaitAsync();
+            try
+            {
 
             // The selection is read before being cleared, so tapping the same tile again raises
             // ItemTapped again.
@@ -132,8 +134,12 @@ namespace One.Views
                 await BaseLogic.Instance.RemoveAllAndAddToBackStackAsync($"{NavigationPages.ListPage}?Page=Webshop");
             }
 
-            // This release is reached only if no awaited call above throws.
-            semaphoreSlim.Release();
+            }
+            finally
+            {
+                // This release is reached whether or not an awaited call above throws.
+                semaphoreSlim.Release();
+            }
         }
 
         protected override void OnAppearing()
