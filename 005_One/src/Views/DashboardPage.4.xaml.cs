@@ -81,7 +81,9 @@ namespace One.Views
                     };
                     Grid.SetRow(newsTitleLabel, 0);
                     Grid.SetColumn(newsTitleLabel, 0);
-                    newsTitleLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("!IsWidgetIconVisible"));
+                    DataTrigger iconVisibleTrigger = new DataTrigger(typeof(Label)) { Binding = new Binding("IsWidgetIconVisible"), Value = true };
+                    iconVisibleTrigger.Setters.Add(new Setter { Property = VisualElement.IsVisibleProperty, Value = false });
+                    newsTitleLabel.Triggers.Add(iconVisibleTrigger);
                     newsTitleLabel.SetBinding(Label.TextProperty, new Binding("LatestNewsTitleText"));
                     iconGrid.Children.Add(newsTitleLabel);
 
