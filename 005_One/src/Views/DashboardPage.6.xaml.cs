@@ -59,7 +59,11 @@ namespace One.Views {
                     };
                     // This label stands in for the icon when the icon is hidden. Its 48-unit size
                     // reserves the tile space the icon would otherwise take.
-                    newsTitleLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("!IsWidgetIconVisible"));
+                    newsTitleLabel.Triggers.Add(new DataTrigger(typeof(Label)) {
+                        Binding = new Binding("IsWidgetIconVisible"),
+                        Value = true,
+                        Setters = { new Setter { Property = VisualElement.IsVisibleProperty, Value = false } }
+                    });
                     newsTitleLabel.SetBinding(Label.TextProperty, new Binding("LatestNewsTitleText"));
                     newsTitleLabel.TextColor = Color.White;
                     newsTitleLabel.WidthRequest = 48;
