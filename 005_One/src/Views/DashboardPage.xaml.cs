@@ -115,7 +115,7 @@ namespace One.Views
 #if __IOS__
         private void NavigateToNativeWidget(WidgetDto widgetDto)
         {
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 var test = ReceiverManager.Receiver as OneReceiver;
                 // If the widget is still among NotYetLoadedWidgets, this waits once for 2000 ms
