@@ -52,7 +52,7 @@ namespace One.Views
             _carouselViewPageItem = PageItem;
             // Exact type match: a subclass of SelectPatientPageViewModel falls through to the
             // page-item branch instead of being stored.
-            if (BindingContext.GetType() == typeof(SelectPatientPageViewModel))
+            if (BindingContext?.GetType() == typeof(SelectPatientPageViewModel))
             {
                 _selectPatientPageViewModel = BindingContext as SelectPatientPageViewModel;
                 return;
