@@ -26,7 +26,7 @@ namespace One.Views
 
             NavigationPage.SetBackButtonTitle(this, "");
             // Closes this popup when the "OnBackPressed" message is sent; the subscription is made
-            // here and is not removed in this class.
+            // here and removed when the popup is closed.
             MessagingCenter.Subscribe<object>(this, "OnBackPressed", (sender) =>
             {
                 CloseWidget();
@@ -57,6 +57,7 @@ namespace One.Views
             // Clears the current widget first so it is reset even before the popup is actually
             // removed.
             CurrentWidgetManager.Instance.CurrentWidget = null;
+            MessagingCenter.Unsubscribe<object>(this, "OnBackPressed");
             // Removal is posted to the main thread so it can be called from a messaging callback.
             Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => {
             await Rg.Plugins.Popup.Services.PopupNavigation.RemovePageAsync(this, true);
