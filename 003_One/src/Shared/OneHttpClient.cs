@@ -12,8 +12,7 @@ namespace One.Shared
 {
 	/// <summary>
 	/// Thin wrapper over one HttpClient that checks connectivity before each call. With no
-	/// connection every method returns null instead of a task or response, so callers must check
-	/// for null before awaiting or reading the result.
+	/// connection every method's task yields null, so callers must check the result for null.
 	/// </summary>
 	public class OneHttpClient : IOneHttpClient
 	{
@@ -47,9 +46,7 @@ namespace One.Shared
 			{
 				return _client.DeleteAsync(requestUri);
 			}
-			// Returns a null task, not a completed one; awaiting this result throws
-			// NullReferenceException.
-			return null;
+			return Task.FromResult<HttpResponseMessage>(null);
 		}
 
 		public async Task<HttpResponseMessage> GetAsync(Uri requestUri)
