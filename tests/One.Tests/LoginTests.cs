@@ -40,6 +40,8 @@ namespace One.Tests
                 test.Host.Resume();
                 test.Host.WaitIdle();
                 test.Login("ben.pfleger", "ben123");
+                // The notification socket reconnects with the new session and brings Ben's task again.
+                test.WaitFor("Neue Aufgabe");
                 WarteAufGespeichertesKonto();
                 // Logged in once for all: the next start logs in by itself.
                 NeuStartMitKonto(test, "EINMAL", DateTime.Today);
