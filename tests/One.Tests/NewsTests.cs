@@ -117,6 +117,24 @@ namespace One.Tests
                 Assert.DoesNotContain("Neueste News", test.Screen);
                 Assert.DoesNotContain(N1, test.Screen);
                 Assert.Empty(test.Host.Errors);
+
+                // A refresh that fails on the network does not block the next one.
+                test.Server.StopAsync().Wait();
+                test.Do("tap ic_refresh.png");
+                try
+                {
+                    CrossConnectivity.Current.IsConnected = false;
+                    Warte(() =>
+                    {
+                        test.Do("tap ic_refresh.png");
+                        return test.Host.PendingDialog != null;
+                    });
+                    Assert.Equal(AppTestHost.Text("keine_internetverbindung"), test.Host.PendingDialog.Message);
+                }
+                finally
+                {
+                    CrossConnectivity.Current.IsConnected = true;
+                }
             }
         }
 
