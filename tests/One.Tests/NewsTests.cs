@@ -80,6 +80,16 @@ namespace One.Tests
                 test.Do("back");
                 Assert.Equal("2/0", Zaehler(test.Screen, N2));
                 Assert.Empty(test.Host.Errors);
+
+                // The server gone: the comment goes off the list again and the text stays.
+                test.Do("tap " + N2);
+                test.WaitFor("label \"Ich bin dabei.\"");
+                test.Server.StopAsync().Wait();
+                test.Do("type \"Kommentar schreiben\" Nicht gesendet");
+                test.Do("tap ic_send.png");
+                Warte(() => !test.Screen.Contains("label \"Nicht gesendet\""));
+                Assert.Contains("editor \"Nicht gesendet\"", test.Screen);
+                Assert.Empty(test.Host.Errors);
             }
         }
 
