@@ -59,6 +59,25 @@ namespace One.Tests
         }
 
         [Fact]
+        public void GesuchterTeilnehmerKommtZuDenAnderenHinzu()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                // The members hidden by the search stay selected and stay in the chat.
+                OeffneInfoAlsBesitzer(test, "anna.admin", "anna123");
+                test.Do("tap \"Teilnehmer hinzufügen...\"");
+                test.WaitFor("label \"Clara Kraft\"\n    checkbox \"checked\"");
+                test.Do("tap ic_search.png");
+                test.Do("type \"" + AppTestHost.Text("teilnehmer_suchen") + "\" David");
+                test.Do("tap \"David Hauswirt\"");
+                test.Do("tap " + AppTestHost.Text("abbrechen"));
+                test.Do("tap ic_save.png");
+                test.WaitFor("label \"4 Teilnehmer\"");
+                Assert.Contains("label \"Clara Kraft\"", test.Screen);
+            }
+        }
+
+        [Fact]
         public void MitgliedVerlaesstGruppeAusDerListe()
         {
             using (var test = AppTestHost.Start())
