@@ -79,9 +79,8 @@ namespace One.Views
 
             // Only an AddParticipantsPageViewModel context is stored; any other context is taken
             // as the carousel's context and forwards the current PageItem to the view model kept
-            // from an earlier change. So the view model must be set first, and BindingContext must
-            // not be null here, since GetType would throw.
-            if(BindingContext.GetType() == typeof(AddParticipantsPageViewModel))           
+            // from an earlier change. So the view model must be set first.
+            if(BindingContext?.GetType() == typeof(AddParticipantsPageViewModel))           
                 _addParticipantsPageViewModel = (BindingContext as AddParticipantsPageViewModel);
             else
             {
