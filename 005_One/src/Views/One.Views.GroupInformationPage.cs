@@ -52,10 +52,9 @@ namespace One.Views {
         protected override void OnBindingContextChanged() {
             base.OnBindingContextChanged();
             this._carouselViewPageItem = this.PageItem;
-            // Reads BindingContext.GetType() without a null check, so a null context throws here.
             // An exact type match is required; a subclass of the view model would fall into the
             // else branch.
-            if ((this.BindingContext.GetType() == typeof(One.ViewModels.GroupInformationPageViewModel))) {
+            if ((this.BindingContext?.GetType() == typeof(One.ViewModels.GroupInformationPageViewModel))) {
                 this._groupInformationPageViewModel = (this.BindingContext as One.ViewModels.GroupInformationPageViewModel);
             }
             else {
