@@ -90,6 +90,23 @@ namespace One.Tests
         }
 
         [Fact]
+        public void SchnellZurueckZuDenChatsZeigtDieChatliste()
+        {
+            using (var test = AppTestHost.Start())
+            {
+                test.Login("anna.admin", "anna123");
+                test.Do("tap Chats");
+                test.WaitFor("Team Frühdienst");
+                // The chats are tapped again while the switch to the tours still runs.
+                test.Host.Invoke(() => test.Host.Screen.Execute("tap ic_car.png"));
+                Assert.True(SpinWait.SpinUntil(() => test.Screen.Contains("ic_message.png"), 5000));
+                test.Host.Invoke(() => test.Host.Screen.Execute("tap ic_message.png"));
+                test.Host.WaitIdle();
+                Assert.Contains("Team Frühdienst", test.Screen);
+            }
+        }
+
+        [Fact]
         public void SucheFiltertChatsUndTourenNachDemNamen()
         {
             using (var test = AppTestHost.Start())
