@@ -140,6 +140,17 @@ namespace One
         }
 
         private bool _isUebergabebuch;
+        private ObservableCollection<UserDto> _allUsers;
+        /// <summary>
+        /// Every user of the add-participants page, also those its search hides: the group is
+        /// created with the selected ones of this list.
+        /// </summary>
+        public ObservableCollection<UserDto> AllUsers
+        {
+            get => _allUsers;
+            set => SetProperty(ref _allUsers, value);
+        }
+
         public ObservableCollection<UserDto> Users
         {
             get => _users;

@@ -260,6 +260,7 @@ namespace One.ViewModels
             // only PageItem.Users, and AllUsers stays as the unfiltered source to filter from.
             PageItem.Users = new ObservableCollection<UserDto>(users);
             AllUsers = new ObservableCollection<UserDto>(PageItem.Users);
+            PageItem.AllUsers = AllUsers;
             // Recounts after selection flags have been restored, so the participant label matches
             // the list.
             DisplayParticipants();

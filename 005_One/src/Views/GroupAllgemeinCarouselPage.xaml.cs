@@ -80,8 +80,8 @@ namespace One.Views
                     this.ToolbarItems.Remove(toolbarItemWeiter);
                     this.ToolbarItems.Add(toolbarItemSave);
                     // Carries the members chosen on the first page (index 0) over to the details
-                    // page.
-                    item.Users = vm.Pages.ElementAt(0).Users;
+                    // page, also those its search hides.
+                    item.Users = vm.Pages.ElementAt(0).AllUsers;
                     OneImageConverter imageConverter = new OneImageConverter();
                     try
                     {

@@ -59,7 +59,7 @@ namespace One.Views
                 if (item.SelectedPatient != null)
                 {
                     item.IsUebergabebuch = true;
-                    item.Users = vm.Pages.ElementAt(1).Users; //2. Page ist die Benutzer hinzufügen Seite
+                    item.Users = vm.Pages.ElementAt(1).AllUsers; //2. Page ist die Benutzer hinzufügen Seite
                     item.Gruppenname = item.SelectedPatient.formattedName;
                 }
 
@@ -103,7 +103,7 @@ namespace One.Views
                 item.SelectedPatient = vm.Pages.ElementAt(0).SelectedPatient;
                 // The participants are taken with or without a patient, so saving without one
                 // reports the missing patient rather than missing participants.
-                item.Users = vm.Pages.ElementAt(1).Users; //2. Page ist die Benutzer hinzufügen Seite
+                item.Users = vm.Pages.ElementAt(1).AllUsers; //2. Page ist die Benutzer hinzufügen Seite
 
                 if (item.SelectedPatient != null)
                 {
