@@ -97,6 +97,10 @@ namespace One.Tests
                 test.Do("tap Anna Admin");
                 test.Do("tap Clara Kraft");
                 Assert.Contains("2 " + AppTestHost.Text("participant"), test.Screen);
+                // A search left in place hides Anna; she stays a member all the same.
+                test.Do("tap ic_search.png");
+                test.Do("type \"" + AppTestHost.Text("teilnehmer_suchen") + "\" Clara");
+                test.Do("tap " + AppTestHost.Text("abbrechen"));
                 test.Do("tap Weiter");
 
                 test.Do("tap " + Path.Combine(test.AppData, "documents", "benutzer-102.png"));
