@@ -1,4 +1,4 @@
-// Stands in for One.Droid.DroidInitializer (004_One/src/Droid/MainActivity.cs): the platform registrations the
+// Stands in for One.Droid.DroidInitializer (One.Droid/MainActivity.cs): the platform registrations the
 // Android host hands to the app, with the host's stand-ins where the Android classes can't run here.
 using Mitaro3Toolkit;
 using One.Droid;

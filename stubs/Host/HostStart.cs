@@ -1,4 +1,4 @@
-// Stands in for MainActivity (004_One/src/Droid/MainActivity.cs): OnCreate creates the app with the platform's
+// Stands in for MainActivity (One.Droid/MainActivity.cs): OnCreate creates the app with the platform's
 // registrations, tells it the screen size and loads it; OnBackPressed asks App.CanGoBack first.
 using One.Droid;
 

@@ -1,4 +1,4 @@
-// Stands in for One.Droid.CookieService (004_One/src/Droid/CookieService.cs), which writes the login token as the
+// Stands in for One.Droid.CookieService (One.Droid/CookieService.cs), which writes the login token as the
 // iPlanetDirectoryPro cookie into Android's CookieManager for the web views. The host has no web view: it keeps
 // the cookie it was given.
 using System;

@@ -1,4 +1,4 @@
-// Stands in for One.Droid.KeyboardHelper (004_One/src/Droid/KeyboardHelper.cs), which hides Android's soft
+// Stands in for One.Droid.KeyboardHelper (One.Droid/KeyboardHelper.cs), which hides Android's soft
 // keyboard. The host types through stdin and has no soft keyboard, so there is nothing to hide.
 namespace One.Droid
 {

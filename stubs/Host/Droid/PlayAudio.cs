@@ -1,4 +1,4 @@
-// Stands in for One.Droid.PlayAudio (004_One/src/Droid/PlayAudio.cs), which plays the asset
+// Stands in for One.Droid.PlayAudio (One.Droid/PlayAudio.cs), which plays the asset
 // MessageSentAndroidSound.mp3 through Android's MediaPlayer. The host has no speaker.
 using One.Droid;
 using Xamarin.Forms;

@@ -1,5 +1,5 @@
 // Stands in for One.Droid.PushNotifications and the RegistrationIntentService it starts
-// (004_One/src/Droid/PushNotifications.cs, RegistrationIntentService.cs): Firebase gives the install a push token,
+// (One.Droid/PushNotifications.cs, RegistrationIntentService.cs): Firebase gives the install a push token,
 // which is sent to the chat server for the logged-in user and, once accepted, kept and shown as the user's token.
 // The host has no Firebase: it makes up the install's token once and keeps it in the app data folder.
 using System;
