@@ -64,15 +64,15 @@ namespace One
             // Infos is set before the items are added, so the view sees a new list but is not
             // notified of the later Add calls.
             Infos = new List<OptionenBenutzerinformationenDto>();
-            OptionenBenutzerinformationenDto openId = new OptionenBenutzerinformationenDto();
-            openId.Titel = "Open Id";
-            openId.Bezeichnung = CurrentUserManager.Instance.CurrentUser.openId;
-            Infos.Add(openId);
+            OptionenBenutzerinformationenDto info = new OptionenBenutzerinformationenDto();
+            info.Titel = "Open Id";
+            info.Bezeichnung = CurrentUserManager.Instance.CurrentUser.openId;
+            Infos.Add(info);
 
-            openId = new OptionenBenutzerinformationenDto();
-            openId.Titel = "Push Notification Token";
-            openId.Bezeichnung = CurrentUserManager.Instance.PushNotificationToken;
-            Infos.Add(openId);
+            info = new OptionenBenutzerinformationenDto();
+            info.Titel = "Push Notification Token";
+            info.Bezeichnung = CurrentUserManager.Instance.PushNotificationToken;
+            Infos.Add(info);
         }
 
         void OnBackClicked()

@@ -21,7 +21,7 @@ namespace One
         /// Holds the cookies from the last OnNavigated call. It changes only when the new
         /// collection is not equal to the stored one.
         /// </summary>
-        private CookieCollection rt;
+        private CookieCollection _cookies;
 
         public event WebViewNavigatedHandler CstomNavigated;
 
@@ -89,15 +89,15 @@ namespace One
         {
             get
             {
-                return rt;
+                return _cookies;
             }
             protected set
             {
                 // object.Equals handles null on either side. Assigning the same collection again
                 // raises no change notification.
-                if (!object.Equals(rt, value))
+                if (!object.Equals(_cookies, value))
                 {
-                    rt = value;
+                    _cookies = value;
                     OnPropertyChanged("Cookies");
                 }
             }

@@ -16,15 +16,15 @@ namespace One.Views
         /// Both lists share this resting position, read once from listViewChats, as their on-screen
         /// target; later translations are measured from it.
         /// </summary>
-        private double stackLayoutX = 0;
-        private double stackLayoutY = 0;
+        private double listsRestingX = 0;
+        private double listsRestingY = 0;
         private readonly SemaphoreSlim animationLock = new SemaphoreSlim(1, 1);
 
         public ChatsPhonePage()
         {
 			InitializeComponent();
-            stackLayoutX = listViewChats.TranslationX;
-            stackLayoutY = listViewChats.TranslationY;
+            listsRestingX = listViewChats.TranslationX;
+            listsRestingY = listViewChats.TranslationY;
 
 			NavigationPage.SetBackButtonTitle(this, "");
             NavigationPage.SetHasNavigationBar(this, false);
@@ -130,19 +130,19 @@ namespace One.Views
                 await listViewChats.ScaleTo(0.8, 100);
                 // Slides the chat list left by its own width, e.g. X 0 and Width 360 give -360,
                 // fully off screen.
-                await listViewChats.TranslateTo(stackLayoutX - listViewChats.Width, stackLayoutY, 50);
+                await listViewChats.TranslateTo(listsRestingX - listViewChats.Width, listsRestingY, 50);
                 listViewChats.IsVisible = false;
                 // Visibility is switched only after the outgoing list has left, so both lists are
                 // never shown together.
                 listViewTouren.IsVisible = true;
                 // Resets opacity instantly because an earlier switch faded this list to zero.
                 await listViewTouren.FadeTo(1, 0);
-                await listViewTouren.TranslateTo(stackLayoutX, stackLayoutY, 100);
+                await listViewTouren.TranslateTo(listsRestingX, listsRestingY, 100);
                 await listViewTouren.ScaleTo(1, 100);
                 await listViewChats.FadeTo(0, 250);
                 // Parks the hidden list past the right screen edge, so the next switch slides it
                 // in from the right.
-                await listViewChats.TranslateTo(App.ScreenWidth, stackLayoutY, 0);
+                await listViewChats.TranslateTo(App.ScreenWidth, listsRestingY, 0);
                 animationLock.Release();
             });
         }
@@ -153,15 +153,15 @@ namespace One.Views
             {
                 await animationLock.WaitAsync();
                 await listViewTouren.ScaleTo(0.8, 100);
-                await listViewTouren.TranslateTo(stackLayoutX - listViewTouren.Width, stackLayoutY, 50);
+                await listViewTouren.TranslateTo(listsRestingX - listViewTouren.Width, listsRestingY, 50);
                 listViewTouren.IsVisible = false;
                 listViewChats.IsVisible = true;
                 // Unlike the tour view, the chat list fades in over 100 ms rather than instantly.
                 await listViewChats.FadeTo(1, 100);
-                await listViewChats.TranslateTo(stackLayoutX, stackLayoutY, 100);
+                await listViewChats.TranslateTo(listsRestingX, listsRestingY, 100);
                 await listViewChats.ScaleTo(1, 100);
                 await listViewTouren.FadeTo(0, 250);
-                await listViewTouren.TranslateTo(App.ScreenWidth, stackLayoutY, 0);
+                await listViewTouren.TranslateTo(App.ScreenWidth, listsRestingY, 0);
                 animationLock.Release();
             });
         }

@@ -117,15 +117,15 @@ namespace One.Views
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                var test = ReceiverManager.Receiver as OneReceiver;
+                var receiver = ReceiverManager.Receiver as OneReceiver;
                 // If the widget is still among NotYetLoadedWidgets, this waits once for 2000 ms
                 // and checks again. If it is still missing after the wait, the error view is shown
                 // instead of the widget.
-                if (test.NotYetLoadedWidgets.Contains(widgetDto))
+                if (receiver.NotYetLoadedWidgets.Contains(widgetDto))
                 {
                     IsLoadingVisible = true;
                     await System.Threading.Tasks.Task.Delay(2000);
-                    if (test.NotYetLoadedWidgets.Contains(widgetDto))
+                    if (receiver.NotYetLoadedWidgets.Contains(widgetDto))
                     {
                         IsLoadingErrorVisible = true;
                         IsLoadingVisible = false;

@@ -38,11 +38,11 @@ namespace One.Views
 		  
 			viewModel.LayoutTapCommand.Execute();
 
-			string item = senderLabel.Text;
+			string filePath = senderLabel.Text;
 			var message = AppResources.herunterladen;
 		  
 			Dictionary<string,object> parameters = new Dictionary<string, object>();
-			parameters.Add("PARAM_FILEPATH",item);
+			parameters.Add("PARAM_FILEPATH",filePath);
 			// Bounds are the label's X, Y, Width and Height.
 			parameters.Add("PARAM_RECT", new double[] {(double)senderLabel.X,(double)senderLabel.Y,(double)senderLabel.Width,(double)senderLabel.Height});
 			viewModel.DownloadFileCommand.Execute(parameters);

@@ -23,19 +23,19 @@ namespace One.Views
 
         void Handle_Tapped(object sender, System.EventArgs e)
         {
-            var _cachedImage = sender as FFImageLoading.Forms.CachedImage;
-            var _chatData = _cachedImage.BindingContext as MessageDto;
+            var cachedImage = sender as FFImageLoading.Forms.CachedImage;
+            var message = cachedImage.BindingContext as MessageDto;
             // View.Parent.Parent must be the ListView whose BindingContext is a
             // MessagePhonePageViewModel; this relies on the cell sitting directly inside that
             // list.
-            var _chatPhonePageViewModel = (View.Parent.Parent as ListView).BindingContext as MessagePhonePageViewModel;
+            var viewModel = (View.Parent.Parent as ListView).BindingContext as MessagePhonePageViewModel;
             // Input state is closed before the image opens, so the full view never appears over an
             // open input.
-            _chatPhonePageViewModel.LayoutTapCommand.Execute();
+            viewModel.LayoutTapCommand.Execute();
 
             string newValue = string.Empty;
-            newValue = _chatData.image;
-            _chatPhonePageViewModel.OpenImageCommand.Execute(newValue);
+            newValue = message.image;
+            viewModel.OpenImageCommand.Execute(newValue);
         }
     }
 }
