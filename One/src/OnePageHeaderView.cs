@@ -417,7 +417,7 @@ namespace One
                 // Stored as IEnumerable to match the property's return type. The stack the handler
                 // fills is created further down, but callers cannot reach the collection until the
                 // constructor returns, so no change can arrive before then.
-                SetValue(RightIconViewCollectionProperty, new ObservableCollection<IconView>() as IEnumerable);
+                SetValue(RightIconViewCollectionProperty, new ObservableCollection<IconView>());
                 var rightIconViewCollection = RightIconViewCollection;
                 RightIconViewCollection.CollectionChanged += RightIconViewCollection_CollectionChanged;
                 

@@ -1012,7 +1012,7 @@ namespace One.ViewModels
             // items and 5 chats give 5.
             var intNotChatLength = NotificationsList.Where(n => n.Category != NotificationCategoryEnm.Chat.Name)
                 .Sum(x => 1);
-            MessagingCenter.Send<BindableBase, long>(this, "DASHBOARD_UPDATE_BADGE_COUNT", (long)intNotChatLength);
+            MessagingCenter.Send<BindableBase, long>(this, "DASHBOARD_UPDATE_BADGE_COUNT", intNotChatLength);
         }
 
         /// <summary>

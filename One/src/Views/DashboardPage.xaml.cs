@@ -83,7 +83,7 @@ namespace One.Views
                 // After the view model reports "WidgetsLoaded", this stops the spinner and binds
                 // the notification header and button to IsNotificationsFound. The UI changes are
                 // marshalled to the main thread.
-                MessagingCenter.Subscribe(this, "WidgetsLoaded", (Action<DashboardPageViewModel>)(sender =>
+                MessagingCenter.Subscribe<DashboardPageViewModel>(this, "WidgetsLoaded", sender =>
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -93,7 +93,7 @@ namespace One.Views
                         labelBenachrichtigungen.SetBinding(IsVisibleProperty, new Binding("IsNotificationsFound", BindingMode.Default, null, null, null, null));
                         listViewBenachrichtigungen.IsVisible = true;
                     });
-                }));
+                });
                 
             }
             catch(Exception e)

@@ -44,7 +44,7 @@ namespace One.Views
 			Dictionary<string,object> parameters = new Dictionary<string, object>();
 			parameters.Add("PARAM_FILEPATH",filePath);
 			// Bounds are the label's X, Y, Width and Height.
-			parameters.Add("PARAM_RECT", new double[] {(double)senderLabel.X,(double)senderLabel.Y,(double)senderLabel.Width,(double)senderLabel.Height});
+			parameters.Add("PARAM_RECT", new double[] {senderLabel.X,senderLabel.Y,senderLabel.Width,senderLabel.Height});
 			viewModel.DownloadFileCommand.Execute(parameters);
 		}
 	}
