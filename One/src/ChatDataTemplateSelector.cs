@@ -48,7 +48,6 @@ namespace One
 
             if (messageDto.type == TypeEnm.SYSTEM.Name)
             {
-                var d = this.systemCellDataTemplate.Bindings;
                 return this.systemCellDataTemplate;
             }
             else if (messageDto.type == TypeEnm.TEXT.Name)

@@ -418,7 +418,6 @@ namespace One
                 // fills is created further down, but callers cannot reach the collection until the
                 // constructor returns, so no change can arrive before then.
                 SetValue(RightIconViewCollectionProperty, new ObservableCollection<IconView>());
-                var rightIconViewCollection = RightIconViewCollection;
                 RightIconViewCollection.CollectionChanged += RightIconViewCollection_CollectionChanged;
                 
                 HorizontalOptions = LayoutOptions.FillAndExpand;

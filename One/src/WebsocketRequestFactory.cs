@@ -133,7 +133,6 @@ namespace One
                 // request. The four-argument overload is the paged form.
                 getMessagesForChatDto.data.limit = long.MaxValue;
 
-                string json = JsonConvert.SerializeObject(getMessagesForChatDto);
                 return JsonConvert.SerializeObject(getMessagesForChatDto);
             }
             else if (socketEventsEnm == SocketEventsEnm.CHAT_USERS_DEL)
@@ -216,8 +215,6 @@ namespace One
         /// </summary>
         public static string Create(SocketEventsEnm socketEventsEnm, long chatId, long offset, long limit)
         {
-            IMitaroLogger mitaroLogger = DependencyServiceManager.DependencyService.Get<IMitaroLogger>();
-
             AntwortDto requestDto = new AntwortDto();
             requestDto.socketevent = socketEventsEnm.Name;
 
@@ -229,7 +226,6 @@ namespace One
                 getMessagesForChatDto.data.chatId = chatId;
                 getMessagesForChatDto.data.offset = offset;
                 getMessagesForChatDto.data.limit = limit;
-                string json = JsonConvert.SerializeObject(getMessagesForChatDto);
                 return JsonConvert.SerializeObject(getMessagesForChatDto);
             }
 
@@ -317,7 +313,6 @@ namespace One
                 messageOutDto.data.submitter = CurrentUserManager.Instance.CurrentUser;
                 messageOutDto.data.angelegtDurch = getAnwendung();  ;
 
-                string logJson = JsonConvert.SerializeObject(messageOutDto, Newtonsoft.Json.Formatting.Indented);
                 return JsonConvert.SerializeObject(messageOutDto, Newtonsoft.Json.Formatting.Indented);
             }
 
@@ -345,7 +340,6 @@ namespace One
                     messageListOutDto.data.Add(messageDto);
                 }
 
-                string logJson = JsonConvert.SerializeObject(messageListOutDto, Newtonsoft.Json.Formatting.Indented);
                 return JsonConvert.SerializeObject(messageListOutDto, Newtonsoft.Json.Formatting.Indented);
             }
 

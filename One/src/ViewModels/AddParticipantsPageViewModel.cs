@@ -435,10 +435,9 @@ namespace One.ViewModels
         /// </summary>
         public void OnAlleToggled(bool isChecked)
         {
-            var val = isChecked;
             foreach (var user in PageItem.Users)
             {
-                user.isSelected = val;
+                user.isSelected = isChecked;
             }
 
             DisplayParticipants();

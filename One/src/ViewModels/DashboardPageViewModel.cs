@@ -828,7 +828,7 @@ namespace One.ViewModels
             // 3 pages, holding indices 0–8, 9–17 and 18–19. With 0 widgets, integer division
             // truncates -1 / 9 to 0, so one empty page is still produced.
             var maxContNumberWithinCarousel = (WidgetList.Count - 1) / _numberOfWidgetsPerPage + 1;
-            var maxContNumber = WidgetList.Count - 1;
+            int maxContNumber;
 
             for (var j = 0; j < maxContNumberWithinCarousel; j++)
             {

@@ -56,7 +56,6 @@ namespace One.Views
         {
             try
             {
-                var item = (sender as MenuItem).CommandParameter;
                 ((ChatsPhonePageViewModel)BindingContext).OnDeleteChatClicked(((MenuItem)sender).CommandParameter as ChatDto);
             }
             catch (Exception)

@@ -224,8 +224,6 @@ namespace One.Views
 
         private void Handle_IconViewTapped(object sender, EventArgs e)
         {
-            var widgetList = CurrentPageViewModel.WidgetList;
-
             if (stackLayoutDashboard.IsVisible)
             {
                 AnimateToWidget();

@@ -33,13 +33,11 @@ namespace One.Views
 			var senderLabel = sender as Label;
 			// Assumes the cell's view sits two levels below a ListView whose BindingContext is
 			// MessagePhonePageViewModel; otherwise this throws.
-			var  parent = ((this.View.Parent.Parent as ListView)).BindingContext;
-			var viewModel = parent as MessagePhonePageViewModel;
+			var viewModel = (this.View.Parent.Parent as ListView).BindingContext as MessagePhonePageViewModel;
 		  
 			viewModel.LayoutTapCommand.Execute();
 
 			string filePath = senderLabel.Text;
-			var message = AppResources.herunterladen;
 		  
 			Dictionary<string,object> parameters = new Dictionary<string, object>();
 			parameters.Add("PARAM_FILEPATH",filePath);

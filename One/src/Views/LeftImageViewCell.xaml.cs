@@ -35,11 +35,7 @@ namespace One.Views
             // The chat screen is told of the tap before the picture opens.
             vm.LayoutTapCommand.Execute();
 
-            var imgUrl = string.Empty;
-
-            imgUrl = element.image;
-
-            vm.OpenImageCommand.Execute(imgUrl);
+            vm.OpenImageCommand.Execute(element.image);
         }
     }
 }

@@ -36,7 +36,6 @@ namespace One.Views
             // The bound src text is sent as PARAM_FILEPATH, so the label must show the path, not a
             // display name.
             string filename = tappedLabel.Text;
-            string message = AppResources.herunterladen;
             Dictionary<string, object> param = new Dictionary<string, object>();
             param.Add("PARAM_FILEPATH", filename);
             param.Add("PARAM_RECT", new double[] { 0, 0, 1, 1 });

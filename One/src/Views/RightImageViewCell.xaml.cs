@@ -33,9 +33,7 @@ namespace One.Views
             // open input.
             viewModel.LayoutTapCommand.Execute();
 
-            string newValue = string.Empty;
-            newValue = message.image;
-            viewModel.OpenImageCommand.Execute(newValue);
+            viewModel.OpenImageCommand.Execute(message.image);
         }
     }
 }

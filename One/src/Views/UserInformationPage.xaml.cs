@@ -48,19 +48,16 @@ namespace One.Views
 
         void Handle_Chat_Tapped(object sender, System.EventArgs e)
         {
-            var data = (sender as Image).BindingContext;
             (this.BindingContext as ViewModels.UserInformationPageViewModel).OnChatTapped();
         }
 
         void Handle_Mail_Tapped(object sender, System.EventArgs e)
         {
-            var data = (sender as Image).BindingContext;
             (this.BindingContext as ViewModels.UserInformationPageViewModel).OnMailTapped();
         }
 
         void Handle_Phone_Tapped(object sender, System.EventArgs e)
         {
-            var data = (sender as Image).BindingContext;
             (this.BindingContext as ViewModels.UserInformationPageViewModel).OnPhoneTapped();
         }
 
