@@ -39,7 +39,7 @@ namespace One
                     return;
                 }
                 this._chatId = value;
-                this.OnPropertyChanged(pd.chatId);
+                this.OnPropertyChanged(PropertyChangedArgs.chatId);
             }
         }
         private long _chatId;
@@ -55,7 +55,7 @@ namespace One
                     return;
                 }
                 this._name = value;
-                this.OnPropertyChanged(pd.name);
+                this.OnPropertyChanged(PropertyChangedArgs.name);
             }
         }
         private string _name;
@@ -71,7 +71,7 @@ namespace One
                     return;
                 }
                 this._image = value;
-                this.OnPropertyChanged(pd.image);
+                this.OnPropertyChanged(PropertyChangedArgs.image);
             }
         }
         private string _image;
@@ -87,7 +87,7 @@ namespace One
                     return;
                 }
                 this._creator = value;
-                this.OnPropertyChanged(pd.creator);
+                this.OnPropertyChanged(PropertyChangedArgs.creator);
             }
         }
         private UserDto _creator;
@@ -106,8 +106,8 @@ namespace One
                     return;
                 }
                 this._createdAt = value;
-                this.OnPropertyChanged(pd.formattedCreatedAt);
-                this.OnPropertyChanged(pd.createdAt);
+                this.OnPropertyChanged(PropertyChangedArgs.formattedCreatedAt);
+                this.OnPropertyChanged(PropertyChangedArgs.createdAt);
             }
         }
         private long _createdAt;
@@ -127,8 +127,8 @@ namespace One
                     return;
                 }
                 this._participants = value;
-                this.OnPropertyChanged(pd.isUngelesen);
-                this.OnPropertyChanged(pd.participants);
+                this.OnPropertyChanged(PropertyChangedArgs.isUngelesen);
+                this.OnPropertyChanged(PropertyChangedArgs.participants);
             }
         }
         private List<UserDto> _participants;
@@ -144,7 +144,7 @@ namespace One
                     return;
                 }
                 this._lastMessage = value;
-                this.OnPropertyChanged(pd.lastMessage);
+                this.OnPropertyChanged(PropertyChangedArgs.lastMessage);
             }
         }
         private string _lastMessage;
@@ -164,9 +164,9 @@ namespace One
                     return;
                 }
                 this._lastActivity = value;
-                this.OnPropertyChanged(pd.formattedLastActivityShort);
-                this.OnPropertyChanged(pd.formattedLastActivity);
-                this.OnPropertyChanged(pd.lastActivity);
+                this.OnPropertyChanged(PropertyChangedArgs.formattedLastActivityShort);
+                this.OnPropertyChanged(PropertyChangedArgs.formattedLastActivity);
+                this.OnPropertyChanged(PropertyChangedArgs.lastActivity);
             }
         }
         private long _lastActivity;
@@ -182,7 +182,7 @@ namespace One
                     return;
                 }
                 this._status = value;
-                this.OnPropertyChanged(pd.status);
+                this.OnPropertyChanged(PropertyChangedArgs.status);
             }
         }
         private string _status;
@@ -201,8 +201,8 @@ namespace One
                     return;
                 }
                 this._patientId = value;
-                this.OnPropertyChanged(pd.isPatientVorhanden);
-                this.OnPropertyChanged(pd.patientId);
+                this.OnPropertyChanged(PropertyChangedArgs.isPatientVorhanden);
+                this.OnPropertyChanged(PropertyChangedArgs.patientId);
             }
         }
         private long _patientId;
@@ -219,7 +219,7 @@ namespace One
                     return;
                 }
                 this._countMessages = value;
-                this.OnPropertyChanged(pd.countMessages);
+                this.OnPropertyChanged(PropertyChangedArgs.countMessages);
             }
         }
         private long _countMessages;
@@ -239,9 +239,9 @@ namespace One
                     return;
                 }
                 this._ereigniszeitpunkt = value;
-                this.OnPropertyChanged(pd.formattedEreigniszeitpunkt);
-                this.OnPropertyChanged(pd.IsEreigniszeitpunktVorhanden);
-                this.OnPropertyChanged(pd.ereigniszeitpunkt);
+                this.OnPropertyChanged(PropertyChangedArgs.formattedEreigniszeitpunkt);
+                this.OnPropertyChanged(PropertyChangedArgs.IsEreigniszeitpunktVorhanden);
+                this.OnPropertyChanged(PropertyChangedArgs.ereigniszeitpunkt);
             }
         }
         private long? _ereigniszeitpunkt;
@@ -299,8 +299,8 @@ namespace One
                     return;
                 }
                 this._gruppenChat = value;
-                this.OnPropertyChanged(pd.isEinzelchat);
-                this.OnPropertyChanged(pd.gruppenChat);
+                this.OnPropertyChanged(PropertyChangedArgs.isEinzelchat);
+                this.OnPropertyChanged(PropertyChangedArgs.gruppenChat);
             }
         }
         private bool _gruppenChat;
@@ -420,7 +420,7 @@ namespace One
                     return;
                 }
                 this._patient = value;
-                this.OnPropertyChanged(pd.patient);
+                this.OnPropertyChanged(PropertyChangedArgs.patient);
             }
         }
         private KlientDto _patient;

@@ -23,7 +23,7 @@ namespace One
                     return;
                 }
                 this._benutzername = value;
-                this.OnPropertyChanged(pd.benutzername);
+                this.OnPropertyChanged(PropertyChangedArgs.benutzername);
             }
         }
         private string _benutzername;
@@ -41,7 +41,7 @@ namespace One
                     return;
                 }
                 this._user = value;
-                this.OnPropertyChanged(pd.user);
+                this.OnPropertyChanged(PropertyChangedArgs.user);
             }
         }
         private UserDto _user;

@@ -36,7 +36,7 @@ namespace One
                     return;
                 }
                 this._id = value;
-                this.OnPropertyChanged(pd.id);
+                this.OnPropertyChanged(PropertyChangedArgs.id);
             }
         }
         private long _id;
@@ -54,8 +54,8 @@ namespace One
                 }
                 this._vorname = value;
                 // formattedName is built from both name parts, so each name setter notifies it.
-                this.OnPropertyChanged(pd.formattedName);
-                this.OnPropertyChanged(pd.vorname);
+                this.OnPropertyChanged(PropertyChangedArgs.formattedName);
+                this.OnPropertyChanged(PropertyChangedArgs.vorname);
             }
         }
         private string _vorname;
@@ -72,8 +72,8 @@ namespace One
                     return;
                 }
                 this._nachname = value;
-                this.OnPropertyChanged(pd.formattedName);
-                this.OnPropertyChanged(pd.nachname);
+                this.OnPropertyChanged(PropertyChangedArgs.formattedName);
+                this.OnPropertyChanged(PropertyChangedArgs.nachname);
             }
         }
         private string _nachname;
@@ -89,7 +89,7 @@ namespace One
                     return;
                 }
                 this._image = value;
-                this.OnPropertyChanged(pd.image);
+                this.OnPropertyChanged(PropertyChangedArgs.image);
             }
         }
         private string _image;

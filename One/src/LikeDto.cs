@@ -21,7 +21,7 @@ namespace One
                     return;
                 }
                 this._error = value;
-                this.OnPropertyChanged(pd.Error);
+                this.OnPropertyChanged(PropertyChangedArgs.Error);
             }
         }
         private bool _error;
@@ -40,7 +40,7 @@ namespace One
                     return;
                 }
                 this._likes = value;
-                this.OnPropertyChanged(pd.Likes);
+                this.OnPropertyChanged(PropertyChangedArgs.Likes);
             }
         }
         private string _likes;
@@ -56,7 +56,7 @@ namespace One
                     return;
                 }
                 this._isLiked = value;
-                this.OnPropertyChanged(pd.IsLiked);
+                this.OnPropertyChanged(PropertyChangedArgs.IsLiked);
             }
         }
         private bool _isLiked;

@@ -5,7 +5,7 @@ namespace One
     /// <summary>
     /// Cached event args for the DTO properties that raise PropertyChanged, one per property name.
     /// </summary>
-    internal static class pd
+    internal static class PropertyChangedArgs
     {
         internal static readonly PropertyChangedEventArgs Error = new PropertyChangedEventArgs(nameof(Error));
         internal static readonly PropertyChangedEventArgs IsEreigniszeitpunktVorhanden = new PropertyChangedEventArgs(nameof(IsEreigniszeitpunktVorhanden));
