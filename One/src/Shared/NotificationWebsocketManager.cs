@@ -12,7 +12,6 @@ using Prism.Events;
 using WebSocketSharp;
 using Xamarin.Auth;
 using Xamarin.Forms;
-using IWebsocket = WebSocketSharp.WebSocket;
 
 namespace One.Shared
 {
@@ -29,7 +28,7 @@ namespace One.Shared
         private ILogoutManager _logoutManager;
         private ICurrentUserManager _currentUserManager;
 
-        private IWebsocket websocket;
+        private WebSocket websocket;
         private IMitaroLogger _mitaroLogger;
 
         private const string CATEGORY = "chat";
@@ -59,7 +58,7 @@ namespace One.Shared
 
             // The socket is built from ServerManager.NWSURL once, so later changes to that URL are
             // not picked up by this instance.
-            this.websocket = new IWebsocket(NWSURL);
+            this.websocket = new WebSocket(NWSURL);
             this.websocket.OnOpen += OnOpened;
             this.websocket.OnMessage += OnMessageReceived;
             this.websocket.OnError += OnError;
