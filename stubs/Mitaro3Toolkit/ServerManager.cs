@@ -18,7 +18,7 @@ namespace Mitaro3Toolkit
         public static ServerEnm Server { get; set; }
 
         #region Basis
-        private static string U
+        private static string BaseUrl
         {
             get
             {
@@ -27,33 +27,33 @@ namespace Mitaro3Toolkit
             }
         }
 
-        private static string W
+        private static string WebsocketBaseUrl
         {
             get
             {
-                string url = U;
+                string url = BaseUrl;
                 return url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "ws" + url.Substring("http".Length) : url;
             }
         }
         #endregion
 
-        public static string AUTHENTICATION_BASE_ADDRESS => U + "/sso";
-        public static string CHAT_BASE_ADDRESS => U + "/chat-api";
-        public static string URL_CURRENTUSER => U + "/chat-api/currentuser";
-        public static string URL_USERS => U + "/chat-api/users";
-        public static string URL_CUSTOMFIELDS => U + "/chat-api/customfields";
-        public static string URL_FILEUPLOAD => U + "/chat-api/fileupload";
-        public static string URL_PING => U + "/chat-api/ping";
-        public static string URL_PUSHNOTIFICATION_TOKEN_REGISTER => U + "/chat-api/pushnotification/register";
-        public static string URL_NOTIFICATION_DELETE => U + "/chat-api/notifications/";
-        public static string URL_INVITE => U + "/chat-api/invite";
-        public static string CAREPLAN_SERVER => U + "/careplan";
-        public static string DATENBANK_SERVER => U + "/datenbank";
-        public static string WIDGET_BASE_ADDRESS => U + "/widget-api/";
-        public static string WIDGET_URL => U + "/widget-api/dashboard/order";
-        public static string URL_NEWS => U + "/widget-api/news";
-        public static string WSURL => W + "/chat-ws";
-        public static string NWSURL => W + "/notification-ws";
+        public static string AUTHENTICATION_BASE_ADDRESS => BaseUrl + "/sso";
+        public static string CHAT_BASE_ADDRESS => BaseUrl + "/chat-api";
+        public static string URL_CURRENTUSER => BaseUrl + "/chat-api/currentuser";
+        public static string URL_USERS => BaseUrl + "/chat-api/users";
+        public static string URL_CUSTOMFIELDS => BaseUrl + "/chat-api/customfields";
+        public static string URL_FILEUPLOAD => BaseUrl + "/chat-api/fileupload";
+        public static string URL_PING => BaseUrl + "/chat-api/ping";
+        public static string URL_PUSHNOTIFICATION_TOKEN_REGISTER => BaseUrl + "/chat-api/pushnotification/register";
+        public static string URL_NOTIFICATION_DELETE => BaseUrl + "/chat-api/notifications/";
+        public static string URL_INVITE => BaseUrl + "/chat-api/invite";
+        public static string CAREPLAN_SERVER => BaseUrl + "/careplan";
+        public static string DATENBANK_SERVER => BaseUrl + "/datenbank";
+        public static string WIDGET_BASE_ADDRESS => BaseUrl + "/widget-api/";
+        public static string WIDGET_URL => BaseUrl + "/widget-api/dashboard/order";
+        public static string URL_NEWS => BaseUrl + "/widget-api/news";
+        public static string WSURL => WebsocketBaseUrl + "/chat-ws";
+        public static string NWSURL => WebsocketBaseUrl + "/notification-ws";
         public static string APPID => "one";
     }
 }
