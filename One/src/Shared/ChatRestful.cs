@@ -356,8 +356,8 @@ namespace One.Shared
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_USERS + "/" + userId));
                 var result = response;
-                UserinfoDto userDtos = await JsonParser.ParseUserinfoDtoAsync(result);
-                return userDtos;
+                UserinfoDto userinfoDto = await JsonParser.ParseUserinfoDtoAsync(result);
+                return userinfoDto;
             }
             catch (Exception e)
             {

@@ -222,11 +222,11 @@ namespace One.Shared
             {
                 var response = await httpClient.GetAsync(resturi);
                 // The cookie names are logged only for diagnostics; nothing below depends on them.
-                var cook = cookies.GetCookies(resturi).Cast<Cookie>();
+                var responseCookies = cookies.GetCookies(resturi).Cast<Cookie>();
                 System.Console.WriteLine("Test");
-                foreach (Cookie cook2 in cook)
+                foreach (Cookie cookie in responseCookies)
                 {
-                    System.Console.WriteLine("Cookies First Request" + cook2.Name);
+                    System.Console.WriteLine("Cookies First Request" + cookie.Name);
                 }
                 string resultJson = await response.Content.ReadAsStringAsync();
                 widgetDtos = await JsonParser.ParseWidgetDtos(resultJson);
@@ -341,7 +341,7 @@ namespace One.Shared
             // The cookie name here is written "iPlanetDirectoryPro", with a capital P, unlike the
             // header in GetAllWidgetsForUser. It is sent as a per-request header on a client
             // created for the image URL.
-            var cook = "iPlanetDirectoryPro=" + _token;
+            var cookie = "iPlanetDirectoryPro=" + _token;
 
 
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
@@ -351,7 +351,7 @@ namespace One.Shared
             var request = new HttpRequestMessage(HttpMethod.Get, imageRestUrl);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_JPG));
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_PNG));
-            request.Headers.Add("Cookie", cook);
+            request.Headers.Add("Cookie", cookie);
             httpClient.Timeout = TimeSpan.FromMinutes(1);
             try
             {
@@ -463,7 +463,7 @@ namespace One.Shared
             }
 
 
-            var cook = "iPlanetDirectoryPro=" + _token;
+            var cookie = "iPlanetDirectoryPro=" + _token;
 
 
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
@@ -473,7 +473,7 @@ namespace One.Shared
             var request = new HttpRequestMessage(HttpMethod.Get, imageRestUrl);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_JPG));
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_PNG));
-            request.Headers.Add("Cookie", cook);
+            request.Headers.Add("Cookie", cookie);
             httpClient.Timeout = TimeSpan.FromMinutes(1);
             try
             {
