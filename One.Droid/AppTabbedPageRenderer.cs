@@ -110,9 +110,9 @@ namespace One.Droid
             // by ShowPage.
             if (e.PropertyName == "CurrentPage")
             {
-                var pg = Element.Children.IndexOf(Element.CurrentPage);
-                _bottomBar.SelectTabAtPosition(pg, animate: true);
-                var page = Element.Children[pg];
+                var position = Element.Children.IndexOf(Element.CurrentPage);
+                _bottomBar.SelectTabAtPosition(position, animate: true);
+                var page = Element.Children[position];
                 if (BadgeViews != null)
                 {
                     // After the selection changes, every badge with a non-zero count is shown

@@ -137,20 +137,20 @@ namespace One.Droid
                 return;
             }
 
-            System.Net.CookieCollection cooky = new System.Net.CookieCollection();
+            System.Net.CookieCollection cookieCollection = new System.Net.CookieCollection();
             string[] cookieArray = cookies.Split('&');
             foreach (string item in cookieArray)
             {
-                string[] cookieArray2 = item.Split('=');
-                if (cookieArray2[0].Contains(":"))
+                string[] nameAndValue = item.Split('=');
+                if (nameAndValue[0].Contains(":"))
                 {
-                    cookieArray2[0] = cookieArray2[0].Substring(0, cookieArray2[0].IndexOf(":"));
+                    nameAndValue[0] = nameAndValue[0].Substring(0, nameAndValue[0].IndexOf(":"));
                 }
-                cooky.Add(new System.Net.Cookie() { Name = cookieArray2[0], Value = cookieArray2[1] });
-                System.Console.WriteLine(cookieArray2[0] + ": " + cookieArray2[1]);
+                cookieCollection.Add(new System.Net.Cookie() { Name = nameAndValue[0], Value = nameAndValue[1] });
+                System.Console.WriteLine(nameAndValue[0] + ": " + nameAndValue[1]);
             }
 
-            _widgetWebView.OnNavigated(new CookieNavigatedEventArgs() { Cookies = cooky, Url = url });
+            _widgetWebView.OnNavigated(new CookieNavigatedEventArgs() { Cookies = cookieCollection, Url = url });
         }
     }
 }
