@@ -382,7 +382,7 @@ namespace One.Shared
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_USERS + "/" + userId));
                 var result = response;
-                Dictionary<string, object> userDtos = await (Task<Dictionary<string, object>>) JsonParser.ParseUserinfoDictAsync(result);
+                Dictionary<string, object> userDtos = await JsonParser.ParseUserinfoDictAsync(result);
                 return userDtos;
             }
             catch (Exception e)

@@ -247,7 +247,7 @@ namespace One.Shared
             // though only those two categories trigger the update.
             var count = One.NotificationListManager.Instance.NotificationList.Where(n => n.Category != NotificationCategoryEnm.Chat.Name).Sum(x => 1);
 
-            MessagingCenter.Send<INotificationWebsocketManager, long>(this, "DASHBOARD_UPDATE_BADGE_COUNT", (long)count);
+            MessagingCenter.Send<INotificationWebsocketManager, long>(this, "DASHBOARD_UPDATE_BADGE_COUNT", count);
         }
 
         private async void processUserStatusChanged(string data)
