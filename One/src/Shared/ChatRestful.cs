@@ -165,8 +165,7 @@ namespace One.Shared
             try
             {
                 var response = await _httpClient.GetStringAsync(uri);
-                var content = response;
-                userDto = await JsonParser.ParseUserDtoAsync(content);
+                userDto = await JsonParser.ParseUserDtoAsync(response);
 
                 if (userDto.image != null && userDto.image != "")
                 {
@@ -295,9 +294,8 @@ namespace One.Shared
             try
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_USERS));
-                var result = response;
                 retryCounter = 0;
-                List<UserinfoDto> userDtos = await JsonParser.ParseUserinfoDtosAsync(result);
+                List<UserinfoDto> userDtos = await JsonParser.ParseUserinfoDtosAsync(response);
                 return userDtos;
             }
             catch (Exception e)
@@ -330,8 +328,7 @@ namespace One.Shared
             try
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_CUSTOMFIELDS));
-                var result = response;
-                customFieldDtos = await JsonParser.ParseCustomFieldDtosAsync(result);
+                customFieldDtos = await JsonParser.ParseCustomFieldDtosAsync(response);
                 return customFieldDtos;
             }
             catch (Exception e)
@@ -355,8 +352,7 @@ namespace One.Shared
             try
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_USERS + "/" + userId));
-                var result = response;
-                UserinfoDto userinfoDto = await JsonParser.ParseUserinfoDtoAsync(result);
+                UserinfoDto userinfoDto = await JsonParser.ParseUserinfoDtoAsync(response);
                 return userinfoDto;
             }
             catch (Exception e)
@@ -381,8 +377,7 @@ namespace One.Shared
             try
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_USERS + "/" + userId));
-                var result = response;
-                Dictionary<string, object> userDtos = await JsonParser.ParseUserinfoDictAsync(result);
+                Dictionary<string, object> userDtos = await JsonParser.ParseUserinfoDictAsync(response);
                 return userDtos;
             }
             catch (Exception e)
@@ -612,7 +607,6 @@ namespace One.Shared
         {
             if (!CommonUtils.isInternetAvailable()) return false;
             HttpResponseMessage response;
-            PushNotificationRegisterTokenDto pushNotificationRegisterTokenDto = new PushNotificationRegisterTokenDto();
 
             HttpClient httpClient = new HttpClient();
             Uri uri = new Uri(URL_NOTIFICATION_DELETE + notificationId);
@@ -646,7 +640,6 @@ namespace One.Shared
         {
             if (!CommonUtils.isInternetAvailable()) return false;
             HttpResponseMessage response;
-            PushNotificationRegisterTokenDto pushNotificationRegisterTokenDto = new PushNotificationRegisterTokenDto();
 
             HttpClient httpClient = new HttpClient();
             Uri uri = new Uri(URL_NOTIFICATION_DELETE + "all");

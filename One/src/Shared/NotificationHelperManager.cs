@@ -35,11 +35,7 @@ namespace One.Shared
                 {
                     if (notificationDataDto.Actions != null)
                     {
-                        // This is the same instance, not a copy, so the parsed list lands on the
-                        // passed dto.
-                        var notificationDataDtoWork = notificationDataDto;
-
-                        notificationDataDtoWork.ActionsList = await JsonParser.ParseActionsDtoAsync((notificationDataDto.Actions).ToString());
+                        notificationDataDto.ActionsList = await JsonParser.ParseActionsDtoAsync((notificationDataDto.Actions).ToString());
                     }
 
                     // Category is matched against the enum's Name; unmatched or null categories

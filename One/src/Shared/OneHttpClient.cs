@@ -130,13 +130,11 @@ namespace One.Shared
             // header set below.
             widgetClientHandler.CookieContainer = cookies;
 
-            HttpClient httpClient = new HttpClient(widgetClientHandler);
+            HttpClient client = new HttpClient(widgetClientHandler);
 
             // Throws UriFormatException for a bad address; here that exception is not caught, and
             // the current client stays.
-            httpClient.BaseAddress = new System.Uri(base_address);
-
-            HttpClient client = httpClient;
+            client.BaseAddress = new System.Uri(base_address);
 
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_JSON));
             // This cookie name differs in case from the one CookieService sets.

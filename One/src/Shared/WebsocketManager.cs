@@ -567,7 +567,6 @@ namespace One.Shared
         private async Task processGetMessages(string json, bool checkDeleted)
         {
             List<MessageDto> messageDtos = await JsonParser.ParseMessageDtosAsync(json);
-            IChatRestful chatRestful = DependencyServiceManager.DependencyService.Get<IChatRestful>();
             if (messageDtos == null || messageDtos.Count == 0)
             {
                 return;
@@ -654,35 +653,27 @@ namespace One.Shared
                     {
                         foreach (TourDto tourDto in tourenansichtDto.today)
                         {
-                            // This is the same object as the one in the response, not a copy. The
-                            // fields are set on the parsed tour itself.
-                            TourDto addedTourDto = tourDto;
-                            addedTourDto.tourId = tourDto.tourId;
-                            addedTourDto.day = "today";
-                            addedTourDto.lastRefresh = DateTime.UtcNow.Ticks;
-                            tourDtos.Add(addedTourDto);
+                            tourDto.day = "today";
+                            tourDto.lastRefresh = DateTime.UtcNow.Ticks;
+                            tourDtos.Add(tourDto);
                         }
                     }
                     if (tourenansichtDto.tomorrow != null)
                     {
                         foreach (TourDto tourDto in tourenansichtDto.tomorrow)
                         {
-                            TourDto addedTourDto = tourDto;
-                            addedTourDto.tourId = tourDto.tourId;
-                            addedTourDto.day = "tomorrow";
-                            addedTourDto.lastRefresh = DateTime.UtcNow.Ticks;
-                            tourDtos.Add(addedTourDto);
+                            tourDto.day = "tomorrow";
+                            tourDto.lastRefresh = DateTime.UtcNow.Ticks;
+                            tourDtos.Add(tourDto);
                         }
                     }
                     if (tourenansichtDto.dayAfterTomorrow != null)
                     {
                         foreach (TourDto tourDto in tourenansichtDto.dayAfterTomorrow)
                         {
-                            TourDto addedTourDto = tourDto;
-                            addedTourDto.tourId = tourDto.tourId;
-                            addedTourDto.day = "dayAfterTomorrow";
-                            addedTourDto.lastRefresh = DateTime.UtcNow.Ticks;
-                            tourDtos.Add(addedTourDto);
+                            tourDto.day = "dayAfterTomorrow";
+                            tourDto.lastRefresh = DateTime.UtcNow.Ticks;
+                            tourDtos.Add(tourDto);
                         }
                     }
                     // An empty response saves nothing, so previously stored tours are kept.

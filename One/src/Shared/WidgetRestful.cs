@@ -216,8 +216,7 @@ namespace One.Shared
             httpClient.CreateClientWidgetRestful(cookies, BASE_ADDRESS, _token);
             if (httpClient == null)
                 throw new ArgumentNullException("httpClient", "Client should not be null");
-            string restUrl = WIDGET_URL;
-            var resturi = new Uri(restUrl);
+            var resturi = new Uri(WIDGET_URL);
             try
             {
                 var response = await httpClient.GetAsync(resturi);
@@ -377,10 +376,9 @@ namespace One.Shared
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
 
             httpClient.CreateClientWidgetRestful(cookies, URL_NEWS, _token);
-            HttpResponseMessage response = null;
             // Unlike the widget calls, this call is not wrapped in a try block, so network and
             // JSON errors reach the caller. A non-success status returns null.
-            response = await httpClient.GetAsync(new Uri(URL_NEWS));
+            HttpResponseMessage response = await httpClient.GetAsync(new Uri(URL_NEWS));
             if (response != null)
             {
                 if (response.IsSuccessStatusCode)
@@ -399,8 +397,7 @@ namespace One.Shared
         {
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
             httpClient.CreateClientWidgetRestful(cookies, URL_NEWS, _token);
-            HttpResponseMessage response = null;
-            response = await httpClient.GetAsync(new Uri(URL_NEWS + "/comments/all/" + newsId));
+            HttpResponseMessage response = await httpClient.GetAsync(new Uri(URL_NEWS + "/comments/all/" + newsId));
 
             // The response is not checked for null here, unlike in GetAllNews.
             if (response.IsSuccessStatusCode)
@@ -419,8 +416,7 @@ namespace One.Shared
         {
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
             httpClient.CreateClientWidgetRestful(cookies, URL_NEWS, _token);
-            HttpResponseMessage response = null;
-            response = await httpClient.GetAsync(new Uri(URL_NEWS + "/likes/" + newsId));
+            HttpResponseMessage response = await httpClient.GetAsync(new Uri(URL_NEWS + "/likes/" + newsId));
 
             if (response.IsSuccessStatusCode)
             {
@@ -501,10 +497,9 @@ namespace One.Shared
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
 
             httpClient.CreateClientWidgetRestful(cookies, URL_NEWS, _token);
-            HttpResponseMessage response = null;
             // The body is built by concatenation with single quotes and no content type, so a
             // newsId containing a quote changes the payload. The id is also part of the URL.
-            response = await httpClient.PostAsync(new Uri(URL_NEWS + "/likes/" + newsId), new StringContent("{'newsId':'" + newsId + "'}"));
+            await httpClient.PostAsync(new Uri(URL_NEWS + "/likes/" + newsId), new StringContent("{'newsId':'" + newsId + "'}"));
 
         }
 
@@ -513,8 +508,7 @@ namespace One.Shared
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
 
             httpClient.CreateClientWidgetRestful(cookies, URL_NEWS, _token);
-            HttpResponseMessage response = null;
-            response = await httpClient.DeleteAsync(new Uri(URL_NEWS + "/likes/" + newsId));
+            await httpClient.DeleteAsync(new Uri(URL_NEWS + "/likes/" + newsId));
 
         }
 
@@ -524,8 +518,7 @@ namespace One.Shared
             IOneHttpClient httpClient = DependencyServiceManager.DependencyService.Get<IOneHttpClient>();
 
             httpClient.CreateClientWidgetRestful(cookies, URL_NEWS, _token);
-            HttpResponseMessage response = null;
-            response = await httpClient.PostAsync(new Uri(URL_NEWS + "/comments"), new StringContent(JsonConvert.SerializeObject(new { newsId = newsComment.NewsId, commentValue = newsComment.CommentValue })));
+            HttpResponseMessage response = await httpClient.PostAsync(new Uri(URL_NEWS + "/comments"), new StringContent(JsonConvert.SerializeObject(new { newsId = newsComment.NewsId, commentValue = newsComment.CommentValue })));
 
             // The body is parsed regardless of the status code. A returned commentId is copied
             // into the caller's object so it can be referenced later.
