@@ -439,10 +439,6 @@ namespace Mitaro3Toolkit.Shared
         /// </summary>
         private void parseIdToken()
         {
-            String header = _accessObject["id_token"].Split('.')[0];
-            String claim = _accessObject["id_token"].Split('.')[1];
-
-
             string claimBase64 = _accessObject["id_token"].Split('.')[1];
             // JWT parts use base64url, which must be mapped back to the standard alphabet before
             // Convert.FromBase64String accepts them.
