@@ -270,8 +270,7 @@ namespace One.Shared
             httpClient.DefaultRequestHeaders.Add(HEADERPARAM_IPLANETDIRECTORYPRO, _token);
 
             HttpResponseMessage response;
-            var task = await httpClient.PostAsync(URL_FILEUPLOAD, form);
-            response = task;
+            response = await httpClient.PostAsync(URL_FILEUPLOAD, form);
             
             if (response.IsSuccessStatusCode)
             {
@@ -377,8 +376,8 @@ namespace One.Shared
             try
             {
                 var response = await httpClient.GetStringAsync(new Uri(URL_USERS + "/" + userId));
-                Dictionary<string, object> userDtos = await JsonParser.ParseUserinfoDictAsync(response);
-                return userDtos;
+                Dictionary<string, object> userinfo = await JsonParser.ParseUserinfoDictAsync(response);
+                return userinfo;
             }
             catch (Exception e)
             {
@@ -400,8 +399,7 @@ namespace One.Shared
             httpClient.DefaultRequestHeaders.Add(HEADERPARAM_IPLANETDIRECTORYPRO, _token);
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_JSON));
             HttpResponseMessage response;
-            var task = await httpClient.PostAsync(new Uri(URL_USERS + "/" + userId), new StringContent(json));
-            response = task;
+            response = await httpClient.PostAsync(new Uri(URL_USERS + "/" + userId), new StringContent(json));
             if (response.IsSuccessStatusCode)
             {
                 string responseString = await response.Content.ReadAsStringAsync();
@@ -543,10 +541,7 @@ namespace One.Shared
       
             try
             {
-                HttpResponseMessage response;
-                var task = httpClient.PostAsync(new Uri(URL_PING), null);
-
-                response = await task;
+                await httpClient.PostAsync(new Uri(URL_PING), null);
                 
             }
             catch (Exception e)
@@ -585,9 +580,7 @@ namespace One.Shared
             try
             {
                 HttpResponseMessage response;
-                var task = httpClient.PutAsync(new Uri(URL_PUSHNOTIFICATION_TOKEN_REGISTER), new StringContent(json));
-
-                response = await task;
+                response = await httpClient.PutAsync(new Uri(URL_PUSHNOTIFICATION_TOKEN_REGISTER), new StringContent(json));
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
                     _mitaroLogger.Error("Error RegisterTokenForPushNotification  StatusCode=" + response.StatusCode.ToString(), null);
@@ -618,9 +611,7 @@ namespace One.Shared
             try
             {
                 
-                var task = await httpClient.DeleteAsync(URL_NOTIFICATION_DELETE + notificationId);
-
-                response = task;
+                response = await httpClient.DeleteAsync(URL_NOTIFICATION_DELETE + notificationId);
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
                     _mitaroLogger.Error("Error DeleteNotification  StatusCode=" + response.StatusCode.ToString(), null);
@@ -651,9 +642,7 @@ namespace One.Shared
             try
             {
 
-                var task = await httpClient.DeleteAsync(URL_NOTIFICATION_DELETE + "all");
-
-                response = task;
+                response = await httpClient.DeleteAsync(URL_NOTIFICATION_DELETE + "all");
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
                     _mitaroLogger.Error("Error DeleteNotification  StatusCode=" + response.StatusCode.ToString(), null);
@@ -686,8 +675,7 @@ namespace One.Shared
             httpClient.DefaultRequestHeaders.Add(HEADERPARAM_IPLANETDIRECTORYPRO, _token);
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(HEADERPARAM_CONTENT_TYPE_JSON));
             HttpResponseMessage response;
-            var task = await httpClient.PostAsync(new Uri(URL_INVITE), new StringContent(json));
-            response = task;
+            response = await httpClient.PostAsync(new Uri(URL_INVITE), new StringContent(json));
             if (response.IsSuccessStatusCode)
             {
                 string responseString = await response.Content.ReadAsStringAsync();
@@ -702,17 +690,15 @@ namespace One.Shared
             HttpClient httpClient = new HttpClient();
             Uri uri = new Uri(CAREPLAN_SERVER);
             HttpResponseMessage response;
-            HttpResponseMessage task;
             try
             {
-                task = await httpClient.GetAsync(uri);
+                response = await httpClient.GetAsync(uri);
             }
             catch (Exception e)
             {
                 _mitaroLogger.Error(e.Message, e);
                 return false;
             }
-            response = task;
             if (response != null && response.IsSuccessStatusCode)
             {
                 return true;
@@ -725,17 +711,15 @@ namespace One.Shared
             HttpClient httpClient = new HttpClient();
             Uri uri = new Uri(DATENBANK_SERVER);
             HttpResponseMessage response;
-            HttpResponseMessage task;
             try
             {
-                task = await httpClient.GetAsync(uri);
+                response = await httpClient.GetAsync(uri);
             }
             catch (Exception e)
             {
                 _mitaroLogger.Error(e.Message, e);
                 return false;
             }
-            response = task;
             if (response != null && response.IsSuccessStatusCode)
             {
                 return true;
