@@ -5,7 +5,8 @@ namespace One
 {
     /// <summary>
     /// The participant row that ChatInformationPage.xaml names, with the properties it sets. The
-    /// page shows its own row instead (ChatInformationPage.4), which has what the row needs.
+    /// page shows its own row instead (ChatInformationPage.ParticipantRow.xaml.cs), which has what
+    /// the row needs.
     /// </summary>
     public class ContextActionPRCell : ViewCell
     {

@@ -5,8 +5,9 @@ namespace One.Views
     public partial class ChatInformationPage : ContentPage
     {
         /// <summary>
-        /// The other half of the participant row loader in ChatInformationPage.4: the page whose
-        /// handlers and resources each row uses.
+        /// The other half of the participant row loader in
+        /// ChatInformationPage.ParticipantRow.xaml.cs: the page whose handlers and resources each
+        /// row uses.
         /// </summary>
         private sealed partial class fc
         {

@@ -13,8 +13,8 @@ namespace One.Views
         public ChatInformationPage()
         {
             InitializeComponent();
-            // The participant row is the one of ChatInformationPage.4 (status dot, admin badge,
-            // read marker, remove action), whose handlers are below.
+            // The participant row is the one of ChatInformationPage.ParticipantRow.xaml.cs (status
+            // dot, admin badge, read marker, remove action), whose handlers are below.
             listViewUsers.ItemTemplate = new DataTemplate(new fc { root = this }.LoadDataTemplate);
 
             NavigationPage.SetBackButtonTitle(this, "");

@@ -6,8 +6,8 @@ namespace One.Views
     public partial class DashboardPage : BaseContentPage
     {
         /// <summary>
-        /// The other half of the tile loader in DashboardPage.4: the page whose handler and
-        /// resources each tile uses.
+        /// The other half of the tile loader in DashboardPage.Tile.xaml.cs: the page whose handler
+        /// and resources each tile uses.
         /// </summary>
         private sealed partial class fr
         {
@@ -19,8 +19,8 @@ namespace One.Views
 
         /// <summary>
         /// One carousel page per WidgetContainer: its WidgetsInContainer in 3 columns, each one the
-        /// tile of DashboardPage.4. The view model puts at most 9 widgets in a container and sizes
-        /// CarouselViewHeight for their rows, so the grid does not scroll.
+        /// tile of DashboardPage.Tile.xaml.cs. The view model puts at most 9 widgets in a container
+        /// and sizes CarouselViewHeight for their rows, so the grid does not scroll.
         /// </summary>
         private DataTemplate CreateWidgetContainerTemplate()
         {
