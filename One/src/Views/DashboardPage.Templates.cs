@@ -9,9 +9,9 @@ namespace One.Views
         /// The other half of the tile loader in DashboardPage.Tile.xaml.cs: the page whose handler
         /// and resources each tile uses.
         /// </summary>
-        private sealed partial class fr
+        private sealed partial class WidgetContainerTemplate
         {
-            internal sealed partial class fs
+            internal sealed partial class TileTemplate
             {
                 internal DashboardPage root;
             }
@@ -29,7 +29,7 @@ namespace One.Views
                 var widgetsInContainer = new CollectionView
                 {
                     ItemsLayout = new GridItemsLayout(3, ItemsLayoutOrientation.Vertical),
-                    ItemTemplate = new DataTemplate(new fr.fs { root = this }.LoadDataTemplate),
+                    ItemTemplate = new DataTemplate(new WidgetContainerTemplate.TileTemplate { root = this }.LoadDataTemplate),
                     VerticalScrollBarVisibility = ScrollBarVisibility.Never
                 };
                 widgetsInContainer.SetBinding(ItemsView.ItemsSourceProperty, "WidgetsInContainer");

@@ -7,9 +7,9 @@ namespace One.Views
 {
     public partial class DashboardPage : BaseContentPage
     {
-        private sealed partial class fr
+        private sealed partial class WidgetContainerTemplate
         {
-            internal sealed partial class fs
+            internal sealed partial class TileTemplate
             {
                 internal object LoadDataTemplate()
                 {

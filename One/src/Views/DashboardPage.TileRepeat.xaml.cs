@@ -5,8 +5,8 @@ namespace One.Views {
     
     
     public partial class DashboardPage : global::Mitaro3Toolkit.Base.BaseContentPage {
-        private sealed partial class ft {
-            internal sealed partial class fu {
+        private sealed partial class WidgetContainerTemplate {
+            internal sealed partial class TileTemplate {
                 /// <summary>
                 /// Builds one dashboard tile for each item. Each binding path is resolved against
                 /// the item's binding context.
