@@ -9,7 +9,7 @@ namespace One.Views
 {
     public partial class ChatInformationPage : ContentPage
     {
-        private sealed partial class fc
+        private sealed partial class ParticipantItemTemplate
         {
             /// <summary>
             /// Builds one member row in code: a ViewCell with a delete-style context action over a

@@ -9,7 +9,7 @@ namespace One.Views
         /// ChatInformationPage.ParticipantRow.xaml.cs: the page whose handlers and resources each
         /// row uses.
         /// </summary>
-        private sealed partial class fc
+        private sealed partial class ParticipantItemTemplate
         {
             internal ChatInformationPage root;
         }

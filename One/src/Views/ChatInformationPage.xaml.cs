@@ -15,7 +15,7 @@ namespace One.Views
             InitializeComponent();
             // The participant row is the one of ChatInformationPage.ParticipantRow.xaml.cs (status
             // dot, admin badge, read marker, remove action), whose handlers are below.
-            listViewUsers.ItemTemplate = new DataTemplate(new fc { root = this }.LoadDataTemplate);
+            listViewUsers.ItemTemplate = new DataTemplate(new ParticipantItemTemplate { root = this }.LoadDataTemplate);
 
             NavigationPage.SetBackButtonTitle(this, "");
             NavigationPage.SetHasNavigationBar(this, false);
