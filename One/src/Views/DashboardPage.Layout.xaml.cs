@@ -212,7 +212,7 @@ namespace One.Views
             buttonMehrladen.Margin = (Thickness)new OnPlatform<Thickness> { Android = new Thickness(0, 5, 2, 5), iOS = new Thickness(0, 5, 10, 5) };
             listViewBenachrichtigungen.Footer = buttonMehrladen;
 
-            var notificationTemplate = new DataTemplate(CreateChatCell);
+            var notificationTemplate = new DataTemplate(CreateNotificationCell);
             listViewBenachrichtigungen.ItemTemplate = notificationTemplate;
             mainGrid.Children.Add(listViewBenachrichtigungen);
 

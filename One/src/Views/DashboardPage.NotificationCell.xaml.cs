@@ -12,7 +12,7 @@ using FFImageLoading.Transformations;
 namespace One.Views {
     public partial class DashboardPage : BaseContentPage {
 
-        private ViewCell CreateChatCell() {
+        private ViewCell CreateNotificationCell() {
             var cell = new ViewCell();
             var nameScope = new NameScope();
             // The cell gets its own name scope so the name registered below is resolved per row.
