@@ -221,7 +221,7 @@ namespace One.Views
         private static string Translate(string key)
         {
             // Passing null as the service provider only works while TranslateExtension ignores it.
-            return (string)((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
+            return (string)new TranslateExtension { Text = key }.ProvideValue(null);
         }
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace One.Views {
             deleteItem.SetBinding(MenuItem.CommandParameterProperty, ".");
             // ProvideValue is called with a null service provider, so the translation lookup must
             // not need one.
-            deleteItem.Text = (string)((IMarkupExtension)new TranslateExtension { Text = "loeschen" }).ProvideValue(null);
+            deleteItem.Text = (string)new TranslateExtension { Text = "loeschen" }.ProvideValue(null);
             cell.ContextActions.Add(deleteItem);
 
             var gridViewCellChat = new Grid {
