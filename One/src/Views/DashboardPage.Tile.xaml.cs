@@ -39,7 +39,7 @@ namespace One.Views
                     };
                     // The recognizer sits on the frame, so a tap on the image or the headline
                     // inside it also raises Handle_WidgetTapped.
-                    tapGestureRecognizer.Tapped += new EventHandler(root.Handle_WidgetTapped);
+                    tapGestureRecognizer.Tapped += root.Handle_WidgetTapped;
                     widgetFrame.GestureRecognizers.Add(tapGestureRecognizer);
 
                     Grid iconGrid = new Grid();
