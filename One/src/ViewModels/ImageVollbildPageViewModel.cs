@@ -102,18 +102,16 @@ namespace One.ViewModels
             // Full-size copies are stored as the file name with a "voll_" prefix, for example
             // a/b/x.jpg becomes voll_x.jpg.
             var vollbildName = "voll_" + Path.GetFileName(_imagePath);
+            var publicPath = Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName);
+            var privatePath = Path.Combine(CommonUtils.getDocumentsPath(), vollbildName);
             // Looks in the public and the private documents folder; the download runs only when
             // neither has the file.
-            if (!CommonUtils.FileExists(Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName))
-                && !CommonUtils.FileExists(Path.Combine(CommonUtils.getDocumentsPath(), vollbildName)))
+            if (!CommonUtils.FileExists(publicPath) && !CommonUtils.FileExists(privatePath))
             {
                 await _chatRestful.downloadImageVollbild(_imagePath, true);
             }
             // Points at the public folder, unless the file exists only in the private one.
-            LocalImagePath = !CommonUtils.FileExists(Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName))
-                && CommonUtils.FileExists(Path.Combine(CommonUtils.getDocumentsPath(), vollbildName))
-                ? Path.Combine(CommonUtils.getDocumentsPath(), vollbildName)
-                : Path.Combine(CommonUtils.getPublicDocumentsPath(), vollbildName);
+            LocalImagePath = !CommonUtils.FileExists(publicPath) && CommonUtils.FileExists(privatePath) ? privatePath : publicPath;
         }
 
         public void OnNavigatedFrom(INavigationParameters parameters)
