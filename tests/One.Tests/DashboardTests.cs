@@ -162,11 +162,6 @@ namespace One.Tests
                 test.Login("ben.pfleger", "ben123");
                 test.WaitFor("Neue Aufgabe");
 
-                // Without a chat notification the button does nothing.
-                test.Do("tap buttonBenachrichtigungen");
-                Assert.Null(test.Host.PendingDialog);
-                Assert.Contains("Neue Aufgabe", test.Screen);
-
                 ChatNachricht(test, "anna.admin", "anna123", 1, "Bitte zurückrufen");
                 test.WaitFor("Anna Admin: Bitte zurückrufen");
                 test.Do("tap buttonBenachrichtigungen");
@@ -193,6 +188,14 @@ namespace One.Tests
                 test.Do("answer \"" + AppTestHost.Text("ja_chatnachrichten_gelesen") + "\"");
                 test.WaitFor(AppTestHost.Text("keine_notifications"));
                 WaitUntil(() => ServerBenachrichtigungen(test, "ben.pfleger").Length == 0 && Ungelesen(test, 1, "ben.pfleger") == 0);
+
+                // Without a chat notification nothing is asked, and all are deleted.
+                Kommentar(test, "anna.admin", "anna123", "n-1", "Ja, ab April.");
+                test.WaitFor("Neuer Kommentar");
+                test.Do("tap buttonBenachrichtigungen");
+                test.WaitFor(AppTestHost.Text("keine_notifications"));
+                Assert.Null(test.Host.PendingDialog);
+                WaitUntil(() => ServerBenachrichtigungen(test, "ben.pfleger").Length == 0);
             }
         }
 

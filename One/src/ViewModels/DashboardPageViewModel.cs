@@ -921,12 +921,15 @@ namespace One.ViewModels
         {
             try
             {
-                // The whole clear-all runs only when at least one chat notification is present.
-                // Both clearing choices then empty the local lists below.
-                if (NotificationsList.Any(n => n.Category == NotificationCategoryEnm.Chat.Name))
+                // Only chat notifications raise the question whether their messages count as read;
+                // without them, all are deleted as with "unread". Both choices then empty the local
+                // lists below.
+                if (NotificationsList.Any())
                 {
-                    string action = await _dialogService.DisplayActionSheetAsync(AppResources.all_chats_messages_read,
-                        null, null, AppResources.ja_chatnachrichten_ungelesen, AppResources.ja_chatnachrichten_gelesen, AppResources.abbrechen);
+                    string action = NotificationsList.Any(n => n.Category == NotificationCategoryEnm.Chat.Name)
+                        ? await _dialogService.DisplayActionSheetAsync(AppResources.all_chats_messages_read,
+                        null, null, AppResources.ja_chatnachrichten_ungelesen, AppResources.ja_chatnachrichten_gelesen, AppResources.abbrechen)
+                        : AppResources.ja_chatnachrichten_ungelesen;
 
                     if (action != null)
                     {
