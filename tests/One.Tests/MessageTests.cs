@@ -332,30 +332,43 @@ namespace One.Tests
             using (var anna = Anna(test))
             {
                 // The pages are bounded by timestamps, so each message gets its own millisecond.
-                for (int i = 1; i <= 25; i++)
+                for (int i = 1; i <= 43; i++)
                 {
                     anna.Schreiben("Nachricht " + i);
                     anna.Erwarten("chat.message.in", d => (string)d["message"] == "Nachricht " + i);
                     Thread.Sleep(2);
                 }
+                anna.Senden("chat.chats.create", new JObject { ["participants"] = new JArray(new JObject { ["openId"] = "ben.pfleger" }) });
+                long einzelchat = (long)anna.Erwarten("chat.chats.create")["chatId"];
                 test.Login("ben.pfleger", "ben123");
                 test.Do("tap Chats");
                 test.WaitFor("Team Frühdienst");
                 test.Do("tap \"Team Frühdienst\"");
-                test.WaitFor("Nachricht 25");
+                test.WaitFor("Nachricht 43");
 
                 // The newest 20 first, oldest on top.
                 string[] erwartet = new[] { "Guten Morgen zusammen! Heute ist Tour 2 etwas länger.", "Alles klar, ich übernehme Frau Wagner mit." }
-                    .Concat(Enumerable.Range(1, 25).Select(i => "Nachricht " + i)).ToArray();
-                Assert.Equal(erwartet.Skip(7), test.Host.Invoke(() => Seite(test).Messages.Select(m => m.message).ToList()));
+                    .Concat(Enumerable.Range(1, 43).Select(i => "Nachricht " + i)).ToArray();
+                Assert.Equal(erwartet.Skip(25), test.Host.Invoke(() => Seite(test).Messages.Select(m => m.message).ToList()));
                 string mehr = AppTestHost.Text("load_older_messages");
                 test.WaitFor(mehr);
 
                 // The next page was fetched in the background; "mehr laden" shows it.
                 var lokal = new SqliteLocalDataManager(new Mitaro3Toolkit.MitaroLogger().getLogger());
-                Gespeichert(() => lokal.GetCountMessagesForChat(CHAT).Result == 27, "second page stored");
+                Gespeichert(() => lokal.GetCountMessagesForChat(CHAT).Result == 40, "second page stored");
+
+                // A message of another chat does not move this chat's pages.
+                anna.Senden("chat.message.out", new JObject { ["chatId"] = einzelchat, ["message"] = "Kurze Frage", ["type"] = "text", ["tmpId"] = Guid.NewGuid().ToString() });
+                Gespeichert(() => lokal.GetCountMessagesForChat(einzelchat).Result == 1, "other chat's message stored");
+                Thread.Sleep(500);
+                test.Host.WaitIdle();
+
                 test.Do("tap \"" + mehr + "\"");
-                Warten(test, () => Seite(test).Messages.Count == 27, "all loaded");
+                Warten(test, () => Seite(test).Messages.Count == 40, "second page shown");
+                Gespeichert(() => lokal.GetCountMessagesForChat(CHAT).Result == 45, "third page stored");
+                test.WaitFor(mehr);
+                test.Do("tap \"" + mehr + "\"");
+                Warten(test, () => Seite(test).Messages.Count == 45, "all loaded");
                 Assert.Equal(erwartet, test.Host.Invoke(() => Seite(test).Messages.Select(m => m.message).ToList()));
                 Assert.DoesNotContain(mehr, test.Screen);
             }

@@ -420,11 +420,6 @@ namespace One.ViewModels
             {
                 try
                 {
-                    // Each incoming message adds one entry at the newest end of the server's list,
-                    // so the paging offset moves by one to keep the next older page from repeating
-                    // a message.
-                    remoteOffset += 1;
-
                     var messageDto = await JsonParser.ParseMessageDtoAsync(antwortDto.data.ToString());
 
                     // Busy ist von PictureTransferedImageView wegen Bildladen
@@ -433,6 +428,11 @@ namespace One.ViewModels
                     // Nachricht ist von diesem Chat
                     if (_selectedChat != null && _selectedChat.chatId == messageDto.chatId)
                     {
+                        // Each incoming message of this chat adds one entry at the newest end of
+                        // its server list, so the paging offset moves by one to keep the next older
+                        // page from repeating a message.
+                        remoteOffset += 1;
+
                         // temporäre Kopie übernehmen
                         if (!string.IsNullOrEmpty(messageDto.tmpId) && Messages.Any(m => m.tmpId == messageDto.tmpId))
                         {
@@ -786,8 +786,9 @@ namespace One.ViewModels
                 {
                     IsBusy = true;
                     _remoteDataManager.requestMessagesForChat(_selectedChat.chatId, offset, limit);
-                    // The offset grows by MessageLoadLimit, whatever limit was requested.
-                    remoteOffset += MessageLoadLimit;
+                    // The offset grows by the requested limit, which is smaller than
+                    // MessageLoadLimit when offline messages fill part of the first page.
+                    remoteOffset += limit;
                     SetReadConfirmation();
                 }
                 else
@@ -1038,9 +1039,12 @@ namespace One.ViewModels
                     await _chatRestful.downloadFile(path);
                     IsBusy = false;
                 }
+                else
+                {
+                    return;
+                }
             }
 
-            // This is reached after a declined download too, with a path that may not exist.
             CommonUtils.shareAction(localPath, rect);
         }
 
