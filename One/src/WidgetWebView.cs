@@ -111,8 +111,8 @@ namespace One
             if (this.CstomNavigated != null)
             {
                 this.CstomNavigated.Invoke(this, args);
-                this.Cookies = args.Cookies;
             }
+            this.Cookies = args.Cookies;
         }
 
         public virtual void OnNavigating(CookieNavigationEventArgs args)
