@@ -1,6 +1,7 @@
 using Android.Content;
 using Android.Views.InputMethods;
 using Android.App;
+using Plugin.CurrentActivity;
 
 namespace One.Droid
 {
@@ -13,12 +14,11 @@ namespace One.Droid
 
 
         /// <summary>
-        /// Acts only when the application context is itself an Activity; in any other case the call
-        /// does nothing.
+        /// Acts on the current activity; before any activity has started, the call does nothing.
         /// </summary>
         public void hideKeyboard()
         {
-            var context = Android.App.Application.Context;
+            Context context = CrossCurrentActivity.Current.Activity ?? Android.App.Application.Context;
             var imm = context.GetSystemService(Context.InputMethodService) as InputMethodManager;
             if (imm != null && context is Activity)
             {
