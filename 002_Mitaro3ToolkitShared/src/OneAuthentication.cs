@@ -229,7 +229,7 @@ namespace Mitaro3Toolkit.Shared
 
                 //Access-Token
 
-                var httpRequest = new HttpRequestMessage(HttpMethod.Post, BASE_ADDRESS + "/oauth2/token");
+                var httpRequest = new HttpRequestMessage(HttpMethod.Post, BASE_ADDRESS + "/oauth2/access_token");
                 httpRequest.Headers.Add("Cache-Control", cacheControl);
 
                 byte[] infoByte = new System.Text.UTF8Encoding().GetBytes(clientId + ":" + byteString);

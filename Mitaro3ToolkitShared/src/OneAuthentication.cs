@@ -239,7 +239,7 @@ namespace Mitaro3Toolkit.Shared
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     httpClient.Timeout = TimeSpan.FromMinutes(1);
 
-                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, BASE_ADDRESS + "/oauth2/token");
+                    HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, BASE_ADDRESS + "/oauth2/access_token");
                     request.Headers.Add("Cache-Control", cacheControl);
 
                     var byteArray = new UTF8Encoding().GetBytes($"{clientID}:{clientSecret}");
