@@ -73,9 +73,9 @@ namespace One.Tests
                 }
             }
 
-            public void Schreiben(string text)
+            public void Schreiben(string text, long chatId = CHAT)
             {
-                Senden("chat.message.out", new JObject { ["chatId"] = CHAT, ["message"] = text, ["type"] = "text", ["tmpId"] = Guid.NewGuid().ToString() });
+                Senden("chat.message.out", new JObject { ["chatId"] = chatId, ["message"] = text, ["type"] = "text", ["tmpId"] = Guid.NewGuid().ToString() });
             }
 
             /// <summary>Uploads a file as the other clients do and returns its URL.</summary>
@@ -358,7 +358,7 @@ namespace One.Tests
                 Gespeichert(() => lokal.GetCountMessagesForChat(CHAT).Result == 40, "second page stored");
 
                 // A message of another chat does not move this chat's pages.
-                anna.Senden("chat.message.out", new JObject { ["chatId"] = einzelchat, ["message"] = "Kurze Frage", ["type"] = "text", ["tmpId"] = Guid.NewGuid().ToString() });
+                anna.Schreiben("Kurze Frage", einzelchat);
                 Gespeichert(() => lokal.GetCountMessagesForChat(einzelchat).Result == 1, "other chat's message stored");
                 Thread.Sleep(500);
                 test.Host.WaitIdle();
